@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia;
 using Avalonia.Platform.Storage;
-using WelnoZa.Core.Log;
 
 namespace WelnoZa.UI.Views;
 
