@@ -588,4 +588,10 @@ public partial class MainWindow : Window
         _stampaFeedbackTemporaneo = false;
         AggiornaStatoBottoneStampa();
     }
+
+    /// <summary>
+    /// Queue item drawn with the red error style after a failed print or load.
+    /// </summary>
+    private ulong? _errorHighlightedItemId;
+    private DispatcherTimer? _errorToastTimer;
 }

@@ -499,6 +499,40 @@ public partial class MainWindow
             DistribuzioneVisualPanel.Children.Add(Mezzo(false, mezziFogli));
     }
 
+    /// <summary>
+    /// Sheet icon of the badge: cols×rows grey page cells inside the sheet's border.
+    /// </summary>
+    private static Control BuildMiniGrid(int cols, int rows)
+    {
+        var grid = new Avalonia.Controls.Primitives.UniformGrid { Columns = cols, Rows = rows, Margin = new Thickness(3) };
+        for (int i = 0; i < cols * rows; i++)
+            grid.Children.Add(new Border { Margin = new Thickness(1), CornerRadius = new CornerRadius(1), Background = new SolidColorBrush(Color.FromArgb(45, 0, 0, 0)) });
+        return grid;
+    }
+
+    /// <summary>
+    /// A w×h mini sheet with its cols×rows page cells all painted with fill, 3 px apart (the gap
+    /// BuildBusta assumes).
+    /// </summary>
+    private static Control MiniGridFattoPieno(double w, double h, int cols, int rows, IBrush fill)
+    {
+        const double gap = 3d;
+        double cellW = Math.Max(1d, (w - (cols - 1) * gap) / cols);
+        double cellH = Math.Max(1d, (h - (rows - 1) * gap) / rows);
+        var canvas = new Canvas { Width = w, Height = h };
+        for (int r = 0; r < rows; r++)
+        {
+            for (int c = 0; c < cols; c++)
+            {
+                var cell = new Border { Width = cellW, Height = cellH, CornerRadius = new CornerRadius(1), Background = fill };
+                Canvas.SetLeft(cell, c * (cellW + gap));
+                Canvas.SetTop(cell, r * (cellH + gap));
+                canvas.Children.Add(cell);
+            }
+        }
+        return canvas;
+    }
+
     private async void OnMainWindowKeyDown(object? sender, KeyEventArgs e)
     {
         try

@@ -72,11 +72,16 @@ namespace WelnoZa.UI.Views
                 };
             // Red tint shared by every card's delete icon.
             var deleteAccentColor = Color.FromRgb(200, 20, 30);
+            // Every card's handlers share one scope: this window and the ids of this build.
+            var scope = new QueueCardsScope { owner = this, activeCardIds = new HashSet<ulong>(_coda.Select(x => x.Id)) };
 
             for (int i = 0; i < _coda.Count; i++)
             {
                 var item = _coda[i];
                 var (colorA, colorB) = OttieniGradienteCard(item.Nome);
+                // The card's events go to one handler object; the controls it acts on are set
+                // once they are built, below.
+                var handlers = new QueueCardHandlers { idx = i, item = item, scope = scope };
                 // colorMid is 55% of the way from colorA to colorB. It tints the coloured card
                 // shadows.
                 var colorMid = LerpColor(colorA, colorB, 0.55);
@@ -282,10 +287,8 @@ namespace WelnoZa.UI.Views
                     };
                     linkToggleButton.Classes.Add(itemConnected ? "link-active-btn" : "fluent-glass");
                     ToolTip.SetTip(linkToggleButton, itemConnected ? "Scollega dal documento precedente" : "Unisci al documento precedente");
-                    // The toggle flips the flag of the item captured for this row, not of a row
-                    // index, so it still targets the right document if the order changes before
-                    // the click.
-                    linkToggleButton.Click += (_, _) => ImpostaUnisciAlPrecedente(item.Id, !item.UnisciAlPrecedente);
+                    linkToggleButton.Click += handlers.OnLinkClick;
+                    linkToggleButton.PointerEntered += handlers.OnLinkButtonPointerEntered;
                     chainCanvas.Children.Add(linkToggleButton);
 
                     Grid.SetColumn(chainCanvas, 0);
@@ -478,19 +481,12 @@ namespace WelnoZa.UI.Views
                     Child = fileIconControl
                 };
                 ToolTip.SetTip(iconHitBox, "Mostra la prima pagina di questo documento");
-                iconHitBox.PointerEntered += (_, _) => iconScale.ScaleX = iconScale.ScaleY = 1.08;
-                iconHitBox.PointerExited += (_, _) => iconScale.ScaleX = iconScale.ScaleY = 1.0;
+                iconHitBox.PointerEntered += handlers.OnIconPointerEntered;
+                iconHitBox.PointerExited += handlers.OnIconPointerExited;
                 // Press is marked handled, so the drag zone and card interactions do not start a
                 // reorder from the icon. The preview opens on release.
-                iconHitBox.PointerPressed += (_, e) => e.Handled = true;
-                iconHitBox.PointerReleased += (_, e) =>
-                {
-                    FileStorageDebugLog.Write($"UI/preview/click source=card-icon file={item.Nome}");
-                    ApriAnteprimaCodaPerItem(item);
-                    // Release is marked handled, so the click on the icon does not reach other
-                    // handlers.
-                    e.Handled = true;
-                };
+                iconHitBox.PointerPressed += handlers.OnIconPointerPressed;
+                iconHitBox.PointerReleased += handlers.OnIconPointerReleased;
                 Grid.SetColumn(iconHitBox, 0);
                 cardInnerRoot.Children.Add(iconHitBox);
 
@@ -511,36 +507,8 @@ namespace WelnoZa.UI.Views
                 Grid.SetRowSpan(dragZone, 2);
                 ToolTip.SetTip(dragZone, "Trascina per riordinare nella coda • Slide rapido a destra/sinistra per rimuovere");
 
-                dragZone.PointerEntered += (_, _) =>
-                {
-                    // While a reorder drag is running, hover and press on the name area are
-                    // ignored, so a new interaction cannot start mid-drag.
-                    if (_isCodaReorderDragActive)
-                        return;
-                    _safetyTimer.Stop();
-                };
-                dragZone.PointerMoved += (sender, e) =>
-                {
-                    if (_isCodaReorderDragActive)
-                        return;
-                };
-                dragZone.PointerExited += async (_, _) =>
-                {
-                    if (_isCodaReorderDragActive)
-                        return;
-                    await GestisciHoverPostItemDiCoda("mouse exited");
-                };
-                dragZone.PointerPressed += (_, e) =>
-                {
-                    if (_isCodaReorderDragActive)
-                        return;
-                    var pt = e.GetCurrentPoint(this);
-                    // The point is taken relative to the window, so the same coordinates stay
-                    // valid as the card moves during a drag.
-                    BeginCardInteraction(item.Id, pt);
-                    FileStorageDebugLog.Write($"UI/preview/pointer-down source=card-name file={item.Nome}");
-                    e.Handled = true;
-                };
+                dragZone.PointerExited += handlers.OnDragZonePointerExited;
+                dragZone.PointerPressed += handlers.OnDragZonePointerPressed;
 
                 textAndTopRow.Children.Add(dragZone);
 
@@ -573,15 +541,8 @@ namespace WelnoZa.UI.Views
                 deleteButton.Classes.Add("card-acrylic-danger");
                 ToolTip.SetTip(deleteButton, "Rimuovi file dalla coda");
                 deleteButton.PointerEntered += (sender, _) => ((Button)sender!).Opacity = 1.0;
-                deleteButton.Click += async (_, _) =>
-                {
-                    // Hover handling finishes before the removal starts.
-                    await GestisciHoverPostItemDiCoda("delete button");
-                    ImpostaStelSM("rimozione_da_coda");
-                    // Removal runs on a worker thread and is not awaited. The card stays until the
-                    // queue changes and the cards are rebuilt.
-                    _ = Task.Run(() => NativeCore.RemoveFromQueue(item.Id));
-                };
+                deleteButton.PointerEntered += handlers.OnRemoveButtonPointerEntered;
+                deleteButton.Click += handlers.OnRemoveClick;
                 Grid.SetColumn(deleteButton, 1);
                 fileNameAndDeleteRow.Children.Add(deleteButton);
                 Grid.SetRow(fileNameAndDeleteRow, 0);
@@ -605,8 +566,6 @@ namespace WelnoZa.UI.Views
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Spacing = 6
                 };
-                // Entering the action row stops the safety timer, as the drag zone does.
-                bottomActionRow.PointerEntered += (_, _) => { _safetyTimer.Stop(); };
 
                 var selectPageButton = new Button
                 {
@@ -618,7 +577,7 @@ namespace WelnoZa.UI.Views
                 };
                 selectPageButton.Classes.Add("card-acrylic");
                 ToolTip.SetTip(selectPageButton, "Seleziona pagine da stampare");
-                selectPageButton.Click += (_, _) => ApriSelezionePaginePerRiga(rowGrid.Children.IndexOf(cardSlideWrapper));
+                selectPageButton.Click += handlers.OnPageSelectorClick;
                 bottomActionRow.Children.Add(selectPageButton);
 
                 var copiesTextBox = new TextBox
@@ -636,22 +595,11 @@ namespace WelnoZa.UI.Views
                 _copiesTextBoxes[item.Id] = copiesTextBox;
                 // All text is selected on focus, so typing replaces the count instead of appending
                 // to it.
-                copiesTextBox.GotFocus += (sender, _) => ((TextBox)sender!).SelectAll();
-                copiesTextBox.KeyDown += (sender, e) =>
-                {
-                    // Enter commits the value right away, and leaving the box commits it too.
-                    // Escape instead reverts the edit for this item.
-                    if (e.Key == Key.Enter)
-                    {
-                        CommitCopieFromTextBox((TextBox)sender!);
-                        e.Handled = true;
-                    }
-                    else if (e.Key == Key.Escape)
-                    {
-                        AnnullaEditCopieRecente(item.Id);
-                    }
-                };
-                copiesTextBox.LostFocus += (sender, _) => CommitCopieFromTextBox((TextBox)sender!);
+                copiesTextBox.GotFocus += handlers.OnCopiesGotFocus;
+                // Enter commits the value right away, and leaving the box commits it too.
+                // Escape instead reverts the edit for this item.
+                copiesTextBox.KeyDown += handlers.OnCopiesKeyDown;
+                copiesTextBox.LostFocus += handlers.OnCopiesLostFocus;
 
                 var copiesBoxHost = new Border
                 {
@@ -664,10 +612,9 @@ namespace WelnoZa.UI.Views
                     Child = copiesTextBox
                 };
                 ToolTip.SetTip(copiesBoxHost, "Numero copie (digita direttamente, scorri con rotellina o usa +/-)");
-                // The hovered index is looked up by id at the time of hovering, not taken from the
-                // loop variable i. It follows the item's current position in _coda.
-                copiesBoxHost.PointerEntered += (_, _) => { _nativeFocusRestoreTimer.Stop(); _hoveredCopiesCardIdx = _coda.FindIndex(c => c.Id == item.Id); RefreshCopiesBoxHighlight(); };
-                copiesBoxHost.PointerExited += (_, _) => { _hoveredCopiesCardIdx = -1; RefreshCopiesBoxHighlight(); };
+                // Hovering the box records it for the wheel and opens the +/- drawer.
+                copiesBoxHost.PointerEntered += handlers.OnCopiesPointerEntered;
+                copiesBoxHost.PointerExited += handlers.OnCopiesPointerExited;
                 bottomActionRow.Children.Add(copiesBoxHost);
 
                 var colorSwitcher = CreaSwitcherColoreAnimato(i, item);
@@ -691,13 +638,8 @@ namespace WelnoZa.UI.Views
                 ToolTip.SetTip(lockButton, blockSheetEnd
                     ? "Lucchetto chiuso: i fogli restano raggruppati e le copie ripetono la stampa"
                     : "Lucchetto aperto: flusso continuo delle pagine sui fogli");
-                lockButton.Click += async (_, _) =>
-                {
-                    await GestisciHoverPostItemDiCoda("lock button");
-                    // The new value is the inverse of the item's current flag, read at click time.
-                    // A second click before rebuild sends the same value again.
-                    ImpostaBloccaFineFoglio(item.Id, !item.BloccaFineFoglio);
-                };
+                lockButton.Click += handlers.OnLockClick;
+                lockButton.PointerEntered += handlers.OnLockButtonPointerEntered;
                 bottomActionRow.Children.Add(lockButton);
 
                 var topRowBottomPadding = new Border
@@ -707,11 +649,6 @@ namespace WelnoZa.UI.Views
                     Padding = new Thickness(4, 2, 8, 8),
                     Child = bottomActionRow
                 };
-                // Entering or moving over the toolbar area runs the post-hover handling. The
-                // negative margins with matching padding widen the area to the card's bottom and
-                // side edges without moving the buttons.
-                topRowBottomPadding.PointerEntered += async (_, _) => { await GestisciHoverPostItemDiCoda("top toolbar zone"); };
-                topRowBottomPadding.PointerMoved += async (_, _) => { await GestisciHoverPostItemDiCoda("top toolbar zone"); };
                 Grid.SetRow(topRowBottomPadding, 2);
                 textAndTopRow.Children.Add(topRowBottomPadding);
 
@@ -914,6 +851,24 @@ namespace WelnoZa.UI.Views
                 };
                 cardSlideWrapper.Child = cardVerticalMagnetHost;
 
+                handlers.iconScale = iconScale;
+                handlers.iconHitBox = iconHitBox;
+                handlers.cardHoverScale = cardHoverScale;
+                handlers.cardMagnetTx = cardVerticalMagnetTransform;
+                handlers.cardShadowShell = cardShadowShell;
+                handlers.shadowBase = shadowBase;
+                handlers.shadowHover = shadowHover;
+                handlers.rowGrid = rowGrid;
+                handlers.dragZone = dragZone;
+                handlers.cardSurface = cardSurface;
+                handlers.copieTextBox = copiesTextBox;
+                handlers.copieHost = copiesBoxHost;
+                handlers.cardSlideWrapper = cardSlideWrapper;
+                // Hover scales the card, lifts its shadow and pulls it a little toward the pointer.
+                cardShadowShell.PointerEntered += handlers.OnCardPointerEntered;
+                cardShadowShell.PointerMoved += handlers.OnCardPointerMoved;
+                cardShadowShell.PointerExited += handlers.OnCardPointerExited;
+
                 // Entry animation - slide in from the left
                 if (!_cardGiaAnimate.Contains(item.Id))
                 {
@@ -950,11 +905,148 @@ namespace WelnoZa.UI.Views
 
             // Link states of items no longer in the queue are dropped, so the map does not grow
             // with removed items. If an id comes back later, it is treated as never seen.
-            var activeCardIntegerIds = new HashSet<ulong>(_coda.Select(x => x.Id));
+            var activeCardIntegerIds = scope.activeCardIds;
             // The keys are copied with ToList before removing, because removing from a dictionary
             // while enumerating its keys would throw.
             foreach (var missingCardId in _prevCardLinkStates.Keys.Where(id => !activeCardIntegerIds.Contains(id)).ToList())
                 _prevCardLinkStates.Remove(missingCardId);
+        }
+
+        // Spacing of the queue rows and cards, shared with the gallery: a 95 px card plus
+        // GroupPadX makes the 105 px row pitch the drag and remove maths use.
+        private const double GroupPadX = 10;
+        private const double GroupInnerSpacing = 14;
+        private const double StackSidePad = 12;
+        private const double GalleryPanelSpacing = 16;
+
+        /// <summary>
+        /// Set while a frame for the card sheen is requested, so a second call does not start a
+        /// second frame chain.
+        /// </summary>
+        private bool _shimmerFrameRichiesto;
+
+        /// <summary>
+        /// Grows a link glow line out of the edge its RenderTransformOrigin names (comparsa) or
+        /// shrinks it back into it, fading with the scale.
+        /// </summary>
+        private void AnimaGlowLink(Border glow, bool comparsa)
+        {
+            double da = comparsa ? 0.0 : 1.0;
+            double a = comparsa ? 1.0 : 0.0;
+            glow.Opacity = da;
+            glow.RenderTransform = new ScaleTransform(1.0, da);
+            var glowAnim = new Avalonia.Animation.Animation
+            {
+                Duration = TimeSpan.FromMilliseconds(300),
+                Easing = comparsa ? new CubicEaseOut() : new CubicEaseIn(),
+                FillMode = FillMode.Forward,
+                Children =
+                {
+                    new KeyFrame { Cue = new Avalonia.Animation.Cue(0.0), Setters = { new Setter(ScaleTransform.ScaleYProperty, da), new Setter(Avalonia.Visual.OpacityProperty, da) } },
+                    new KeyFrame { Cue = new Avalonia.Animation.Cue(1.0), Setters = { new Setter(ScaleTransform.ScaleYProperty, a), new Setter(Avalonia.Visual.OpacityProperty, a) } }
+                }
+            };
+            glowAnim.RunAsync(glow);
+        }
+
+        /// <summary>
+        /// A face shows document docIdx when one of its cells holds it; faces without cell lists
+        /// name their documents in FileSinistra and FileDestra.
+        /// </summary>
+        private static bool FacciataContieneFile(InfoFacciataDto info, int docIdx)
+        {
+            if (info.FileCelle is { Count: > 0 })
+                return info.FileCelle.Contains(docIdx);
+            return info.FileSinistra == docIdx || info.FileDestra == docIdx;
+        }
+
+        /// <summary>
+        /// Marks with the soft card glow the documents on the current face; with scorri the queue
+        /// scrolls to the first of them, and with anima that card also flashes.
+        /// </summary>
+        private void AggiornaEvidenziazioneCardDaFacciata(bool scorri, bool anima)
+        {
+            InfoFacciataDto? info = _paginaCorrenteIdx >= 0 && _paginaCorrenteIdx < _infoFacciate.Count
+                ? _infoFacciate[_paginaCorrenteIdx]
+                : null;
+            int primaCard = -1;
+            for (int i = 0; i < _rowCardShimmers.Count; i++)
+            {
+                bool attiva = info != null && FacciataContieneFile(info, i);
+                _rowCardShimmers[i].IsActive = attiva;
+                if (attiva && primaCard < 0)
+                    primaCard = i;
+            }
+            AggiornaShimmerCard();
+            if (scorri && primaCard >= 0)
+            {
+                if (anima)
+                    ScorriEEvidenziaCardInCoda(primaCard);
+                else
+                    CentraCardNellaCoda(primaCard);
+            }
+        }
+
+        /// <summary>
+        /// Scrolls the queue smoothly so card idx sits in the middle of the viewport, as far as
+        /// the scroll range allows.
+        /// </summary>
+        private void CentraCardNellaCoda(int idx)
+        {
+            if (idx < 0 || idx >= _rowGrids.Count)
+                return;
+            double maxOffset = QueueScrollViewer.Extent.Height - QueueScrollViewer.Viewport.Height;
+            if (maxOffset <= 1d)
+                return;
+            // The row's top in viewport coordinates; before layout the 105 px row pitch stands in.
+            double rowTop = _rowGrids[idx].TranslatePoint(new Point(0, 0), QueueScrollViewer)?.Y
+                ?? idx * 105.0 - QueueScrollViewer.Offset.Y;
+            double target = Math.Clamp(QueueScrollViewer.Offset.Y + rowTop + 47.5 - QueueScrollViewer.Viewport.Height * 0.5, 0, maxOffset);
+            double delta = Math.Abs(target - QueueScrollViewer.Offset.Y);
+            AvviaScrollCodaMorbido(target, Math.Clamp(340d + (delta * 0.35d), 360d, 680d));
+        }
+
+        /// <summary>
+        /// Brings card idx into view and sweeps its sheen across it once.
+        /// </summary>
+        private void ScorriEEvidenziaCardInCoda(int idx)
+        {
+            CentraCardNellaCoda(idx);
+            if (idx < 0 || idx >= _rowCardShimmers.Count)
+                return;
+            var shimmer = _rowCardShimmers[idx];
+            shimmer.BoostStartMs = _shimmerClock.Elapsed.TotalMilliseconds;
+            shimmer.BoostUntilMs = shimmer.BoostStartMs + 900;
+            AggiornaShimmerCard();
+        }
+
+        /// <summary>
+        /// Draws every card's sheen: active cards keep the ambient glow, a card inside its boost
+        /// window has the bar sweep across it. Frames are requested only while a sweep runs.
+        /// </summary>
+        private void AggiornaShimmerCard()
+        {
+            double now = _shimmerClock.Elapsed.TotalMilliseconds;
+            bool sweepInCorso = false;
+            foreach (var shimmer in _rowCardShimmers)
+            {
+                bool boost = now < shimmer.BoostUntilMs;
+                double p = boost ? Math.Clamp((now - shimmer.BoostStartMs) / (shimmer.BoostUntilMs - shimmer.BoostStartMs), 0, 1) : 0;
+                sweepInCorso |= boost;
+                shimmer.RootHost.Opacity = shimmer.IsActive || boost ? 1.0 : 0.0;
+                shimmer.AmbientGlow.Opacity = boost ? 1.0 - 0.4 * p : shimmer.IsActive ? 0.6 : 0.0;
+                // The bar parks at -160, left of the card, and crosses to past its right edge.
+                shimmer.SheenTx.X = boost ? -160 + p * (shimmer.RootHost.Bounds.Width + 200) : -160;
+            }
+            if (sweepInCorso && !_shimmerFrameRichiesto && !_windowClosing && TopLevel.GetTopLevel(this) is { } topLevel)
+            {
+                _shimmerFrameRichiesto = true;
+                topLevel.RequestAnimationFrame(_ =>
+                {
+                    _shimmerFrameRichiesto = false;
+                    AggiornaShimmerCard();
+                });
+            }
         }
     }
 }

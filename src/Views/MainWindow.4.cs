@@ -393,4 +393,9 @@ public partial class MainWindow
             _animazioneLucchettoInCorso = false;
         }
     }
+
+    /// <summary>
+    /// The lock-to-sheet gallery animation is running; queue and gallery input waits for it.
+    /// </summary>
+    private bool _animazioneLucchettoInCorso;
 }

@@ -339,6 +339,8 @@ namespace WelnoZa.UI.Views
                 _coda[listIdx].Copie++;
                 _drawerCopiesTextBox!.Text = _coda[listIdx].Copie.ToString();
                 e.Handled = true;
+                // The new count goes to the core; the drawer stays open over the updated card.
+                _ = ApplicaCambioConAnimazioneLucchettoAsync(listIdx, true);
             };
 
             var minusBtn = new Button
@@ -365,6 +367,7 @@ namespace WelnoZa.UI.Views
                 _coda[listIdx].Copie--;
                 _drawerCopiesTextBox!.Text = _coda[listIdx].Copie.ToString();
                 e.Handled = true;
+                _ = ApplicaCambioConAnimazioneLucchettoAsync(listIdx, true);
             };
             _drawerPlusBtn = plusBtn;
             _drawerMinusBtn = minusBtn;
@@ -417,5 +420,39 @@ namespace WelnoZa.UI.Views
             _ = animPlus.RunAsync(plusBtn, null);
             _ = animMinus.RunAsync(minusBtn, null);
         }
+
+        /// <summary>
+        /// Wheel on the queue, seen before the ScrollViewer: over a copies box or the open +/-
+        /// drawer each notch adds or takes one copy (1 to 999, as the box holds) instead of scrolling.
+        /// </summary>
+        private void OnQueueScrollViewerTunnelWheel(object? sender, PointerWheelEventArgs e)
+        {
+            int idx = _hoveredCopiesCardIdx >= 0
+                ? _hoveredCopiesCardIdx
+                : ReferenceEquals(sender, CopiesDrawerCanvas) ? _drawerCopieIdx : -1;
+            if (idx < 0 || idx >= _coda.Count || e.Delta.Y == 0)
+                return;
+            e.Handled = true;
+            if (_caricamentoAttivo || _animazioneLucchettoInCorso)
+                return;
+            int copie = Math.Clamp(_coda[idx].Copie + (e.Delta.Y > 0 ? 1 : -1), 1, 999);
+            if (copie == _coda[idx].Copie)
+                return;
+            RegistraStatoUndo(UndoCategory.Copies, $"{_coda[idx].Nome}: {_coda[idx].Copie}{(copie > _coda[idx].Copie ? "+1" : "-1")}", false, _coda[idx].Id, idx);
+            _coda[idx].Copie = copie;
+            AggiornaTestoDrawerCopieSeAperto(idx);
+            _ = ApplicaCambioConAnimazioneLucchettoAsync(idx, true);
+        }
+
+        // Copies drawer: the card it is open on, its +/- buttons and the area that keeps it open.
+        private Control? _drawerAnchorHost;
+        private TextBox? _drawerCopiesTextBox;
+        private Rect _drawerHoverRect;
+        private Button? _drawerPlusBtn;
+        private Button? _drawerMinusBtn;
+        /// <summary>
+        /// A card removal (button or fling) is animating; the colour switches ignore clicks.
+        /// </summary>
+        private bool _eliminazioneCardInCorso;
     }
 }

@@ -514,6 +514,32 @@ namespace WelnoZa.UI.Views
             {
                 ResetCardHover();
             }
+
+            /// <summary>
+            /// Takes the typed count into the queue (at least 1; MaxLength keeps it under 1000). Text
+            /// that is not a number puts the current count back. An unchanged count does nothing,
+            /// so the Enter commit and the LostFocus that follows it record one undo step.
+            /// </summary>
+            internal async Task CommitCopiesAsync()
+            {
+                MainWindow owner = scope.owner;
+                // The card may belong to an older build whose index now holds another item.
+                if (idx >= owner._coda.Count || owner._coda[idx].Id != item.Id)
+                    return;
+                CodaItemDto target = owner._coda[idx];
+                if (!int.TryParse(copieTextBox.Text, out int copie))
+                {
+                    copieTextBox.Text = $"{target.Copie}";
+                    return;
+                }
+                copie = Math.Max(1, copie);
+                copieTextBox.Text = $"{copie}";
+                if (copie == target.Copie)
+                    return;
+                owner.RegistraStatoUndo(UndoCategory.Copies, $"{target.Nome}: {target.Copie}→{copie}", false, target.Id, idx);
+                target.Copie = copie;
+                await owner.ApplicaCambioConAnimazioneLucchettoAsync(idx, true);
+            }
         }
     }
 }

@@ -234,4 +234,39 @@ public partial class MainWindow
             _eliminazioneCardInCorso = false;
         }
     }
+
+    // ── Stato del drag della card ──
+    // A press on a card's name area makes it a candidate (_dragCandidateIdx, _dragStartPoint in
+    // MainWorkspaceLayer coordinates, _dragPointer); moving past the threshold starts the drag.
+    private Point _dragStartPoint;
+    private IPointer? _dragPointer;
+    private Point _dragLastPointerPos;
+    private bool _dragInDismissZone;
+    /// <summary>
+    /// A settle or fling animation owns the end of the drag; new presses and releases wait.
+    /// </summary>
+    private bool _dragLandingInProgress;
+    /// <summary>
+    /// Bumped to stop the running morph and settle frame loops.
+    /// </summary>
+    private int _dragMorphAnimId;
+    /// <summary>
+    /// Morph of the floating card: 0 is the full card, 1 the compact one.
+    /// </summary>
+    private double _dragMorphT;
+    private DispatcherTimer? _cardDragAutoScrollTimer;
+
+    // Overlay of the drag (on CardDragOverlayCanvas), rebuilt by IniziaDragCard and dropped by
+    // PulisciOverlayDragCard.
+    private Border? _floatingDragCard;
+    private ScaleTransform? _dragFlingScale;
+    private RotateTransform? _dragTiltRotate;
+    private Canvas? _dragPlaceholderClipHost;
+    private Border? _dragSlotPlaceholder;
+    private Control? _dragIconHost;
+    private ScaleTransform? _dragIconScale;
+    private TextBlock? _dragTitleBlock;
+    private Control? _dragControlsFadeHost;
+    private ScaleTransform? _dragControlsScale;
+    private Border? _dragDismissOverlay;
 }

@@ -353,4 +353,126 @@ public partial class MainWindow
         // The first cleanup runs at once, without waiting 30 s for the first tick.
         ApplicaPuliziaRamCestino(false);
     }
+
+    /// <summary>
+    /// Drops removed documents from the core's trash: with resetStato all of them, otherwise
+    /// those older than the retention time and the oldest beyond the item limit. Returns how
+    /// many went. The engine locks itself, so this runs on the UI thread without _coreLock.
+    /// </summary>
+    internal int ApplicaPuliziaRamCestino(bool resetStato)
+    {
+        return resetStato
+            ? _core.PurgeTrash(0, 0)
+            : _core.PurgeTrash(_settings.TrashRetentionMinutes * 60, _settings.TrashMaxItems);
+    }
+
+    private async Task EseguiUndoEliminazioneAsync()
+    {
+        if (_caricamentoAttivo || _animazioneLucchettoInCorso)
+        {
+            return;
+        }
+
+        // Entries of categories turned off stay on the stack and are skipped, as the toolbar does.
+        int i = _undoQueueStack.FindLastIndex(e => CategoriaUndoAbilitata(e.Category));
+        if (i < 0)
+        {
+            return;
+        }
+
+        var entry = _undoQueueStack[i];
+        _undoQueueStack.RemoveAt(i);
+        // The queue as it is now goes to redo under the same description and target.
+        _redoQueueStack.Add(CreaVoceStoricoDaCodaAttuale(entry));
+        await RipristinaVoceStoricoAsync(entry);
+    }
+
+    private async Task EseguiRedoAsync()
+    {
+        if (_caricamentoAttivo || _animazioneLucchettoInCorso)
+        {
+            return;
+        }
+
+        int i = _redoQueueStack.FindLastIndex(e => CategoriaUndoAbilitata(e.Category));
+        if (i < 0)
+        {
+            return;
+        }
+
+        var entry = _redoQueueStack[i];
+        _redoQueueStack.RemoveAt(i);
+        // Unlike a new edit, a redo keeps the rest of the redo history.
+        _undoQueueStack.Add(CreaVoceStoricoDaCodaAttuale(entry));
+        while (_undoQueueStack.Count > MaxUndoQueueSteps)
+        {
+            _undoQueueStack.RemoveAt(0);
+        }
+        await RipristinaVoceStoricoAsync(entry);
+    }
+
+    private QueueHistoryEntry CreaVoceStoricoDaCodaAttuale(QueueHistoryEntry voce) => new()
+    {
+        Snapshot = ClonaSnapshotCoda(_coda),
+        Descrizione = voce.Descrizione,
+        TimestampUtc = DateTime.UtcNow,
+        Category = voce.Category,
+        TargetItemId = voce.TargetItemId,
+        FallbackIndex = voce.FallbackIndex
+    };
+
+    /// <summary>
+    /// Puts the snapshot back as the queue; the sync brings removed items back from the core's
+    /// trash by id. The restored card then pulses.
+    /// </summary>
+    private async Task RipristinaVoceStoricoAsync(QueueHistoryEntry voce)
+    {
+        ChiudiUndoToast();
+        _coda.Clear();
+        _coda.AddRange(voce.Snapshot);
+        _queueModifiedSinceLastPrint = true;
+        AggiornaBottoniUndoRedoToolbar();
+        await SincronizzaCodaAsync(false);
+        EvidenziaCardDaUndoRedo(voce.TargetItemId, voce.FallbackIndex);
+    }
+
+    private void MostraUndoToast(string messaggio, bool mostraAzioneAnnulla = true)
+    {
+        TxtUndoToastMessage.Text = messaggio;
+        BtnUndoToastAction.IsVisible = mostraAzioneAnnulla;
+        // An open popup does not raise Opened again, so its surface is restyled by hand.
+        if (!UndoToastPopup.IsOpen)
+        {
+            UndoToastPopup.IsOpen = true;
+        }
+        else
+        {
+            ApplicaAcrylicSuBorderPopup(UndoToastCard);
+        }
+
+        // The toast closes by itself after 6 s; a new message restarts the count.
+        _undoToastTimer?.Stop();
+        _undoToastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+        _undoToastTimer.Tick += (_, _) => ChiudiUndoToast();
+        _undoToastTimer.Start();
+    }
+
+    private void ChiudiUndoToast()
+    {
+        _undoToastTimer?.Stop();
+        UndoToastPopup.IsOpen = false;
+    }
+
+    /// <summary>
+    /// The queue changed since the last successful print or export (close confirmation).
+    /// </summary>
+    private bool _queueModifiedSinceLastPrint;
+    private DispatcherTimer? _undoToastTimer;
+    private DispatcherTimer? _trashPurgeTimer;
+    /// <summary>
+    /// The card brought back by undo or redo, drawn with the accent halo until
+    /// _undoPulseClearTimer clears it.
+    /// </summary>
+    private ulong? _undoPulseItemId;
+    private DispatcherTimer? _undoPulseClearTimer;
 }
