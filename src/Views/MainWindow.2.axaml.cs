@@ -12,7 +12,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Layout;
-using WelnoZa.UI.Controls;
 using Avalonia.Platform.Storage;
 using WelnoZa.UI.Interop;
 
@@ -179,7 +178,7 @@ public partial class MainWindow : Window
             _queueModifiedSinceLastPrint = false;
             if (!isPdf)
             {
-                _ = AggiornaStatoStampanteLiveAsync(forzaStato: true);
+                _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
             }
         }
         else
@@ -234,7 +233,7 @@ public partial class MainWindow : Window
                 : "Annullamento stampa richiesto...",
             false);
 
-        _ = AggiornaStatoStampanteLiveAsync(forzaStato: true);
+        _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
         AggiornaStatoBottoneStampa();
     }
 
@@ -276,8 +275,8 @@ public partial class MainWindow : Window
     private void MostraErroreConEvidenziazione(
         string titolo,
         string messaggio,
-        ulong? fileErroreId,
-        string? fileErroreNome)
+        ulong? fileErroreId = null,
+        string? fileErroreNome = null)
     {
         // Chiudi eventuale undo toast in corso
         ChiudiUndoToast();
@@ -434,10 +433,10 @@ public partial class MainWindow : Window
         }
         else
         {
-            _ = AggiornaStatoStampanteLiveAsync(forzaStato: true);
+            _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
             if (!haErrore)
             {
-                AggiornaProgressoSuBottoneStampa(1.0, $"✓ {completionMsg}", likeRifinitura: true);
+                AggiornaProgressoSuBottoneStampa(1.0, $"✓ {completionMsg}", completato: true);
                 var elapsedMs = (int)swStart.ElapsedMilliseconds;
                 // Keeps the success state on screen for at least 650 ms and at most 1100 ms; a job
                 // that took 300 ms waits 800 ms, one that took 2 s waits the 650 ms floor.

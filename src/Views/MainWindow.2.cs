@@ -245,14 +245,14 @@ public partial class MainWindow : Window
                 _stampanteSelezionata = s;
                 // The probe runs in the background and is not awaited, so the capability check
                 // below does not wait on it.
-                _ = AggiornaStatoStampanteLiveAsync(forceProbe: true);
+                _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
                 // Snapshot the four settings before the new printer's capabilities are applied. A
                 // relayout runs only if the capabilities forced one of them to change.
                 var fronteRetroPrima = _fronteRetro;
                 var formatoPrima = _formatoCarta;
                 var cassettoPrima = _cassettoId;
                 var tipoPrima = _tipoCartaId;
-                ApplicaCapacitaStampanteLocale(aggiornaInterfaccia: true);
+                ApplicaCapacitaStampanteLocale(forzaAggiornamentoCoda: true);
                 var cambiato =
                     fronteRetroPrima != _fronteRetro ||
                     formatoPrima != _formatoCarta ||
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         BadgeStatoStampante.PointerPressed += (_, e) =>
         {
             if (!e.GetCurrentPoint(BadgeStatoStampante).Properties.IsLeftButtonPressed) return;
-            _ = AggiornaStatoStampanteLiveAsync(forceProbe: true);
+            _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
             e.Handled = true;
         };
 
@@ -377,12 +377,12 @@ public partial class MainWindow : Window
 
         BtnFacciataPrecedente.Click += (_, _) =>
         {
-            if (_paginaCorrenteIdx > 0) { _paginaCorrenteIdx--; AggiornaAnteprimaCorrente(aggiornaGallery: true); }
+            if (_paginaCorrenteIdx > 0) { _paginaCorrenteIdx--; AggiornaAnteprimaCorrente(centraGalleria: true); }
         };
 
         BtnFacciataSuccessiva.Click += (_, _) =>
         {
-            if (_paginaCorrenteIdx + 1 < _totaleFacciate) { _paginaCorrenteIdx++; AggiornaAnteprimaCorrente(aggiornaGallery: true); }
+            if (_paginaCorrenteIdx + 1 < _totaleFacciate) { _paginaCorrenteIdx++; AggiornaAnteprimaCorrente(centraGalleria: true); }
         };
 
 
@@ -433,7 +433,7 @@ public partial class MainWindow : Window
             await EseguiStampaOEsportaAsync();
             // Printer status is probed again after every print or export, whatever the outcome,
             // and the probe is not awaited.
-            _ = AggiornaStatoStampanteLiveAsync(forceProbe: true);
+            _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
         };
 
         GalleryScrollViewer.ScrollChanged += (_, _) => AggiornaOmbreScrollGalleria();
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
             _gallerySliderPendingDrag = false;
             _gallerySliderPressX = p.X;
             // The gallery jumps to the pressed position immediately, snapping to a whole sheet.
-            ImpostaFacciataGalleriaDaPosizione(p.X, forzaSnap: true);
+            ImpostaFacciataGalleriaDaPosizione(p.X, aggiornaManigliaLive: true);
             e.Handled = true;
         };
 
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
 
             if (_draggingGallerySlider)
             {
-                ImpostaFacciataGalleriaDaPosizione(p.X, forzaSnap: true);
+                ImpostaFacciataGalleriaDaPosizione(p.X, aggiornaManigliaLive: true);
                 _galleryKnobMagnetTx.X = 0;
                 _galleryKnobMagnetTx.Y = 0;
                 _galleryKnobScaleTx.ScaleX = 1.24;

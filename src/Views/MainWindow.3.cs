@@ -20,7 +20,7 @@ namespace WelnoZa.UI.Views;
 
 public partial class MainWindow  
 {
-    private async Task SincronizzaCodaAsync(bool mantieniDrawerCopie)
+    private async Task SincronizzaCodaAsync(bool mantieniDrawerCopie = false, bool animaAggiunta = true)
     {
         // Concurrency guard
         var gen = System.Threading.Interlocked.Increment(ref _syncGeneration);
@@ -62,6 +62,10 @@ public partial class MainWindow
 
         // If another sync started while we were awaiting the core, discard this result.
         if (gen != _syncGeneration) return;
+
+        // Without animaAggiunta the cards count as already animated, so none slides in.
+        if (!animaAggiunta)
+            foreach (var it in c.Coda) _cardGiaAnimate.Add(it.Id);
 
         AggiornaStatoDaCore(c, mantieniDrawerCopie: mantieniDrawerCopie);
     }
@@ -163,7 +167,7 @@ public partial class MainWindow
             {
                 // Re-check after the lock wait.
                 if (gen != _galleryThumbGeneration || _windowClosing) break;
-                bmp = await Task.Run(() => RenderizzaFoglioConHdr(idx, maxPreviewPixels: 320));
+                bmp = await Task.Run(() => RenderizzaFoglioConHdr(idx, targetWidth: 320));
             }
             finally
             {

@@ -10,10 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using WelnoZa.UI.Dialogs;
 using WelnoZa.UI.Interop;
-using WelnoZa.UI.Services;
-using static WelnoZa.UI.Backend.Enums;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -78,7 +75,7 @@ namespace WelnoZa.UI.Views
                 // those transforms having their own transitions, and on -105 matching a row's
                 // height plus spacing.
                 for (int i = idx + 1; i < _rowTransforms.Count; i++) _rowTransforms[i].Y = -105;
-                await distrug.RunAsync(cardShadowShell, null);
+                await distrug.RunAsync(cardShadowShell);
                 // The name is looked up by Id when the index no longer points at the same item,
                 // because the queue may have changed during the awaited animation. "Documento" is
                 // used if the item is gone.
@@ -99,7 +96,7 @@ namespace WelnoZa.UI.Views
                 }
                 // The rebuild runs without animations because the card has already been animated
                 // out, and the rows were shifted up by hand.
-                await SincronizzaCodaAsync(animates: false);
+                await SincronizzaCodaAsync(animaAggiunta: false);
             }
             finally
             {
@@ -129,7 +126,7 @@ namespace WelnoZa.UI.Views
             };
             var host = new Grid();
             var swInsetShadow = new BoxShadow { IsInset = true, OffsetX = 0, OffsetY = 1.2, Blur = 3.5, Spread = 0, Color = Color.FromArgb(56, 0, 0, 0) };
-            var swInsetLight = new BoxShadows(swInsetShadow, new BoxShadow { IsInset = true, OffsetX = 0, OffsetY = -0.8, Blur = 2, Spread = 0, Color = Color.FromArgb(28, 255, 255, 255) });
+            var swInsetLight = new BoxShadows(swInsetShadow, new[] { new BoxShadow { IsInset = true, OffsetX = 0, OffsetY = -0.8, Blur = 2, Spread = 0, Color = Color.FromArgb(28, 255, 255, 255) } });
             var swBgGray = new Border
             {
                 CornerRadius = new CornerRadius(6.5),
@@ -414,8 +411,8 @@ namespace WelnoZa.UI.Views
 
             // The animations run without being awaited, so the method returns at once and the two
             // buttons open side by side.
-            _ = animPlus.RunAsync(plusBtn, null);
-            _ = animMinus.RunAsync(minusBtn, null);
+            _ = animPlus.RunAsync(plusBtn);
+            _ = animMinus.RunAsync(minusBtn);
         }
     }
 }

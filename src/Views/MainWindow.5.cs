@@ -95,9 +95,8 @@ public partial class MainWindow : Window
                 if (_activeSettingsWindow is not null)
                     _activeSettingsWindow.Close();
 
-                // The window comes to the front only if the queue was empty before this load.
-                // Adding to an existing queue leaves focus where it is.
-                await CaricaPercorsiSupportatiAsync(espansi, portaInPrimoPiano: _coda.Count == 0);
+                // Drop-style progress is used only if the queue was empty before this load.
+                await CaricaPercorsiSupportatiAsync(espansi, usaDropProgress: _coda.Count == 0);
             }
         };
         _externalPathsBatchTimer.Start();
@@ -318,7 +317,7 @@ public partial class MainWindow : Window
     /// The native GPU fix takes precedence. Software compensation is on only when that fix is
     /// unavailable, the auto-gamma setting is on, and HDR is detected on this window's monitor.
     /// </summary>
-    internal void AggiornaStatoHdrMonitor(bool forzaAggiornamentoUi)
+    internal void AggiornaStatoHdrMonitor(bool forzaAggiornamentoUi = false)
     {
         var info = WindowsHdrMonitor.QueryForWindow(this.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero);
         var vecchioStato = _hdrDetectedOnMonitor;
@@ -365,7 +364,7 @@ public partial class MainWindow : Window
                         _ = CaricaAnteprimaAltaRisoluzioneAsync(_paginaCorrenteIdx);
                     }
                 }
-                _ = AggiornaStatoStampanteLiveAsync(forza: true);
+                _ = AggiornaStatoStampanteLiveAsync(forzaSubito: true);
             }
         }
 

@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         _dragVelocitySamples.Add((pointerPos, now));
         // Only samples from the last 130 ms are kept, but never fewer than two, so a velocity can
         // always be computed even after a pause.
-        while (_dragVelocitySamples.Count > 2 && now - _dragVelocitySamples[0].t > 130)
+        while (_dragVelocitySamples.Count > 2 && now - _dragVelocitySamples[0].ms > 130)
             _dragVelocitySamples.RemoveAt(0);
 
         // Qui resta solo il re-apply del morph sullo stato corrente.

@@ -216,14 +216,14 @@ public partial class MainWindow : Window
         {
             if (_tourAttivo)
             {
-                AggiornaGeometriaSpotlightTour(forzaMascherino: true);
+                AggiornaGeometriaSpotlightTour(forza: true);
             }
         };
         RootGrid.LayoutUpdated += (_, _) =>
         {
             if (_tourAttivo)
             {
-                AggiornaGeometriaSpotlightTour(forzaMascherino: false);
+                AggiornaGeometriaSpotlightTour(forza: false);
             }
         };
     }

@@ -30,32 +30,32 @@ public partial class MainWindow : Window
                 "1. Coda documenti e controlli rapidi",
                 "Trascina qui PDF, immagini, Word o PowerPoint. Su ogni card puoi scegliere Colore o Bianco/Nero, impostare il numero di copie, selezionare singole pagine e collegare i file (icona catena) per riempire gli slot vuoti.",
                 () => QueueAreaHost,
-                cardOnRight: true),
+                CardOnRight: true),
             new TourStepSpec(
                 "2. Distribuzione e riempimento fogli",
                 "Questa barra mostra in tempo reale come le pagine riempiono i fogli fisici. Clicca sull'intestazione per comprimerla o espanderla; se rimangono slot vuoti, un avviso permette di ottimizzare subito l'impaginazione.",
                 () => DistribuzioneSection,
-                cardOnRight: true),
+                CardOnRight: true),
             new TourStepSpec(
                 "3. Anteprima live, ribaltamento e zoom 1:1",
                 "Sfoglia ogni facciata Fronte (Primario) e Retro (Secondario) esattamente come verrà stampata. Clicca sulle barre colorate ai bordi per cambiare il ribaltamento e usa la rotellina per ingrandire fino al 350%.",
                 () => PreviewViewportGrid,
-                cardOnRight: false),
+                CardOnRight: false),
             new TourStepSpec(
                 "4. Galleria facciate e navigazione rapida",
                 "La galleria inferiore raccoglie le miniature live di tutte le facciate Fronte e Retro impaginate. Scorri con la rotellina o con la barra sottostante e clicca su qualsiasi miniatura per saltare subito a quel foglio.",
                 () => GalleryDockBorder,
-                cardOnRight: false),
+                CardOnRight: false),
             new TourStepSpec(
                 "5. Opzioni di stampa e impaginazione",
                 "Scegli la stampante fisica o PDF, il formato carta, le pagine per foglio (N-in-1, Taglio & Impila, Opuscolo), il Fronte/Retro e l'intervallo di fogli da stampare. Puoi nascondere i controlli che non usi dalle Impostazioni.",
                 () => OpzioniSection,
-                cardOnRight: true),
+                CardOnRight: true),
             new TourStepSpec(
                 "6. Tasto Stampa / Esporta vivo",
                 "Il pulsante mostra sempre l'azione attiva (Stampa Ora o Esporta PDF) con il riepilogo live di fogli, formato e risoluzione. Durante la stampa fisica visualizza l'avanzamento e il tasto Annulla immediato.",
                 () => BtnStampaContainer,
-                cardOnRight: true)
+                CardOnRight: true)
         };
     }
 

@@ -32,8 +32,20 @@ namespace WelnoZa.UI.Views
 
             /// Con `lockedBw` lo switch resta su Bianco e Nero, semitrasparente
             /// e non cliccabile (la stampante non stampa a colori).
-            public void SetState(bool aColori, bool lockedBw = false)
+            /// Con `animate` false le transizioni sono tolte per questo cambio e poi rimesse.
+            public void SetState(bool aColori, bool lockedBw = false, bool animate = true)
             {
+                var bgTransitions = ColorBgLayer.Transitions;
+                var colorTransitions = ColorText.Transitions;
+                var bwTransitions = BwText.Transitions;
+                var knobTransitions = KnobTransform.Transitions;
+                if (!animate)
+                {
+                    ColorBgLayer.Transitions = null;
+                    ColorText.Transitions = null;
+                    BwText.Transitions = null;
+                    KnobTransform.Transitions = null;
+                }
                 // A lock forces the black-and-white look even when aColori is true, so the
                 // caller's colour flag is ignored while lockedBw holds.
                 bool coloriAttivi = !lockedBw && aColori;
@@ -56,6 +68,13 @@ namespace WelnoZa.UI.Views
                     : coloriAttivi
                         ? "Modalità A Colori (clicca per Bianco e Nero)"
                         : "Modalità Bianco e Nero (clicca per A Colori)");
+                if (!animate)
+                {
+                    ColorBgLayer.Transitions = bgTransitions;
+                    ColorText.Transitions = colorTransitions;
+                    BwText.Transitions = bwTransitions;
+                    KnobTransform.Transitions = knobTransitions;
+                }
             }
         }
 

@@ -11,10 +11,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WelnoZa.Core;
-using WelnoZa.Core.Engine;
-using WelnoZa.Core.Models;
 using WelnoZa.Core.Services;
 using WelnoZa.UI.ViewModels;
 
@@ -183,8 +182,13 @@ public partial class MainWindow
         AggiornaProgressoSuBottoneStampa(initialRatio, stato, false);
     }
 
-    private void AggiornaProgressoSuBottoneStampa(double ratio, string stato, bool completato)
+    // Last label shown on the progress bar; a call without a label (the ticker) keeps it.
+    private string _statoProgressoStampa = string.Empty;
+
+    private void AggiornaProgressoSuBottoneStampa(double ratio, string? stato = null, bool completato = false)
     {
+        stato ??= _statoProgressoStampa;
+        _statoProgressoStampa = stato;
         // The ratio is clamped, so callers can pass rough values without the fill overflowing or
         // going negative.
         var clampedRatio = Math.Clamp(ratio, 0.0, 1.0);

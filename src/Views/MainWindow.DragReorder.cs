@@ -145,10 +145,10 @@ public partial class MainWindow
                         {
                             _dragTiltRotate.Angle = startAngle + dir * 26.0 * eased1;
                         }
-                        if (_dragMorphScale is not null)
+                        if (_dragFlingScale is not null)
                         {
-                            _dragMorphScale.ScaleX = 1.0 - 0.06 * eased1;
-                            _dragMorphScale.ScaleY = 1.0 - 0.06 * eased1;
+                            _dragFlingScale.ScaleX = 1.0 - 0.06 * eased1;
+                            _dragFlingScale.ScaleY = 1.0 - 0.06 * eased1;
                         }
 
                         // Phase one ends exactly at scale 0.94, which is the starting value phase
@@ -172,10 +172,10 @@ public partial class MainWindow
                             double rotEased = 1.0 - Math.Pow(1.0 - phase2T, 3);
                             _dragTiltRotate.Angle = startAngle + dir * (26.0 + 14.0 * rotEased);
                         }
-                        if (_dragMorphScale is not null)
+                        if (_dragFlingScale is not null)
                         {
-                            _dragMorphScale.ScaleX = 0.94 - 0.33 * eased2;
-                            _dragMorphScale.ScaleY = 0.94 - 0.33 * eased2;
+                            _dragFlingScale.ScaleX = 0.94 - 0.33 * eased2;
+                            _dragFlingScale.ScaleY = 0.94 - 0.33 * eased2;
                         }
 
                         if (phase2T < 1.0)

@@ -52,7 +52,7 @@ public partial class MainWindow
         // card stuck.
         if (!button)
         {
-            TerminaDragCard(annullato: true);
+            TerminaDragCard(annulla: true);
             return;
         }
 
@@ -75,7 +75,7 @@ public partial class MainWindow
     {
         if (_dragCardIdx >= 0 && !_dragLandingInProgress)
         {
-            TerminaDragCard(annullato: false);
+            TerminaDragCard(annulla: false);
         }
         else
         {

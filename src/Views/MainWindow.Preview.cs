@@ -54,8 +54,13 @@ public partial class MainWindow : Window
         TxtTitoloFacciata.FontWeight = FontWeight.Bold;
     }
 
-    private void AggiornaAnteprimaCorrente(bool centraGalleria)
+    private void AggiornaAnteprimaCorrente(bool centraGalleria = false, bool mantieniZoomECentro = true)
     {
+        if (!mantieniZoomECentro)
+        {
+            ResetZoomPanAnteprima();
+        }
+
         if (_totaleFacciate <= 0)
         {
             ImgAnteprimaFoglio.Source = null;
@@ -622,7 +627,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            _ = GestisciEccezioneOperazioneAsync("Errore Disposizione Pagine", ex);
+            GestisciEccezioneOperazioneAsync("Errore Disposizione Pagine", ex);
         }
     }
 

@@ -294,7 +294,7 @@ public partial class MainWindow
         // This is set after ImpostaTemaApplicazione and before the HDR refresh that follows.
         _settings.AutoHdrGammaFix = true;
         ApplicaColoreAccento("#0067C0", salvaSuDisco: false);
-        AggiornaStatoHdrMonitor(forzaRegistroOnLog: true);
+        AggiornaStatoHdrMonitor(forzaAggiornamentoUi: true);
         ApplicaStatoDistribuzioneCollassata();
         ApplicaStatoOpzioniCollassate();
         ApplicaVisibilitaControlliOpzioni();

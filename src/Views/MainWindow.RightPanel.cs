@@ -23,9 +23,6 @@ using Avalonia.Platform;
 using Avalonia.Markup.Xaml;
 using System.Text.Json;
 using WelnoZa.Core;
-using WelnoZa.PdfEngine;
-using WelnoZa.Updates;
-using WelnoZa.Project;
 using WelnoZa.UI.Interop;
 using WelnoZa.UI.ViewModels;
 
@@ -143,14 +140,14 @@ namespace WelnoZa.UI.Views
                         Spread = 2,
                         Color = Color.FromArgb(148, 0, 103, 192)
                     },
-                    new BoxShadow
+                    new[] { new BoxShadow
                     {
                         OffsetX = 0,
                         OffsetY = 1.5,
                         Blur = 9,
                         Spread = 0.5,
                         Color = Color.FromArgb(98, 36, 152, 248)
-                    })
+                    } })
             };
             topGrid.Children.Add(activeGlowBorder);
 

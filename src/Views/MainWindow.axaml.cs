@@ -21,12 +21,7 @@ namespace WelnoZa.UI.Views;
 public partial class MainWindow : Window
 {
     private readonly NativeCore _core;
-    private readonly List<CodaItemDto> _coda = new();
-    private readonly Dictionary<ulong, ColorSwitchVisual> _colorSwitches = new();
     private bool _sincronizzazioneComboInCorso;
-    private WelnoZaSettings _settings = new();
-    private string _modalitaScala = "fit";
-    private string _formatoCarta = "A4";
     private float _margineMm = 5f;
     private bool _ribaltamentoVerticale = false;
     private bool _stampaCrociniTaglio = false;
@@ -34,24 +29,10 @@ public partial class MainWindow : Window
     private short _cassettoId = 0;
     private uint _tipoCartaId = 0;
     private ushort _qualitaDpi = 300;
-    private readonly Dictionary<string, StampanteInfoDto> _printerCapabilities = new();
-    private int _paginePerFoglio = 2;
-    private bool _fronteRetro = false;
     private bool _stampanteSoloBw = false;
-    private List<int> _ordineSlot = new();
-    private List<RisoluzioneStampanteDto> _risoluzioniCorrenti = new();
-    private List<CassettoStampanteDto> _cassettiCorrenti = new();
-    private List<TipoCartaStampanteDto> _tipiCartaCorrenti = new();
-    private string _stampanteSelezionata = "";
-    private bool _stampanteSupportaDuplex = false;
     private static readonly int[] PpfOpzioni = { 1, 2, 4 };
-    internal string FormatoCarta => _formatoCarta;
-    internal bool ModalitaOpuscolo => _modalitaOpuscolo;
-    internal bool StampaCrociniTaglio => _stampaCrociniTaglio;
-    internal string ModalitaScala => _modalitaScala;
-    internal float MargineMm => _margineMm;
 
-    private void ApplicaCapacitaStampanteLocale(bool forzaAggiornamentoCoda)
+    private void ApplicaCapacitaStampanteLocale(bool forzaAggiornamentoCoda = false)
     {
         // Printers are treated as virtual by name alone, whatever their reported capabilities say.
         var pdfOnly = _stampanteSelezionata.Contains("PDF", StringComparison.OrdinalIgnoreCase) ||

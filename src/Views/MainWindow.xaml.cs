@@ -65,8 +65,8 @@ public partial class MainWindow : Window
 
         void Applica()
         {
-            var acrylicAttivo = popupTop.ActualTransparencyLevel is
-                WindowTransparencyLevel.AcrylicBlur or WindowTransparencyLevel.Blur;
+            var acrylicAttivo = popupTop.ActualTransparencyLevel == WindowTransparencyLevel.AcrylicBlur ||
+                popupTop.ActualTransparencyLevel == WindowTransparencyLevel.Blur;
             applicaSuperficie(acrylicAttivo, isDark);
         }
 
@@ -305,14 +305,14 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var name = Path.GetFileName(path);
+        var name = System.IO.Path.GetFileName(path);
         if (name.StartsWith("~$", StringComparison.Ordinal))
         {
             // Names starting with ~$ are skipped.
             return false; // lock file aperti da Office, non documenti validi
         }
 
-        var ext = Path.GetExtension(path);
+        var ext = System.IO.Path.GetExtension(path);
         return !string.IsNullOrEmpty(ext) && EstensioniSupportate.Contains(ext);
     }
 
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
             // Otherwise duplicates are added as copies with a toast.
             if (_settings.ConfirmDuplicateFiles && !_modalDialogOpen)
             {
-                var names = duplicates.Select(p => Path.GetFileName(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var names = duplicates.Select(p => System.IO.Path.GetFileName(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 // At most four names are listed, and the rest are summarised as a count.
                 var nameList = string.Join("\n• ", names.Take(4));
                 if (names.Count > 4)
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var nome = Path.GetFileName(duplicates[0]);
+                var nome = System.IO.Path.GetFileName(duplicates[0]);
                 var toastStr = duplicates.Count == 1
                     ? $"\"{nome}\" già in coda: aggiunto come copia"
                     : $"{duplicates.Count} file già in coda aggiunti come copie";
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                     item.AColori = false;
                     if (_colorSwitches.TryGetValue(item.Id, out var swRef))
                     {
-                        swRef.SetState(false, instant: true);
+                        swRef.SetState(false, lockedBw: true, animate: false);
                     }
                 }
 
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            _ = GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
+            GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
         }
     }
 }
