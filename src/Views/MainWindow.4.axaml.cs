@@ -912,13 +912,6 @@ namespace WelnoZa.UI.Views
                 _prevCardLinkStates.Remove(missingCardId);
         }
 
-        // Spacing of the queue rows and cards, shared with the gallery: a 95 px card plus
-        // GroupPadX makes the 105 px row pitch the drag and remove maths use.
-        private const double GroupPadX = 10;
-        private const double GroupInnerSpacing = 14;
-        private const double StackSidePad = 12;
-        private const double GalleryPanelSpacing = 16;
-
         /// <summary>
         /// Set while a frame for the card sheen is requested, so a second call does not start a
         /// second frame chain.
