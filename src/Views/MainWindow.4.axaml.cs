@@ -856,7 +856,8 @@ namespace WelnoZa.UI.Views
                 handlers.cardHoverScale = cardHoverScale;
                 handlers.cardMagnetTx = cardVerticalMagnetTransform;
                 handlers.cardShadowShell = cardShadowShell;
-                handlers.shadowBase = shadowBase;
+                // The shadow the card returns to after hover: the error or undo-pulse halo when set.
+                handlers.shadowBase = cardShadowShell.BoxShadow;
                 handlers.shadowHover = shadowHover;
                 handlers.rowGrid = rowGrid;
                 handlers.dragZone = dragZone;
