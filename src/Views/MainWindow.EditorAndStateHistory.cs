@@ -436,7 +436,11 @@ public partial class MainWindow
         EvidenziaCardDaUndoRedo(voce.TargetItemId, voce.FallbackIndex);
     }
 
-    private void MostraUndoToast(string messaggio, bool mostraAzioneAnnulla = true)
+    /// <summary>
+    /// Shows a notice in the undo toast; the "Annulla" action is offered only for a recorded
+    /// undo step, the other notices (duplicates, cancelled print, demo queue) are information.
+    /// </summary>
+    private void MostraUndoToast(string messaggio, bool mostraAzioneAnnulla = false)
     {
         TxtUndoToastMessage.Text = messaggio;
         BtnUndoToastAction.IsVisible = mostraAzioneAnnulla;
