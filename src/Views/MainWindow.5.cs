@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,18 @@ namespace WelnoZa.UI.Views;
 
 public partial class MainWindow : Window
 {
+    // ── Tema, accento, HDR: stato ────────────────────────────────────────────
+
+    // Static copies for the static popup/colour helpers, which run without a window instance.
+    private static Color _activeAccentForPopups = Color.FromRgb(0x00, 0x67, 0xC0);
+    private static bool _hdrCompActiveStatic;
+    private static bool _tooltipAndFlyoutAcrylicRegistered;
+    private bool _hdrCompensationActive;
+    private bool _hdrDetectedOnMonitor;
+    private bool _nativeHdrGpuForkAvailable;
+    private bool _nativeHdrGpuForkEnabled;
+    private DispatcherTimer? _hdrPositionDebounceTimer;
+
     // ── Callback drop file esterni ───────────────────────────────────────────
 
     private void AccodaPercorsiEsterni(IReadOnlyList<string> paths, bool portaInPrimoPiano)
@@ -530,4 +543,123 @@ public partial class MainWindow : Window
         dict["Win11SecondaryButtonHoverBrush"]  = new SolidColorBrush(Avalonia.Media.Color.FromArgb(isDark ? (byte)245 : (byte)240, s2Hover.R, s2Hover.G, s2Hover.B));
         dict["Win11SecondaryButtonPressedBrush"]= new SolidColorBrush(Avalonia.Media.Color.FromArgb((byte)250, s2Pressed.R, s2Pressed.G, s2Pressed.B));
     }
+
+    // ── Tema e colori d'accento ──────────────────────────────────────────────
+
+    /// <summary>Palette offered by the accent picker; each spec is what AccentColor stores.</summary>
+    internal static readonly (string Spec, string Nome)[] PaletteAccenti =
+    {
+        ("#0067C0", "Blu"),
+        ("#744DA9", "Viola"),
+        ("#BF0077", "Magenta"),
+        ("#C42B1C", "Rosso"),
+        ("#CA5010", "Arancione"),
+        ("#107C10", "Verde"),
+        ("#038387", "Turchese"),
+        ("#4C4A48", "Grafite"),
+    };
+
+    /// <summary>
+    /// "Dark" and "Light" fix the theme; any other mode ("System") follows the operating system.
+    /// </summary>
+    internal void ImpostaTemaApplicazione(string modo, bool persisti = true)
+    {
+        _settings.ThemeMode = modo;
+        if (Avalonia.Application.Current is { } app)
+        {
+            app.RequestedThemeVariant = modo switch
+            {
+                "Dark" => ThemeVariant.Dark,
+                "Light" => ThemeVariant.Light,
+                _ => ThemeVariant.Default
+            };
+        }
+        _activeSettingsWindow?.AggiornaControlli();
+        if (persisti)
+            SalvaImpostazioniSuDisco();
+    }
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
+
+    /// <summary>Windows only: the title bar and frame follow the app theme (DWMWA_USE_IMMERSIVE_DARK_MODE).</summary>
+    private void AggiornaTemaFinestraDwm()
+    {
+        if (!OperatingSystem.IsWindows())
+            return;
+        var hwnd = TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
+        if (hwnd == IntPtr.Zero)
+            return;
+        int scuro = ActualThemeVariant == ThemeVariant.Dark ? 1 : 0;
+        DwmSetWindowAttribute(hwnd, 20, ref scuro, sizeof(int));
+    }
+
+    /// <summary>
+    /// True for a visual that belongs to the window's own decorations (title bar, caption
+    /// buttons, resize grips) rather than to a control's popup.
+    /// </summary>
+    private static bool IsInsideRootChrome(Visual v) =>
+        v.GetSelfAndVisualAncestors().Any(a =>
+            Avalonia.Controls.Chrome.WindowDecorationProperties.GetElementRole(a) is not (WindowDecorationsElementRole.None or WindowDecorationsElementRole.User));
+
+    /// <summary>
+    /// "Windows" follows the system accent where the platform reports one; otherwise the spec is
+    /// a colour ("#RRGGBB"). Anything unreadable gives the default blue #0067C0.
+    /// </summary>
+    internal static Color RisolviColoreAccento(string spec)
+    {
+        var predefinito = Color.FromRgb(0x00, 0x67, 0xC0);
+        var pulito = spec?.Trim() ?? string.Empty;
+        if (pulito.Equals("Windows", StringComparison.OrdinalIgnoreCase))
+            return Avalonia.Application.Current?.PlatformSettings?.GetColorValues().AccentColor1 ?? predefinito;
+        return Color.TryParse(pulito, out var colore) ? colore : predefinito;
+    }
+
+    /// <summary>
+    /// Hue turned by 43°, saturation ×0.79, lightness 30% of the way to white: the default blue
+    /// #0067C0 gives the default violet #5838E8.
+    /// </summary>
+    internal static Color CalcolaColoreSecondarioArmonico(Color accent)
+    {
+        var hsl = accent.ToHsl();
+        return HslColor.FromHsl((hsl.H + 43) % 360, hsl.S * 0.79, hsl.L + (1 - hsl.L) * 0.3).ToRgb();
+    }
+
+    /// <summary>Italian name of a colour by hue, with "scuro"/"chiaro" for dark and light shades.</summary>
+    internal static string NomeColoreLeggibile(Color c)
+    {
+        var hsl = c.ToHsl();
+        if (hsl.L < 0.12) return "Nero";
+        if (hsl.L > 0.92) return "Bianco";
+        if (hsl.S < 0.15) return "Grigio";
+        var nome = hsl.H switch
+        {
+            < 15 => "Rosso",
+            < 40 => "Arancione",
+            < 65 => "Giallo",
+            < 160 => "Verde",
+            < 190 => "Turchese",
+            < 250 => "Blu",
+            < 290 => "Viola",
+            < 335 => "Magenta",
+            _ => "Rosso"
+        };
+        return hsl.L < 0.3 ? nome + " scuro" : hsl.L > 0.7 ? nome + " chiaro" : nome;
+    }
+
+    // Accent colours for visuals built in code, HDR-compensated like the theme resources. The
+    // "Tema" variants are lightened on dark like the Win11AccentBrush text colour, the dark one
+    // is the pressed shade of the accent buttons.
+    internal Color OttieniColoreAccentoBase() => CompensaColoreHdrStatic(_accentBaseColor);
+
+    internal Color OttieniColoreSecondarioBase() => CompensaColoreHdrStatic(_secondaryBaseColor);
+
+    internal Color OttieniColoreAccentoTema() => CompensaColoreHdrStatic(AdattaColoreAlTema(_accentBaseColor));
+
+    internal Color OttieniColoreSecondarioTema() => CompensaColoreHdrStatic(AdattaColoreAlTema(_secondaryBaseColor));
+
+    internal Color OttieniColoreAccentoScuro() => CompensaColoreHdrStatic(LerpColor(_accentBaseColor, Colors.Black, 0.18));
+
+    private Color AdattaColoreAlTema(Color c) =>
+        ActualThemeVariant == ThemeVariant.Dark ? LerpColor(c, Colors.White, 0.36) : c;
 }

@@ -125,6 +125,10 @@ public partial class MainWindow
 
     private const double ThumbCardAnteprimaDragW = 180;
     private const double ThumbCardAnteprimaDragH = 68;
+    // Drop absorb: duration, final scale of the card and the extra spin it starts with.
+    private const double AbsorbDurataMs = 380;
+    private const double AbsorbScaleFinale = 0.35;
+    private const double AbsorbSpinBaseDeg = 14;
 
     private async Task AnimaRisucchioDragEsternoAsync()
     {

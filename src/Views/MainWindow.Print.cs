@@ -288,9 +288,9 @@ public partial class MainWindow
         PageSelectorSavedWidth = 780;
         PageSelectorSavedHeight = 560;
         ResetZoomPanAnteprima();
-        // Both theme and accent are applied with salvaSuDisco false. There is a single save after
-        // the queue is cleared and resynced.
-        ImpostaTemaApplicazione("Light", salvaSuDisco: false);
+        // Both theme and accent are applied without saving. There is a single save after the
+        // queue is cleared and resynced.
+        ImpostaTemaApplicazione("Light", persisti: false);
         // This is set after ImpostaTemaApplicazione and before the HDR refresh that follows.
         _settings.AutoHdrGammaFix = true;
         ApplicaColoreAccento("#0067C0", salvaSuDisco: false);

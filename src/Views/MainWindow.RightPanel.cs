@@ -442,14 +442,14 @@ namespace WelnoZa.UI.Views
                             Spread = 2,
                             Color = Color.FromArgb(148, baseColor.R, baseColor.G, baseColor.B)
                         },
-                        new BoxShadow
+                        new[] { new BoxShadow
                         {
                             OffsetX = 0,
                             OffsetY = 1.5,
                             Blur = 9,
                             Spread = 0.5,
                             Color = Color.FromArgb(98, baseColor.R, baseColor.G, baseColor.B)
-                        });
+                        } });
                     entry.ActiveGlowBorder.Opacity = 1;
                     entry.ActiveBorderOverlay.BorderBrush = baseBrush;
                     entry.ActiveBorderOverlay.BorderThickness = new Thickness(1);

@@ -30,6 +30,27 @@ namespace WelnoZa.UI.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Extensions the program loads, with the dot; the same list as the file picker.</summary>
+    internal static readonly HashSet<string> EstensioniSupportate = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".pdf", ".doc", ".docx", ".ppt", ".pptx", ".odt", ".odp",
+        ".jpg", ".jpeg", ".png", ".bmp", ".webp", ".tif", ".tiff",
+    };
+
+    // Drag of files from the system: the floating preview card and its transforms, the delayed
+    // DragLeave, the generation stamp of the thumbnail loads and the drop absorb animation.
+    private bool _dragFileEsternoInCorso;
+    private bool _extDragAbsorbing;
+    private Control? _externalDragPreviewCard;
+    private ScaleTransform? _extDragScale;
+    private RotateTransform? _extDragTilt;
+    private RotateTransform? _extDragLabelTilt;
+    private Point _extDragLastVisualCenter;
+    private int _externalDragGeneration;
+    private DispatcherTimer? _externalDragLeaveTimer;
+    // Batches paths that arrive from a second instance or at start-up.
+    private DispatcherTimer? _externalPathsBatchTimer;
+
     private static void RegistraAcrylicGlobalePerToolTipEFlyout()
     {
         if (_tooltipAndFlyoutAcrylicRegistered)
@@ -505,6 +526,47 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
+        }
+    }
+
+    /// <summary>
+    /// Handler of Program.ExternalPathsReceived, raised on the pipe thread when a second instance
+    /// passes its paths (an empty list only asks for the window).
+    /// </summary>
+    private void OnExternalPathsReceived(IReadOnlyList<string> paths)
+    {
+        Dispatcher.UIThread.Post(() => AccodaPercorsiEsterni(paths, portaInPrimoPiano: true));
+    }
+
+    /// <summary>
+    /// Every supported file under the folder and its subfolders, in path order. Hidden and system
+    /// items and folders that cannot be read are skipped.
+    /// </summary>
+    private static void EspandiCartella(string dir, List<string> risultato, HashSet<string> visti)
+    {
+        List<string> files;
+        try
+        {
+            files = Directory.EnumerateFiles(dir, "*", new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
+                })
+                .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return;
+        }
+
+        foreach (var file in files)
+        {
+            if (FileSupportato(file) && visti.Add(file))
+            {
+                risultato.Add(file);
+            }
         }
     }
 }
