@@ -616,13 +616,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Hue turned by 43°, saturation ×0.79, lightness 30% of the way to white: the default blue
+    /// Hue turned by 43°, saturation ×0.79, lightness ×1.5 (at most 0.85): the default blue
     /// #0067C0 gives the default violet #5838E8.
     /// </summary>
     internal static Color CalcolaColoreSecondarioArmonico(Color accent)
     {
         var hsl = accent.ToHsl();
-        return HslColor.FromHsl((hsl.H + 43) % 360, hsl.S * 0.79, hsl.L + (1 - hsl.L) * 0.3).ToRgb();
+        return HslColor.FromHsl((hsl.H + 43) % 360, hsl.S * 0.79, Math.Min(hsl.L * 1.5, 0.85)).ToRgb();
     }
 
     /// <summary>Italian name of a colour by hue, with "scuro"/"chiaro" for dark and light shades.</summary>
