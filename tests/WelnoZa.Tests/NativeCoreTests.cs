@@ -1,0 +1,188 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
+using WelnoZa.UI.Interop;
+using Xunit;
+
+namespace WelnoZa.Tests;
+
+// Worked examples A-F are those of notes/native_core_spec.md §5 (ppf 2, duplex, order [0,2,3,1]);
+// in F pages 7 and 8 of the booklet are padding.
+public sealed class NativeCoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("welnoza-core-").FullName;
+    private readonly NativeCore _core = new();
+
+    public void Dispose()
+    {
+        _core.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private StatoCodaDto Carica(params int[] pagine) =>
+        _core.AddFiles(pagine.Select((n, i) => TestPdf.Scrivi(Path.Combine(_dir, $"doc{i}.pdf"), n)).ToList(), 2);
+
+    private static string Celle(InfoFacciataDto f) => string.Join(",", f.FileCelle.Select(c => c?.ToString() ?? "-"));
+
+    private static byte[] Pixel(WriteableBitmap bmp, int x, int y)
+    {
+        using var fb = bmp.Lock();
+        var px = new byte[4];
+        Marshal.Copy(fb.Address + y * fb.RowBytes + x * 4, px, 0, 4);
+        return px;
+    }
+
+    [Fact]
+    public void AddFiles_CaricaIPdfNominaIFalliti_EsempioA()
+    {
+        var rotto = Path.Combine(_dir, "rotto.pdf");
+        File.WriteAllText(rotto, "non un pdf");
+        var word = Path.Combine(_dir, "lettera.docx");
+        File.WriteAllText(word, "x");
+        var pdf = TestPdf.Scrivi(Path.Combine(_dir, "sei.pdf"), 6);
+
+        var s = _core.AddFiles([rotto, pdf, word], 2);
+
+        Assert.True(s.Ok);
+        Assert.Contains("rotto.pdf", s.Errore);
+        Assert.Contains("lettera.docx", s.Errore);
+        var item = Assert.Single(s.Coda);
+        Assert.Equal((1ul, pdf, "sei.pdf", 6, 6, false), (item.Id, item.Percorso, item.Nome, item.NumPagine, item.PagineSelezionateCount, item.UnisciAlPrecedente));
+        Assert.Equal((2, 4, 6, 2, 1, 1), (s.TotaleFogliFisici, s.TotaleFacciateAnteprima, s.TotalePagineLogiche, s.SlotVuotiTotali, s.FogliPieni, s.MezziFogli));
+        Assert.Equal(["0,0", "0,0", "0,-", "-,0"], s.InfoFacciate.Select(Celle));
+        var f = s.InfoFacciate[2];
+        Assert.Equal((2, 2, false, 0, null, null, 1), (f.FoglioInizio, f.FoglioFine, f.IsRetro, f.FileSinistra, f.FileDestra, f.RipetizioniFoglio, f.FogliNelBlocco));
+        Assert.Equal([false, false], f.BwCelle);
+    }
+
+    [Fact]
+    public void DocumentoBloccato_BloccoRipetutoPerCopia_EsempioB()
+    {
+        var s = Carica(6);
+        s.Coda[0].BloccaFineFoglio = true;
+        s.Coda[0].Copie = 3;
+
+        s = _core.SyncQueue(s.Coda, 2);
+
+        Assert.Equal((6, 4, 18, 6, 3, 3), (s.TotaleFogliFisici, s.TotaleFacciateAnteprima, s.TotalePagineLogiche, s.SlotVuotiTotali, s.FogliPieni, s.MezziFogli));
+        Assert.All(s.InfoFacciate, f => Assert.Equal((3, 2, true, 1), (f.RipetizioniFoglio, f.FogliNelBlocco, f.BloccatoLucchetto, f.GruppoRipetutoId)));
+        Assert.Equal([(1, 5), (1, 5), (2, 6), (2, 6)], s.InfoFacciate.Select(f => (f.FoglioInizio, f.FoglioFine)));
+    }
+
+    [Fact]
+    public void CopieNonBloccate_CicliIdenticiUnaVolta_EsempiCeD()
+    {
+        var s = Carica(4, 6);
+        s.Coda[0].Copie = 3;
+        s.Coda[1].Copie = 2;
+
+        s = _core.SyncQueue(s.Coda, 2);
+
+        Assert.Equal((6, 8, 24, 0), (s.TotaleFogliFisici, s.TotaleFacciateAnteprima, s.TotalePagineLogiche, s.SlotVuotiTotali));
+        var c = s.InfoFacciate[0];
+        Assert.Equal((1, 3, 3, 1, false, 1), (c.FoglioInizio, c.FoglioFine, c.RipetizioniFoglio, c.FogliNelBlocco, c.BloccatoLucchetto, c.GruppoRipetutoId));
+        Assert.All(s.InfoFacciate.Skip(2), f => Assert.Null(f.RipetizioniFoglio ?? f.GruppoRipetutoId));
+        Assert.Equal([4, 4, 5, 5, 6, 6], s.InfoFacciate.Skip(2).Select(f => f.FoglioInizio));
+    }
+
+    [Fact]
+    public void DocumentoCollegato_RiempieGliSlotDelPrecedente_EsempioE()
+    {
+        var s = Carica(3, 2);
+        Assert.Equal("1,-", Celle(s.InfoFacciate[2]));
+        s.Coda[1].UnisciAlPrecedente = true;
+
+        s = _core.SyncQueue(s.Coda, 2);
+
+        Assert.Equal(["0,0", "1,0", "1,-", "-,-"], s.InfoFacciate.Select(Celle));
+        Assert.Equal((2, 3), (s.TotaleFogliFisici, s.SlotVuotiTotali));
+    }
+
+    [Fact]
+    public void Opuscolo_PagineAPiegaEPadding_EsempioF()
+    {
+        Carica(6);
+
+        var s = _core.SetLayoutConfig(new LayoutConfigDto { ModalitaOpuscolo = true, OrdineSlot = [0, 1, 2, 3] });
+
+        Assert.Equal(["-,0", "0,-", "0,0", "0,0"], s.InfoFacciate.Select(Celle));
+        Assert.Equal((2, 2, true), (s.TotaleFogliFisici, s.SlotVuotiTotali, s.Config.ModalitaOpuscolo));
+    }
+
+    [Fact]
+    public void IntervalliESequenze_PagineSceltePagineBianche()
+    {
+        var s = Carica(6, 3);
+        s.Coda[0].IntervalloPagine = "1, 4-6, 9, x";
+        s.Coda[1].SequenzaPagineCustom = [2, -1, 7, 0];
+        s.Coda[1].UnisciAlPrecedente = true;
+
+        s = _core.SyncQueue(s.Coda, 2);
+
+        Assert.Equal([4, 3], s.Coda.Select(c => c.PagineSelezionateCount));
+        Assert.Equal("1, 4-6, 9, x", s.Coda[0].IntervalloPagine);
+        Assert.Equal((7, 2, 1), (s.TotalePagineLogiche, s.TotaleFogliFisici, s.SlotVuotiTotali));
+    }
+
+    [Fact]
+    public void Sync_TogliInCestino_RipristinaPerId_Purge()
+    {
+        var s = Carica(2, 3);
+        var (primo, secondo) = (s.Coda[0], s.Coda[1]);
+
+        var tolto = _core.SyncQueue([secondo], 2);
+        Assert.Equal(secondo.Id, Assert.Single(tolto.Coda).Id);
+        Assert.False(tolto.Coda[0].UnisciAlPrecedente);
+
+        File.Delete(primo.Percorso);  // back from the trash, not from disk
+        var ripristinato = _core.SyncQueue([primo, secondo], 2);
+        Assert.Equal([primo.Id, secondo.Id], ripristinato.Coda.Select(c => c.Id));
+        Assert.Equal(2, ripristinato.Coda[0].NumPagine);
+
+        _core.SyncQueue([], 2);
+        Assert.Equal(0, _core.PurgeTrash(3600, 5));
+        Assert.Equal(1, _core.PurgeTrash(3600, 1));
+        Assert.Equal(1, _core.PurgeTrash(0, 0));
+        var perso = _core.SyncQueue([primo, secondo], 2);
+        Assert.Equal(secondo.Id, Assert.Single(perso.Coda).Id);  // purged and gone from disk
+        Assert.Contains("doc0.pdf", perso.Errore);
+    }
+
+    [AvaloniaFact]
+    public void Render_FacciataMiniatureEBiancoNero()
+    {
+        var s = Carica(2);
+
+        using var foglio = _core.RenderSheetBitmap(0, 842)!;
+        Assert.Equal(new PixelSize(842, 595), foglio.PixelSize);
+        Assert.Equal([255, 0, 0, 255], Pixel(foglio, 210, 297));       // the page in the left cell
+        Assert.Equal([255, 255, 255, 255], Pixel(foglio, 631, 297));   // empty right cell: paper
+        Assert.All(new[] { 0, 1 }, p => Assert.Equal(new PixelSize(297, 420), _core.RenderPageThumbBitmap(0, p, 420)!.PixelSize));
+        Assert.Null(_core.RenderPageThumbBitmap(0, 2, 420));
+
+        s.Coda[0].AColori = false;
+        var bw = _core.UpdateColorsOnly(s.Coda);
+        Assert.Equal(s.InfoFacciate.Count, bw.InfoFacciate.Count);
+        Assert.True(bw.InfoFacciate[0].BwCelle[0]);
+        using var grigio = _core.RenderSheetBitmap(0, 842)!;
+        var px = Pixel(grigio, 210, 297);
+        Assert.True(px[0] == px[1] && px[1] == px[2] && px[0] < 200, string.Join(",", px));
+    }
+
+    [AvaloniaFact]
+    public void Esporta_UnaPaginaPerFacciataNelFormatoDelFoglio()
+    {
+        Carica(6);
+        var tutto = Path.Combine(_dir, "tutto.pdf");
+        var secondo = Path.Combine(_dir, "secondo.pdf");
+
+        Assert.True(_core.PrintOrExport("PDF", 2, 0, tutto).Ok);
+        Assert.True(_core.PrintOrExport("PDF", 2, 0, secondo, "2").Ok);
+        Assert.False(_core.PrintOrExport("Office_Printer", 2, 0).Ok);
+
+        var letti = _core.AddFiles([tutto, secondo], 2);
+        Assert.Equal([6, 4, 2], letti.Coda.Select(c => c.NumPagine));
+        Assert.Equal(new PixelSize(842, 595), _core.RenderPageThumbBitmap(1, 3, 842)!.PixelSize);
+    }
+}
