@@ -36,14 +36,14 @@ int disegna_facciata(cairo_t* cr, const Snapshot& s, const Cell* celle, bool sta
                  : s.cfg.scala == "fill"   ? std::max(w / rw, h / rh)
                                            : std::min(w / rw, h / rh);
         cairo_save(cr);
-        cairo_rectangle(cr, x, y, w, h);
-        cairo_clip(cr);
-        if (!it.aColori) {  // B/W: drawn on white in a group, then its saturation set to 0
+        if (!it.aColori) {  // B/W: drawn on opaque white in a group, then its saturation set to 0
             cairo_push_group(cr);
             cairo_set_source_rgb(cr, 1, 1, 1);
             cairo_paint(cr);
         }
         cairo_save(cr);
+        cairo_rectangle(cr, x, y, w, h);
+        cairo_clip(cr);
         cairo_translate(cr, x + w / 2, y + h / 2);
         cairo_rotate(cr, rot * M_PI / 180);  // y points down: positive angles turn clockwise
         cairo_scale(cr, k, k);
@@ -56,6 +56,8 @@ int disegna_facciata(cairo_t* cr, const Snapshot& s, const Cell* celle, bool sta
             cairo_set_source_rgb(cr, 0.5, 0.5, 0.5);
             cairo_paint(cr);
             cairo_pop_group_to_source(cr);
+            cairo_rectangle(cr, x, y, w, h);
+            cairo_clip(cr);
             cairo_paint(cr);
         }
         cairo_restore(cr);
