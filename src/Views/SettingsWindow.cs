@@ -1,4 +1,12 @@
 using System;
+using Avalonia;
+using Avalonia.Animation.Easings;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using System.Linq;
 
 namespace WelnoZa.UI.Views
 {
@@ -514,4 +522,451 @@ namespace WelnoZa.UI.Views
             RicostruisciListaPresetModale();
         }
     }
+}
+
+namespace WelnoZa.UI.Views
+{
+public partial class SettingsWindow : AcrylicModalWindow
+{
+  // ─────────────────────────────────────────────────────────────────────
+  // RICOSTRUISCI: rebuilda la lista dei chip preset
+  // ─────────────────────────────────────────────────────────────────────
+  private void RicostruisciListaPresetModale()
+  {
+    // Any drag in progress is cancelled first, because the chips it refers to by index are about
+    // to be discarded and rebuilt.
+    AnnullaDragPreset();
+
+    AllPresetsPanel.Children.Clear();
+    _presetChips.Clear();
+
+    _currentOrderedPresets = _owner.OttieniPresetOrdinati();
+    bool dark = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
+    Color chipBgCol = dark ? Color.FromArgb(240, 53, 60, 78) : Color.FromArgb(245, 255, 255, 255);
+    Color chipHoverCol = dark ? Color.FromArgb(248, 66, 75, 98) : Color.FromArgb(255, 255, 255, 255);
+    Color chipBorderCol = dark ? Color.FromArgb(88, 255, 255, 255) : Color.FromArgb(32, 0, 0, 0);
+    var accCol = _owner.OttieniColoreAccentoTema();
+
+    for (int i = 0; i < _currentOrderedPresets.Count; i++)
+    {
+      // Copied into a per-iteration local so each lambda below captures its own index and preset,
+      // not the shared loop variable.
+      int chipIdx = i;
+      var captured = _currentOrderedPresets[chipIdx];
+
+      // Shift transform del chip, animato durante il riordino.
+      var shiftTx = new TranslateTransform(0, 0);
+      // Transitions on the translate make every X/Y change set during reordering glide over 185 ms
+      // instead of jumping; ResetSpostamentiPreset setting them back to 0 animates too.
+      shiftTx.Transitions = new Avalonia.Animation.Transitions
+      {
+        new Avalonia.Animation.DoubleTransition
+        {
+          Property = TranslateTransform.XProperty,
+          Duration = TimeSpan.FromMilliseconds(185),
+          Easing = new CubicEaseOut(),
+        },
+        new Avalonia.Animation.DoubleTransition
+        {
+          Property = TranslateTransform.YProperty,
+          Duration = TimeSpan.FromMilliseconds(185),
+          Easing = new CubicEaseOut(),
+        },
+      };
+
+      // Grip and name text are not hit-testable, so presses land on the chip Border and reach its
+      // PointerPressed handler.
+      var gripTb = new TextBlock
+      {
+        Text = "⋮⋮",
+        FontSize = 11,
+        FontWeight = FontWeight.Bold,
+        Foreground = new SolidColorBrush(
+          dark
+            ? Color.FromArgb(135, 198, 208, 224)
+            : Color.FromArgb(120, 74, 86, 106)),
+        VerticalAlignment = VerticalAlignment.Center,
+        Margin = new Thickness(0, 0, 2, 0),
+        IsHitTestVisible = false,
+      };
+
+      var nameTb = new TextBlock
+      {
+        Text = captured.IsBuiltIn ? "★ " + captured.Nome : captured.Nome,
+        FontSize = 11.5,
+        FontWeight = FontWeight.SemiBold,
+        Foreground = _owner.OttieniBrushTestoPrimario(),
+        VerticalAlignment = VerticalAlignment.Center,
+        IsHitTestVisible = false,
+      };
+
+      var pill = new StackPanel
+      {
+        Orientation = Orientation.Horizontal,
+        Spacing = 4,
+        VerticalAlignment = VerticalAlignment.Center,
+      };
+      pill.Children.Add(gripTb);
+      pill.Children.Add(nameTb);
+
+      // X per cancellare (solo custom)
+      if (!captured.IsBuiltIn)
+      {
+        var sepBorder = new Border
+        {
+          Width = 1,
+          Height = 14,
+          Margin = new Thickness(6, 0, 2, 0),
+          VerticalAlignment = VerticalAlignment.Center,
+          Background = new SolidColorBrush(
+            dark
+              ? Color.FromArgb(46, 255, 255, 255)
+              : Color.FromArgb(26, 0, 0, 0)),
+          IsHitTestVisible = false,
+        };
+        pill.Children.Add(sepBorder);
+
+        var delBtn = new Button
+        {
+          Content = new TextBlock { Text = "✕", FontSize = 10.5, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+          Margin = new Thickness(4, 0, 0, 0),
+          VerticalAlignment = VerticalAlignment.Center,
+        };
+        delBtn.Classes.Add("preset-chip-del");
+        ToolTip.SetTip(delBtn, $"Elimina preset \"{captured.Nome}\"");
+        // Stop del drag: il chip non deve diventare draggabile quando si
+        // preme il pulsante di cancellazione.
+        delBtn.PointerPressed += (_, pe) => pe.Handled = true;
+
+        delBtn.Click += (_, ce) =>
+        {
+          ce.Handled = true;
+          // The order key is computed before removal so the entry can also be dropped from
+          // PresetOrder; both removals ignore case, matching every preset with the same name.
+          string key = MainWindow.ChiavePreset(captured);
+          _owner.Settings.CustomPresets.RemoveAll(p => p.Nome.Equals(captured.Nome, StringComparison.OrdinalIgnoreCase));
+          _ = _owner.Settings.PresetOrder.RemoveAll(k => k.Equals(key, StringComparison.OrdinalIgnoreCase));
+          _owner.SalvaImpostazioniSuDisco();
+          // Rebuilding recomputes the ordered list, so indices captured by the remaining chips
+          // stay consistent with _currentOrderedPresets.
+          RicostruisciListaPresetModale();
+        };
+
+        pill.Children.Add(delBtn);
+      }
+
+      var chip = new Border
+      {
+        Height = 32,
+        CornerRadius = new CornerRadius(7),
+        Padding = captured.IsBuiltIn ? new Thickness(9, 0, 11, 0) : new Thickness(9, 0, 5, 0),
+        Margin = new Thickness(0, 0, 8, 8),
+        Cursor = new Cursor(StandardCursorType.Hand),
+        Background = new SolidColorBrush(chipBgCol),
+        BorderBrush = new SolidColorBrush(chipBorderCol),
+        BorderThickness = new Thickness(1),
+        BoxShadow = new BoxShadows(
+          new BoxShadow
+          {
+            OffsetY = 3,
+            Blur = 10,
+            Color = Color.FromArgb(38, 15, 23, 42),
+          },
+          new BoxShadow { OffsetY = 1, Blur = 3, Color = Color.FromArgb(26, 15, 23, 42) }),
+        RenderTransform = shiftTx,
+        Child = pill,
+      };
+
+      // Tooltip sintetico con i dettagli del preset.
+      string pagesStr = captured.ModalitaOpuscolo
+          ? "Opuscolo"
+          : $"{captured.PaginePerFoglio} pag./foglio";
+      string fboStr = captured.FronteRetro ? "F/R" : "Solo Fronte";
+      ToolTip.SetTip(chip,
+          $"Click: applica \"{captured.Nome}\" ({captured.FormatoCarta} • {pagesStr} • {fboStr}) • Trascina per riordinare");
+
+      // Hover (solo non-drag).
+      chip.PointerEntered += (_, _) =>
+      {
+        // While a drag is active or landing, hover must not repaint chips, otherwise passing over
+        // them would overwrite the drag visuals.
+        if (_presetDragIdx >= 0 || _presetDragLanding) return;
+        chip.Background = new SolidColorBrush(chipHoverCol);
+        chip.BorderBrush = new SolidColorBrush(Color.FromArgb(165, accCol.R, accCol.G, accCol.B));
+      };
+      chip.PointerExited += (_, _) =>
+      {
+        if (_presetDragIdx >= 0 || _presetDragLanding) return;
+        chip.Background = new SolidColorBrush(chipBgCol);
+        chip.BorderBrush = new SolidColorBrush(chipBorderCol);
+      };
+
+      chip.PointerPressed += (_, e) =>
+      {
+        // Already-handled presses, such as from the delete button, are ignored.
+        if (e.Handled) return;
+        if (_presetDragLanding) return;
+        if (!e.GetCurrentPoint(chip).Properties.IsLeftButtonPressed) return;
+        // A press only records a candidate; the real drag starts in OnSettingsRootPointerMoved
+        // after the pointer has moved at least 6 px.
+        _presetDragCandidateIdx = chipIdx;
+        _presetPressPos = e.GetPosition(SettingsRootGrid);
+        // Grab offset is relative to the chip, used as a fallback to place the floating copy so it
+        // stays under the pointer at the same spot.
+        _presetGrabOffset = e.GetPosition(chip);
+        _presetDragPointer = e.Pointer;
+        // Capturing on the root grid keeps move events arriving there even when the pointer leaves
+        // the chip or the panel.
+        e.Pointer.Capture(SettingsRootGrid);
+        e.Handled = true;
+      };
+
+      _presetChips.Add(new PresetChipVisual
+      {
+        Index = chipIdx,
+        Preset = captured,
+        RootChip = chip,
+        ShiftTx = shiftTx,
+      });
+      AllPresetsPanel.Children.Add(chip);
+    }
+  }
+
+  private void ResetSpostamentiPreset()
+  {
+    foreach (var item in _presetChips)
+    {
+      item.ShiftTx.X = 0;
+      item.ShiftTx.Y = 0;
+    }
+  }
+
+  private void AnnullaDragPreset()
+  {
+    // Releasing capture before clearing the pointer reference; the null-conditional covers the
+    // case where no press ever happened.
+    _presetDragPointer?.Capture(null);
+    _presetDragPointer = null;
+    _presetDragCandidateIdx = -1;
+    _presetDragIdx = -1;
+    _presetDragTargetIdx = -1;
+    _presetDragLanding = false;
+    _presetFloatingChip = null;
+    _presetPlaceholder = null;
+    _presetFloatingScale = null;
+    _presetFloatingTilt = null;
+    _presetRestOrigins.Clear();
+    _presetRestSizes.Clear();
+    _presetVelSamples.Clear();
+    ResetSpostamentiPreset();
+    // Rimuove placeholder e chip flottante dall'overlay.
+    SettingsDragOverlayCanvas.Children.Clear();
+    SettingsDragOverlayCanvas.IsVisible = false;
+    // Restores the window cursor that IniziaDragPreset switched to DragMove.
+    Cursor = Cursor.Default;
+  }
+
+  // Solleva il chip di idx in un overlay flottante, nascondendo l'originale
+  // (Opacity=0).
+  private void IniziaDragPreset(int idx, Point pointerPos)
+  {
+    if (idx < 0 || idx >= _presetChips.Count) return;
+
+    ResetSpostamentiPreset();
+    _presetRestOrigins.Clear();
+    _presetRestSizes.Clear();
+
+    // Rest positions and sizes of every chip are snapshotted once at drag start, relative to
+    // AllPresetsPanel, so later layout shifts do not disturb the slot geometry. Minimums of 60×30
+    // keep a usable slot for chips not yet measured.
+    for (int i = 0; i < _presetChips.Count; i++)
+    {
+      var r = _presetChips[i].RootChip;
+      var relRoot = r.TranslatePoint(new Point(0, 0), AllPresetsPanel);
+      var rootPos = relRoot ?? new Point(0, 0);
+      double w = Math.Max(60, r.Bounds.Width);
+      double h = Math.Max(30, r.Bounds.Height);
+      _presetRestOrigins.Add(rootPos);
+      _presetRestSizes.Add(new Size(w, h));
+    }
+
+    _presetDragIdx = idx;
+    _presetDragTargetIdx = idx;
+    _presetVelSamples.Clear();
+    _presetDragSw.Restart();
+    // First velocity sample at time 0, paired with the restarted stopwatch.
+    _presetVelSamples.Add((pointerPos, 0));
+
+    var srcChip = _presetChips[idx];
+    // The original stays in the layout with Opacity 0, keeping its slot reserved while the
+    // floating copy moves.
+    srcChip.RootChip.Opacity = 0;
+
+    // Overlay coordinates are root-grid based: panel origin plus the chip's rest offset. If the
+    // translation fails, the position is derived from pointer minus grab offset. Example: pointer
+    // at (200, 120) with grab offset (15, 10) gives (185, 110).
+    var relOrigin = AllPresetsPanel.TranslatePoint(new Point(0, 0), SettingsRootGrid);
+    Point startPos = relOrigin is Point origin
+      ? new Point(origin.X + _presetRestOrigins[idx].X, origin.Y + _presetRestOrigins[idx].Y)
+      : new Point(pointerPos.X - _presetGrabOffset.X, pointerPos.Y - _presetGrabOffset.Y);
+
+    SettingsDragOverlayCanvas.Children.Clear();
+    SettingsDragOverlayCanvas.IsVisible = true;
+
+    // Placeholder nella posizione di partenza del chip.
+    var accentRaw = _owner.OttieniColoreAccentoBase();
+    _presetPlaceholder = new Border
+    {
+      Width = _presetRestSizes[idx].Width,
+      Height = _presetRestSizes[idx].Height,
+      CornerRadius = new CornerRadius(7),
+      Background = new SolidColorBrush(Color.FromArgb(32, accentRaw.R, accentRaw.G, accentRaw.B)),
+      BorderBrush = new SolidColorBrush(Color.FromArgb(165, accentRaw.R, accentRaw.G, accentRaw.B)),
+      BorderThickness = new Thickness(1.5),
+      IsHitTestVisible = false,
+      Transitions = new Avalonia.Animation.Transitions
+      {
+        new Avalonia.Animation.DoubleTransition
+        {
+          Property = Border.OpacityProperty,
+          Duration = TimeSpan.FromMilliseconds(140),
+        },
+      },
+    };
+    Canvas.SetLeft(_presetPlaceholder, startPos.X);
+    Canvas.SetTop(_presetPlaceholder, startPos.Y);
+    SettingsDragOverlayCanvas.Children.Add(_presetPlaceholder);
+
+    // Scale transitions animate the 1.0 to 1.06 lift set below over 140 ms; the value is only
+    // changed after the chip is in the overlay so the animation is visible.
+    _presetFloatingScale = new ScaleTransform(1.0, 1.0)
+    {
+      Transitions = new Avalonia.Animation.Transitions
+      {
+        new Avalonia.Animation.DoubleTransition
+        {
+          Property = ScaleTransform.ScaleXProperty,
+          Duration = TimeSpan.FromMilliseconds(140),
+          Easing = new CubicEaseOut(),
+        },
+        new Avalonia.Animation.DoubleTransition
+        {
+          Property = ScaleTransform.ScaleYProperty,
+          Duration = TimeSpan.FromMilliseconds(140),
+          Easing = new CubicEaseOut(),
+        },
+      },
+    };
+    _presetFloatingTilt = new RotateTransform(0);
+    var t = new TransformGroup();
+    t.Children.Add(_presetFloatingScale);
+    t.Children.Add(_presetFloatingTilt);
+
+    bool dark = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
+    _presetFloatingChip = new Border
+    {
+      Width = _presetRestSizes[idx].Width,
+      Height = _presetRestSizes[idx].Height,
+      CornerRadius = new CornerRadius(7),
+      Padding = new Thickness(10, 0),
+      Background = new SolidColorBrush(dark ? Color.FromArgb(248, 56, 65, 86) : Colors.White),
+      BorderBrush = new SolidColorBrush(accentRaw),
+      BorderThickness = new Thickness(1.6),
+      BoxShadow = new BoxShadows(
+        new BoxShadow
+        {
+          OffsetY = 8,
+          Blur = 22,
+          Spread = 1,
+          Color = Color.FromArgb(128, accentRaw.R, accentRaw.G, accentRaw.B),
+        },
+        new BoxShadow
+        {
+          OffsetY = 3,
+          Blur = 8,
+          Color = Color.FromArgb(55, 0, 0, 0),
+        }),
+      RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative),
+      RenderTransform = t,
+      Child = new StackPanel
+      {
+        Orientation = Orientation.Horizontal,
+        Spacing = 5,
+        VerticalAlignment = VerticalAlignment.Center,
+        Children =
+        {
+          new TextBlock
+          {
+            Text = "⋮⋮",
+            FontSize = 11,
+            FontWeight = FontWeight.Bold,
+            Foreground = new SolidColorBrush(
+              dark
+                ? Color.FromArgb(180, 220, 230, 248)
+                : Color.FromArgb(150, 50, 62, 82)),
+            VerticalAlignment = VerticalAlignment.Center,
+          },
+          new TextBlock
+          {
+            Text = srcChip.Preset.IsBuiltIn ? "★ " + srcChip.Preset.Nome : srcChip.Preset.Nome,
+            FontSize = 11.5,
+            FontWeight = FontWeight.Bold,
+            Foreground = _owner.OttieniBrushTestoPrimario(),
+            VerticalAlignment = VerticalAlignment.Center,
+          },
+        },
+      },
+    };
+    Canvas.SetLeft(_presetFloatingChip, startPos.X);
+    Canvas.SetTop(_presetFloatingChip, startPos.Y);
+    SettingsDragOverlayCanvas.Children.Add(_presetFloatingChip);
+
+    _presetFloatingScale.ScaleX = 1.06;
+    _presetFloatingScale.ScaleY = 1.06;
+    Cursor = new Cursor(StandardCursorType.DragMove);
+    AggiornaPosizioneDragPreset(pointerPos);
+  }
+
+  private void OnSettingsRootPointerMoved(object? sender, PointerEventArgs e)
+  {
+    if (_presetDragLanding) return;
+    // Nothing to do unless a press made a candidate or a drag is running; during the landing
+    // animation moves are ignored.
+    if (_presetDragCandidateIdx < 0 && _presetDragIdx < 0) return;
+
+    var pos = e.GetPosition(SettingsRootGrid);
+    // Button released without a pointer-released event reaching us: an active drag is finished
+    // normally, a mere candidate is discarded.
+    if (!e.GetCurrentPoint(SettingsRootGrid).Properties.IsLeftButtonPressed)
+    {
+      if (_presetDragIdx >= 0)
+        TerminaDragPresetAsync(true);
+      else
+        AnnullaDragPreset();
+      return;
+    }
+
+    // Soglia di trascinamento: evita di scambiare un semplice click per un
+    // riordino.
+    if (_presetDragIdx < 0 && _presetDragCandidateIdx >= 0)
+    {
+      // Euclidean distance from the press point; for example a move of (4, 5) gives about 6.4 and
+      // starts the drag. With fewer than two chips there is nothing to reorder, so no drag starts.
+      double dist = Math.Sqrt(Math.Pow(pos.X - _presetPressPos.X, 2) + Math.Pow(pos.Y - _presetPressPos.Y, 2));
+      if (dist >= 6 && _presetChips.Count >= 2)
+      {
+        IniziaDragPreset(_presetDragCandidateIdx, pos);
+        e.Handled = true;
+      }
+      // Returns even below the threshold, so a candidate never runs the position update.
+      return;
+    }
+
+    if (_presetDragIdx >= 0)
+    {
+      AggiornaPosizioneDragPreset(pos);
+      e.Handled = true;
+    }
+  }
+}
 }
