@@ -10,6 +10,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -28,6 +29,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using Avalonia.Animation;
 using WelnoZa.UI.Interop;
+using WelnoZa.UI.Menu.Shell;
 
 namespace WelnoZa.UI.Views;
 
@@ -792,11 +794,11 @@ public partial class SettingsWindow : AcrylicModalWindow
                 {
                     // The continuation runs on the thread pool, so the reset is posted back to the
                     // UI thread.
-                    if (t.IsCompletedSuccessfully && t.Result != AlertResult.Danger)
+                    if (t.IsCompletedSuccessfully && t.Result == AlertResult.Danger)
                     {
                         Dispatcher.UIThread.Post(async () =>
                         {
-                            await _owner.ResetApplicazioneAsync().ConfigureAwait(false);
+                            await EseguiResetEChiudiAsync().ConfigureAwait(false);
                         });
                     }
                 }, TaskScheduler.Default);
@@ -816,7 +818,7 @@ public partial class SettingsWindow : AcrylicModalWindow
         long nowMs = _presetDragSw.ElapsedMilliseconds;
         _presetVelSamples.Add((pointerPos, nowMs));
         // Tieni solo gli ultimi ~90ms: velocità recente, non media.
-        while (_presetVelSamples.Count > 2 && nowMs - _presetVelSamples[0].TickMs > 90)
+        while (_presetVelSamples.Count > 2 && nowMs - _presetVelSamples[0].Ms > 90)
             _presetVelSamples.RemoveAt(0);
 
         Canvas.SetLeft(_presetFloatingChip, pointerPos.X - _presetGrabOffset.X);
@@ -1286,6 +1288,16 @@ public partial class SettingsWindow : AcrylicModalWindow
 
     private bool ScriviTestoNegliAppuntiSistema(string text)
     {
+        // Fuori da Windows gli appunti passano da Avalonia (TopLevel); la scrittura non è attesa.
+        if (!OperatingSystem.IsWindows())
+        {
+            IClipboard? appunti = TopLevel.GetTopLevel(this)?.Clipboard;
+            if (appunti is null)
+                return false;
+            _ = appunti.SetTextAsync(text);
+            return true;
+        }
+
         // Usa P/Invoke User32/Kernel32 per scrivere negli appunti senza richiedere TopLevel/focus.
         if (!OpenClipboard(TryGetPlatformHandle()?.Handle ?? IntPtr.Zero))
             return false;

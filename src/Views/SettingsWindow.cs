@@ -104,7 +104,7 @@ namespace WelnoZa.UI.Views
 
                 _owner.Settings.AutoHdrGammaFix = abilitato;
                 _owner.SalvaImpostazioniSuDisco();
-                _owner.AggiornaStatoHdrMonitor(eseguiTest: true);
+                _owner.AggiornaStatoHdrMonitor(forzaAggiornamentoUi: true);
                 AggiornaBadgeStatoHdrModale();
             };
             ChkContextMenu.IsCheckedChanged += (_, _) =>
@@ -346,7 +346,7 @@ namespace WelnoZa.UI.Views
             SettingsRootGrid.PointerCaptureLost += (_, _) =>
             {
                 if (_presetDragIdx >= 0 && !_presetDragLanding)
-                    _ = TerminaDragPresetAsync(eseguiSwap: true);
+                    _ = TerminaDragPresetAsync(annulla: false);
                 else
                     AnnullaDragPreset();
             };
@@ -521,6 +521,59 @@ namespace WelnoZa.UI.Views
             RicostruisciSwatchAccentoModale();
             RicostruisciListaPresetModale();
         }
+
+        // ── Selettore colore accento ──
+        /// <summary>
+        /// Flyout under the accent button listing the palette, plus the system accent on Windows. A
+        /// pick goes through ApplicaColoreAccento, which saves it and refreshes this window.
+        /// </summary>
+        private void MostraFlyoutSelettoreColoreAccento()
+        {
+            var flyout = new Flyout
+            {
+                Placement = PlacementMode.BottomEdgeAlignedLeft,
+                ShowMode = FlyoutShowMode.Standard,
+            };
+            flyout.FlyoutPresenterClasses.Add("fluent-preset-flyout");
+
+            string attuale = _owner.Settings.AccentColor?.Trim() ?? "#0067C0";
+            var voci = MainWindow.PaletteAccenti.Select(p => (p.Spec, p.Nome)).ToList();
+            if (OperatingSystem.IsWindows())
+                voci.Insert(0, ("Windows", "Windows (colore di sistema)"));
+
+            var panel = new StackPanel { Spacing = 2 };
+            foreach (var (spec, nome) in voci)
+            {
+                var riga = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+                riga.Children.Add(new Border
+                {
+                    Width = 16,
+                    Height = 16,
+                    CornerRadius = new CornerRadius(8),
+                    Background = new SolidColorBrush(MainWindow.RisolviColoreAccento(spec)),
+                    VerticalAlignment = VerticalAlignment.Center,
+                });
+                riga.Children.Add(new TextBlock
+                {
+                    Text = spec.Equals(attuale, StringComparison.OrdinalIgnoreCase) ? nome + "  ✓" : nome,
+                    FontSize = 12,
+                    FontWeight = FontWeight.SemiBold,
+                    VerticalAlignment = VerticalAlignment.Center,
+                });
+
+                var voce = new Button { Content = riga };
+                voce.Classes.Add("fluent-menu-item");
+                voce.Click += (_, _) =>
+                {
+                    flyout.Hide();
+                    _owner.ApplicaColoreAccento(spec);
+                };
+                panel.Children.Add(voce);
+            }
+
+            flyout.Content = panel;
+            flyout.ShowAt(BtnAccentColorPicker);
+        }
     }
 }
 
@@ -672,7 +725,7 @@ public partial class SettingsWindow : AcrylicModalWindow
             Blur = 10,
             Color = Color.FromArgb(38, 15, 23, 42),
           },
-          new BoxShadow { OffsetY = 1, Blur = 3, Color = Color.FromArgb(26, 15, 23, 42) }),
+          new[] { new BoxShadow { OffsetY = 1, Blur = 3, Color = Color.FromArgb(26, 15, 23, 42) } }),
         RenderTransform = shiftTx,
         Child = pill,
       };
@@ -880,12 +933,12 @@ public partial class SettingsWindow : AcrylicModalWindow
           Spread = 1,
           Color = Color.FromArgb(128, accentRaw.R, accentRaw.G, accentRaw.B),
         },
-        new BoxShadow
+        new[] { new BoxShadow
         {
           OffsetY = 3,
           Blur = 8,
           Color = Color.FromArgb(55, 0, 0, 0),
-        }),
+        } }),
       RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative),
       RenderTransform = t,
       Child = new StackPanel
@@ -940,7 +993,7 @@ public partial class SettingsWindow : AcrylicModalWindow
     if (!e.GetCurrentPoint(SettingsRootGrid).Properties.IsLeftButtonPressed)
     {
       if (_presetDragIdx >= 0)
-        TerminaDragPresetAsync(true);
+        _ = TerminaDragPresetAsync(annulla: false);
       else
         AnnullaDragPreset();
       return;
