@@ -1,0 +1,131 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using WelnoZa.UI.Interop;
+using WelnoZa.UI.Views;
+using Xunit;
+
+namespace WelnoZa.Tests;
+
+public sealed class SettingsWindowTests
+{
+    private static (MainWindow mw, SettingsWindow sw) Apri(int tab, Action<MainWindow>? prepara = null)
+    {
+        var mw = new MainWindow(new NativeCore());
+        prepara?.Invoke(mw);
+        mw.Show();
+        var sw = new SettingsWindow(mw, initialTab: tab);
+        sw.Show(mw);
+        return (mw, sw);
+    }
+
+    private static void Click(Window w, string nome) =>
+        w.FindControl<Button>(nome)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static string Testo(Window w, string nome) => w.FindControl<TextBlock>(nome)!.Text ?? "";
+
+    /// <summary>A server on 127.0.0.1 that answers one POST with the given status and returns its body.</summary>
+    private static (string url, Task<string> corpo) ServerFeedback(HttpStatusCode stato)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        http.Start();
+        var corpo = Task.Run(async () =>
+        {
+            var ctx = await http.GetContextAsync();
+            string testo = await new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEndAsync();
+            ctx.Response.StatusCode = (int)stato;
+            ctx.Response.Close();
+            http.Stop();
+            return testo;
+        });
+        return ($"http://127.0.0.1:{porta}/api/feedback", corpo);
+    }
+
+    private static async Task AttendiAsync(Func<bool> condizione)
+    {
+        for (int i = 0; i < 200 && !condizione(); i++)
+            await Task.Delay(25);
+    }
+
+    [AvaloniaFact]
+    public void Tema_ScuroSalvatoEEvidenziato()
+    {
+        var (mw, sw) = Apri(0);
+        Click(sw, "BtnThemeDark");
+        Assert.Equal("Dark", mw.Settings.ThemeMode);
+        Assert.Contains("toggle-active", sw.FindControl<Button>("BtnThemeDark")!.Classes);
+        Assert.DoesNotContain("toggle-active", sw.FindControl<Button>("BtnThemeLight")!.Classes);
+    }
+
+    [AvaloniaFact]
+    public void Cestino_LimitiRestanoTraMinimoEMassimo()
+    {
+        var (mw, sw) = Apri(3, m => { m.Settings.TrashRetentionMinutes = 1; m.Settings.TrashMaxItems = 20; });
+        Click(sw, "BtnTrashMinMeno");
+        Click(sw, "BtnTrashMaxPiu");
+        Assert.Equal(1, mw.Settings.TrashRetentionMinutes);
+        Assert.Equal(20, mw.Settings.TrashMaxItems);
+        Assert.Equal("1 min", Testo(sw, "TxtTrashMinutes"));
+        Assert.Equal("20 file", Testo(sw, "TxtTrashMaxItems"));
+    }
+
+    [AvaloniaFact]
+    public void Preset_EliminaRimuovePresetEChiaveDiOrdine()
+    {
+        var (mw, sw) = Apri(2, m =>
+        {
+            m.Settings.CustomPresets.Add(new WelnoZaPreset { Nome = "Mio" });
+            m.Settings.PresetOrder.Add("custom:Mio");
+        });
+        var elimina = sw.FindControl<WrapPanel>("AllPresetsPanel")!.GetLogicalDescendants()
+            .OfType<Button>().Single(b => b.Classes.Contains("preset-chip-del"));
+        elimina.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.DoesNotContain(mw.Settings.CustomPresets, p => p.Nome == "Mio");
+        Assert.DoesNotContain("custom:Mio", mw.Settings.PresetOrder);
+    }
+
+    [AvaloniaFact]
+    public async Task Feedback_InvioDirettoPostaJsonESvuotaMessaggio()
+    {
+        var (url, corpo) = ServerFeedback(HttpStatusCode.OK);
+        var (mw, sw) = Apri(0, m => m.Settings.FeedbackEndpointUrl = url);
+        Click(sw, "BtnApriFeedback");
+        Click(sw, "BtnFbCatIdea");
+        sw.FindControl<TextBox>("TxtFeedbackMessaggio")!.Text = "Più preset";
+        Click(sw, "BtnFeedbackInviaDiretto");
+        await AttendiAsync(() => Testo(sw, "TxtFeedbackEsito").StartsWith("✓"));
+
+        using var json = JsonDocument.Parse(await corpo);
+        Assert.Equal("Suggerimento funzione", json.RootElement.GetProperty("categoria").GetString());
+        Assert.Equal("Più preset", json.RootElement.GetProperty("messaggio").GetString());
+        Assert.StartsWith("✓ Feedback inviato", Testo(sw, "TxtFeedbackEsito"));
+        Assert.Equal("", sw.FindControl<TextBox>("TxtFeedbackMessaggio")!.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Feedback_ServerInErroreCopiaIlReportNegliAppunti()
+    {
+        var (url, corpo) = ServerFeedback(HttpStatusCode.InternalServerError);
+        var (mw, sw) = Apri(0, m => m.Settings.FeedbackEndpointUrl = url);
+        Click(sw, "BtnApriFeedback");
+        sw.FindControl<TextBox>("TxtFeedbackMessaggio")!.Text = "Si blocca";
+        Click(sw, "BtnFeedbackInviaDiretto");
+        await corpo;
+        await AttendiAsync(() => Testo(sw, "TxtFeedbackEsito").StartsWith("Il server"));
+
+        Assert.StartsWith("Il server ha risposto 500", Testo(sw, "TxtFeedbackEsito"));
+        string? appunti = await TopLevel.GetTopLevel(sw)!.Clipboard!.TryGetTextAsync();
+        Assert.Contains("Si blocca", appunti);
+    }
+}
