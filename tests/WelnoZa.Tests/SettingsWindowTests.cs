@@ -2,11 +2,15 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using WelnoZa.UI.Interop;
 using WelnoZa.UI.Views;
 using Xunit;
@@ -66,6 +70,35 @@ public sealed class SettingsWindowTests
         Assert.Equal("Dark", mw.Settings.ThemeMode);
         Assert.Contains("toggle-active", sw.FindControl<Button>("BtnThemeDark")!.Classes);
         Assert.DoesNotContain("toggle-active", sw.FindControl<Button>("BtnThemeLight")!.Classes);
+    }
+
+    [AvaloniaFact]
+    public void Accento_SceltaDalSelettoreVaNelleImpostazioni()
+    {
+        var (mw, sw) = Apri(0);
+        Click(sw, "BtnAccentColorPicker");
+        var voci = sw.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("fluent-menu-item")).ToList();
+        Assert.Equal(MainWindow.PaletteAccenti.Length, voci.Count);
+        voci[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(MainWindow.PaletteAccenti[1].Spec, mw.Settings.AccentColor);
+    }
+
+    [AvaloniaFact]
+    public void Reset_PrimoClickArmaEAnnullaDisarma()
+    {
+        var (_, sw) = Apri(3);
+        var tasto = sw.FindControl<Border>("ResetAppHoldButton")!;
+        tasto.BringIntoView();
+        sw.UpdateLayout();
+        var centro = tasto.TranslatePoint(new Point(tasto.Bounds.Width / 2, tasto.Bounds.Height / 2), sw)!.Value;
+        sw.MouseDown(centro, MouseButton.Left);
+        sw.MouseUp(centro, MouseButton.Left);
+        Assert.Equal(236, tasto.Width);
+        Assert.StartsWith("⚠ Tieni premuto", Testo(sw, "TxtResetAppLabel"));
+
+        Click(sw, "BtnAnnullaResetApp");
+        Assert.Equal(174, tasto.Width);
+        Assert.False(sw.FindControl<Button>("BtnAnnullaResetApp")!.IsVisible);
     }
 
     [AvaloniaFact]
