@@ -12,6 +12,7 @@
 
 #include <poppler.h>
 #include <cairo.h>
+#include <gdk-pixbuf/gdk-pixbuf.h>
 #include <nlohmann/json.hpp>
 
 #include <atomic>
@@ -49,6 +50,8 @@ DocPtr documento_da_pdf(const std::string& percorso, std::vector<unsigned char> 
 // Hook for non-PDF files (convert.cpp): fills pdf with the bytes of an equivalent PDF
 // (Office through LibreOffice, one page per image) or returns false with a message.
 bool converti_in_pdf(const std::string& percorso, std::vector<unsigned char>& pdf, std::string& errore);
+// A gdk-pixbuf image as a cairo image surface (also for icons); check its status.
+cairo_surface_t* surface_da_pixbuf(GdkPixbuf* pb);
 
 // ---- queue --------------------------------------------------------------------------------
 

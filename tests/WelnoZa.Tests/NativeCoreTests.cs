@@ -25,7 +25,7 @@ public sealed class NativeCoreTests : IDisposable
 
     private static string Celle(InfoFacciataDto f) => string.Join(",", f.FileCelle.Select(c => c?.ToString() ?? "-"));
 
-    private static byte[] Pixel(WriteableBitmap bmp, int x, int y)
+    internal static byte[] Pixel(WriteableBitmap bmp, int x, int y)
     {
         using var fb = bmp.Lock();
         var px = new byte[4];
@@ -39,7 +39,7 @@ public sealed class NativeCoreTests : IDisposable
         var rotto = Path.Combine(_dir, "rotto.pdf");
         File.WriteAllText(rotto, "non un pdf");
         var word = Path.Combine(_dir, "lettera.docx");
-        File.WriteAllText(word, "x");
+        File.WriteAllText(word, "PK\u0003\u0004 rotto");
         var pdf = TestPdf.Scrivi(Path.Combine(_dir, "sei.pdf"), 6);
 
         var s = _core.AddFiles([rotto, pdf, word], 2);
