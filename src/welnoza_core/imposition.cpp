@@ -6,14 +6,14 @@
 
 namespace wz {
 
-namespace {
-
-struct Formato { const char* nome; double w, h; };  // portrait, mm
-const Formato FORMATI[] = {
+const Formato FORMATI[12] = {
     {"A3", 297, 420},        {"A4", 210, 297},           {"A5", 148, 210},         {"A6", 105, 148},
     {"Legale", 215.9, 355.6}, {"Cartolina", 100, 148},   {"Busta DL", 110, 220},   {"Busta C5", 162, 229},
     {"Busta C6", 114, 162},  {"Busta B5", 176, 250},     {"Busta #10", 104.8, 241.3}, {"Busta Monarch", 98.4, 190.5},
 };
+
+namespace {
+
 const double PT_MM = 72.0 / 25.4;
 
 }  // namespace

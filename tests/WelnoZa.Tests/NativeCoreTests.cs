@@ -179,10 +179,62 @@ public sealed class NativeCoreTests : IDisposable
 
         Assert.True(_core.PrintOrExport("PDF", 2, 0, tutto).Ok);
         Assert.True(_core.PrintOrExport("PDF", 2, 0, secondo, "2").Ok);
-        Assert.False(_core.PrintOrExport("Office_Printer", 2, 0).Ok);
+        Assert.Contains("Nessuna", _core.PrintOrExport("Nessuna", 2, 0).Errore);
 
         var letti = _core.AddFiles([tutto, secondo], 2);
         Assert.Equal([6, 4, 2], letti.Coda.Select(c => c.NumPagine));
         Assert.Equal(new PixelSize(842, 595), _core.RenderPageThumbBitmap(1, 3, 842)!.PixelSize);
+    }
+
+    // The printer tests need the CUPS queues of stubs/start_printers.sh.
+    [Fact]
+    public void Stampanti_CodeCupsConPredefinitaEPdfVirtuale()
+    {
+        var p = _core.GetPrinters();
+
+        var office = p.Dettagli.Single(d => d.Nome == "Office_Printer");
+        Assert.Equal((true, false, "Office_Printer"), (p.Dettagli.Single(d => d.Nome == "PDF").IsVirtualPdf, office.IsVirtualPdf, p.Predefinita));
+        Assert.Equal(p.Dettagli.Select(d => d.Nome), p.Stampanti);
+        Assert.Contains("A4", office.FormatiCarta);
+        Assert.Contains(office.Risoluzioni, r => r.DpiX == 300);
+    }
+
+    [Fact]
+    public void Stampa_ArrivaACupsUnaPaginaPerFacciata()
+    {
+        var cartella = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");  // cups-pdf's Out
+        var prima = Directory.Exists(cartella) ? Directory.GetFiles(cartella) : [];
+        var s = Carica(3, 2);
+
+        var esito = _core.PrintOrExport("Office_Printer", 2, 0);
+
+        Assert.True(esito.Ok, esito.Errore);
+        string? nuovo = null;
+        long dim = 0;
+        for (int i = 0; i < 60; i++)  // until cups-pdf has written its file (at most 30 s)
+        {
+            Thread.Sleep(500);
+            nuovo = Directory.Exists(cartella) ? Directory.GetFiles(cartella).Except(prima).FirstOrDefault() : null;
+            long ora = nuovo == null ? 0 : new FileInfo(nuovo).Length;
+            if (ora > 0 && ora == dim) break;
+            dim = ora;
+        }
+        Assert.NotNull(nuovo);
+        Assert.Equal(2 * s.TotaleFogliFisici, _core.AddFiles([nuovo], 2).Coda.Single(c => c.Percorso == nuovo).NumPagine);
+    }
+
+    [Fact]
+    public async Task AnnullaStampa_InterrompeIlLavoro()
+    {
+        Carica(200);
+
+        var stampa = Task.Run(() => _core.PrintOrExport("Office_Printer", 2, 600));
+        while (!stampa.IsCompleted)
+        {
+            _core.CancelPrint();
+            await Task.Delay(5, TestContext.Current.CancellationToken);
+        }
+
+        Assert.Contains("annullata", (await stampa).Errore);
     }
 }
