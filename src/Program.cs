@@ -26,12 +26,11 @@ sealed partial class Program
     public static bool TryConfigureNativeHdrGpu(bool? setValue, out bool currentEnabled)
     {
         currentEnabled = false;
-        // Returns false when the Win32 options were never captured. With a null setValue the call
-        // only reads the current state.
+        // Returns false when the Win32 options were never captured. Stock Avalonia 12.1.6 has no
+        // scRGB composition switch in Win32PlatformOptions, so the native HDR path is never
+        // available and the caller keeps the software gamma path.
         if (_win32Options == null) return false;
-        if (setValue.HasValue) _win32Options.EnableHdrScRgbComposition = setValue.Value;
-        currentEnabled = _win32Options.EnableHdrScRgbComposition;
-        return true;
+        return false;
     }
 
     /// <summary>
@@ -92,6 +91,16 @@ sealed partial class Program
             // itself.
             try { singleInstanceMutex.ReleaseMutex(); } catch { }
         }
+    }
+
+    /// <summary>Configurazione Avalonia (usata anche dal designer). Cattura le opzioni Win32.</summary>
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        _win32Options = new Win32PlatformOptions();
+        return AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .With(_win32Options)
+            .LogToTrace();
     }
 
     private static List<string> NormalizzaPercorsiDaArgomenti(string[] args)

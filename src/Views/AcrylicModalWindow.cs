@@ -11,7 +11,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using WelnoZa.Core.Log;
+using WelnoZa.UI.Interop;
 
 namespace WelnoZa.UI.Views;
 

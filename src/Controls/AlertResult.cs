@@ -1,0 +1,8 @@
+namespace WelnoZa.UI.Controls;
+
+/// <summary>Scelta dell'utente in un avviso di conferma: Danger è l'azione distruttiva.</summary>
+public enum AlertResult
+{
+    Cancel,
+    Danger,
+}

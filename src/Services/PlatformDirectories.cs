@@ -1,0 +1,16 @@
+using System.IO;
+
+namespace WelnoZa.Core.Services;
+
+/// <summary>Cartelle per utente dell'applicazione.</summary>
+public static class PlatformDirectories
+{
+    /// <summary>
+    /// %APPDATA%\WelnoZa on Windows; $XDG_CONFIG_HOME/WelnoZa (or ~/.config/WelnoZa) elsewhere.
+    /// The directory is not created here.
+    /// </summary>
+    public static string GetAppDataPath() =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelnoZa");
+
+    public static string Combine(string a, string b) => Path.Combine(a, b);
+}

@@ -1,0 +1,8 @@
+namespace WelnoZa.UI.Views;
+
+/// <summary>Interruttori di progettazione del motore di trascinamento.</summary>
+internal static class FreccioMotore
+{
+    /// <summary>When true the drag morph jumps straight to its end state (design preview).</summary>
+    internal static readonly bool DebugDesignPreview = false;
+}
