@@ -38,7 +38,7 @@ internal static partial class WindowsAcrylicPopup
     }
 
     /// <summary>Dark or light title bar and border (DWM immersive dark mode). No-op off Windows.</summary>
-    public static void SetImmersiveDarkMode(IntPtr hwnd, bool isDark)
+    private static void SetImmersiveDarkMode(IntPtr hwnd, bool isDark)
     {
         if (!OperatingSystem.IsWindows() || hwnd == IntPtr.Zero) return;
         int value = isDark ? 1 : 0;

@@ -1,4 +1,4 @@
-namespace WelnoZa.UI.Controls;
+namespace WelnoZa.UI.Interop;
 
 /// <summary>Scelta dell'utente in un avviso di conferma: Danger è l'azione distruttiva.</summary>
 public enum AlertResult
