@@ -30,6 +30,27 @@ namespace WelnoZa.UI.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Extensions the program loads, with the dot; the same list as the file picker.</summary>
+    internal static readonly HashSet<string> EstensioniSupportate = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".pdf", ".doc", ".docx", ".ppt", ".pptx", ".odt", ".odp",
+        ".jpg", ".jpeg", ".png", ".bmp", ".webp", ".tif", ".tiff",
+    };
+
+    // Drag of files from the system: the floating preview card and its transforms, the delayed
+    // DragLeave, the generation stamp of the thumbnail loads and the drop absorb animation.
+    private bool _dragFileEsternoInCorso;
+    private bool _extDragAbsorbing;
+    private Control? _externalDragPreviewCard;
+    private ScaleTransform? _extDragScale;
+    private RotateTransform? _extDragTilt;
+    private RotateTransform? _extDragLabelTilt;
+    private Point _extDragLastVisualCenter;
+    private int _externalDragGeneration;
+    private DispatcherTimer? _externalDragLeaveTimer;
+    // Batches paths that arrive from a second instance or at start-up.
+    private DispatcherTimer? _externalPathsBatchTimer;
+
     private static void RegistraAcrylicGlobalePerToolTipEFlyout()
     {
         if (_tooltipAndFlyoutAcrylicRegistered)
@@ -65,8 +86,8 @@ public partial class MainWindow : Window
 
         void Applica()
         {
-            var acrylicAttivo = popupTop.ActualTransparencyLevel is
-                WindowTransparencyLevel.AcrylicBlur or WindowTransparencyLevel.Blur;
+            var acrylicAttivo = popupTop.ActualTransparencyLevel == WindowTransparencyLevel.AcrylicBlur ||
+                popupTop.ActualTransparencyLevel == WindowTransparencyLevel.Blur;
             applicaSuperficie(acrylicAttivo, isDark);
         }
 
@@ -305,14 +326,14 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var name = Path.GetFileName(path);
+        var name = System.IO.Path.GetFileName(path);
         if (name.StartsWith("~$", StringComparison.Ordinal))
         {
             // Names starting with ~$ are skipped.
             return false; // lock file aperti da Office, non documenti validi
         }
 
-        var ext = Path.GetExtension(path);
+        var ext = System.IO.Path.GetExtension(path);
         return !string.IsNullOrEmpty(ext) && EstensioniSupportate.Contains(ext);
     }
 
@@ -374,7 +395,7 @@ public partial class MainWindow : Window
             // Otherwise duplicates are added as copies with a toast.
             if (_settings.ConfirmDuplicateFiles && !_modalDialogOpen)
             {
-                var names = duplicates.Select(p => Path.GetFileName(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var names = duplicates.Select(p => System.IO.Path.GetFileName(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 // At most four names are listed, and the rest are summarised as a count.
                 var nameList = string.Join("\n• ", names.Take(4));
                 if (names.Count > 4)
@@ -421,7 +442,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var nome = Path.GetFileName(duplicates[0]);
+                var nome = System.IO.Path.GetFileName(duplicates[0]);
                 var toastStr = duplicates.Count == 1
                     ? $"\"{nome}\" già in coda: aggiunto come copia"
                     : $"{duplicates.Count} file già in coda aggiunti come copie";
@@ -455,7 +476,7 @@ public partial class MainWindow : Window
                     item.AColori = false;
                     if (_colorSwitches.TryGetValue(item.Id, out var swRef))
                     {
-                        swRef.SetState(false, instant: true);
+                        swRef.SetState(false, lockedBw: true, animate: false);
                     }
                 }
 
@@ -504,7 +525,48 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            _ = GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
+            GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
+        }
+    }
+
+    /// <summary>
+    /// Handler of Program.ExternalPathsReceived, raised on the pipe thread when a second instance
+    /// passes its paths (an empty list only asks for the window).
+    /// </summary>
+    private void OnExternalPathsReceived(IReadOnlyList<string> paths)
+    {
+        Dispatcher.UIThread.Post(() => AccodaPercorsiEsterni(paths, portaInPrimoPiano: true));
+    }
+
+    /// <summary>
+    /// Every supported file under the folder and its subfolders, in path order. Hidden and system
+    /// items and folders that cannot be read are skipped.
+    /// </summary>
+    private static void EspandiCartella(string dir, List<string> risultato, HashSet<string> visti)
+    {
+        List<string> files;
+        try
+        {
+            files = Directory.EnumerateFiles(dir, "*", new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
+                })
+                .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return;
+        }
+
+        foreach (var file in files)
+        {
+            if (FileSupportato(file) && visti.Add(file))
+            {
+                risultato.Add(file);
+            }
         }
     }
 }
