@@ -1,0 +1,139 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using WelnoZa.UI.Interop;
+using WelnoZa.UI.Views;
+using Xunit;
+
+namespace WelnoZa.Tests;
+
+/// <summary>The queue cards of the main window: remove and undo, copies, links, locks, trash.</summary>
+public sealed class MainWindowCodaTests
+{
+    private static (MainWindow mw, NativeCore core) Apri(params int[] pagine)
+    {
+        var dir = Directory.CreateTempSubdirectory("welnoza-coda-").FullName;
+        var core = new NativeCore();
+        core.AddFiles(pagine.Select((n, i) => TestPdf.Scrivi(Path.Combine(dir, $"doc{i}.pdf"), n)).ToList(), 2);
+        var mw = new MainWindow(core);
+        mw.Show();
+        Attendi(() => false, 100);
+        return (mw, core);
+    }
+
+    // Syncs run on worker threads and animations on the render timer: both need the loop to run.
+    private static void Attendi(Func<bool> condizione, int ms = 4000)
+    {
+        var fine = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!condizione() && DateTime.UtcNow < fine)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
+        }
+    }
+
+    private static Control Riga(MainWindow mw, int i) => (Control)mw.FindControl<StackPanel>("QueueCardsPanel")!.Children[i];
+
+    private static void Clicca(Control riga, string inizioTooltip) =>
+        riga.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is string t && t.StartsWith(inizioTooltip))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static TextBox Copie(MainWindow mw, int i) =>
+        Riga(mw, i).GetVisualDescendants().OfType<TextBox>().Single(t => t.Classes.Contains("card-acrylic-copies"));
+
+    [AvaloniaFact]
+    public void Rimozione_ToastOffreAnnullaCheRiportaIlDocumento()
+    {
+        var (mw, core) = Apri(1, 2);
+        Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
+        Attendi(() => core.GetState().Coda.Count == 1);
+        Assert.True(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
+        Assert.Equal("Rimosso \"doc0.pdf\"", mw.FindControl<TextBlock>("TxtUndoToastMessage")!.Text);
+
+        var annulla = mw.FindControl<Button>("BtnUndoToastAction")!;
+        Assert.True(annulla.IsVisible);
+        annulla.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Attendi(() => core.GetState().Coda.Count == 2);
+        Assert.Equal(["doc0.pdf", "doc1.pdf"], core.GetState().Coda.Select(c => c.Nome));
+        Assert.False(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public void Copie_InvioLeMandaAlCoreETestoNonValidoRipristina()
+    {
+        var (mw, core) = Apri(3);
+        var box = Copie(mw, 0);
+        box.Focus();
+        box.Text = "4";
+        mw.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Attendi(() => core.GetState().Coda[0].Copie == 4);
+        Assert.Equal(4, core.GetState().Coda[0].Copie);
+
+        box = Copie(mw, 0);
+        box.Focus();
+        box.Text = "x";
+        mw.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("4", box.Text);
+    }
+
+    [AvaloniaFact]
+    public void Copie_RotellinaEMenoDelCassetto()
+    {
+        var (mw, core) = Apri(3);
+        var box = Copie(mw, 0);
+        var centro = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), mw)!.Value;
+        mw.MouseMove(centro);
+        mw.MouseWheel(centro, new Vector(0, 1));
+        Attendi(() => core.GetState().Coda[0].Copie == 2);
+        Assert.Equal(2, core.GetState().Coda[0].Copie);
+
+        mw.FindControl<Canvas>("CopiesDrawerCanvas")!.Children.OfType<Button>().Single(b => (string?)b.Content == "−")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Attendi(() => core.GetState().Coda[0].Copie == 1);
+        Assert.Equal(1, core.GetState().Coda[0].Copie);
+    }
+
+    [AvaloniaFact]
+    public void Collega_CtrlZAnnullaECtrlYRipete()
+    {
+        var (mw, core) = Apri(1, 1);
+        Clicca(Riga(mw, 1), "Unisci al documento precedente");
+        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+
+        mw.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Attendi(() => !core.GetState().Coda[1].UnisciAlPrecedente);
+        Assert.False(core.GetState().Coda[1].UnisciAlPrecedente);
+        mw.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+        Assert.True(core.GetState().Coda[1].UnisciAlPrecedente);
+    }
+
+    [AvaloniaFact]
+    public void Lucchetto_ChiudeIlFoglioEStaccaIlSuccessivo()
+    {
+        var (mw, core) = Apri(1, 1);
+        Clicca(Riga(mw, 1), "Unisci al documento precedente");
+        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+
+        Clicca(Riga(mw, 0), "Lucchetto aperto");
+        Attendi(() => core.GetState().Coda[0].BloccaFineFoglio);
+        Assert.True(core.GetState().Coda[0].BloccaFineFoglio);
+        Assert.False(core.GetState().Coda[1].UnisciAlPrecedente);
+    }
+
+    [AvaloniaFact]
+    public void Cestino_SvuotaOraContaIDocumentiRimossi()
+    {
+        var (mw, core) = Apri(1, 1);
+        Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
+        Attendi(() => core.GetState().Coda.Count == 1);
+        Assert.Equal(1, mw.ApplicaPuliziaRamCestino(true));
+        Assert.Equal(0, mw.ApplicaPuliziaRamCestino(true));
+    }
+}
