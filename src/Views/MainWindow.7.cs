@@ -13,121 +13,6 @@ namespace WelnoZa.UI.Views
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class PreviewZoomPill
-        {
-            internal void OnPillPointerPressed(object? sender, PointerPressedEventArgs e)
-            {
-                if (!e.GetCurrentPoint(pillHost).Properties.IsLeftButtonPressed)
-                    return;
-                pressed = true;
-                expanded = false;
-                TopLevel? topLevel = TopLevel.GetTopLevel(pillHost);
-                // The press point is kept in top-level coordinates, the same space used by the
-                // move handler and by expandedLeftInRoot. Pill-local coordinates would drift once
-                // the pill resizes on expand.
-                pressPosRoot = topLevel != null ? e.GetPosition(topLevel) : e.GetPosition(pillHost);
-                // Capture keeps move and release events coming to the pill even after the pointer
-                // leaves its bounds while the slider is being dragged.
-                e.Pointer.Capture(pillHost);
-                // A press that arrives before the last timer has fired stops that timer, so only
-                // one hold timer is ever live.
-                holdTimer?.Stop();
-                // Holding the button for 165 ms opens the slider; a shorter press released earlier
-                // is treated as a click.
-                holdTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(165) };
-                holdTimer.Tick += OnHoldTimerTick;
-                holdTimer.Start();
-                e.Handled = true;
-            }
-
-            internal void OnHoldTimerTick(object? sender, EventArgs e)
-            {
-                holdTimer?.Stop();
-                holdTimer = null;
-                // The timer can fire after release or after a drag has already expanded the pill,
-                // so it expands only while the press is still held and not yet expanded.
-                if (pressed && !expanded)
-                    Expand(true);
-            }
-
-            internal void OnPillPointerMoved(object? sender, PointerEventArgs e)
-            {
-                if (!pressed)
-                    return;
-                TopLevel? topLevel = TopLevel.GetTopLevel(pillHost);
-                Point position = topLevel != null ? e.GetPosition(topLevel) : e.GetPosition(pillHost);
-                // The button can be let go without a release event reaching the pill, for example
-                // when capture is lost. Seeing no left button on a move ends the press here.
-                if (!e.GetCurrentPoint(pillHost).Properties.IsLeftButtonPressed)
-                {
-                    e.Pointer.Capture(null);
-                    EndPress();
-                    return;
-                }
-                // Horizontal drag of 5 px or more opens the slider at once without waiting for the
-                // hold timer; vertical movement alone never does.
-                if (!expanded && Math.Abs(position.X - pressPosRoot.X) >= 5)
-                {
-                    holdTimer?.Stop();
-                    holdTimer = null;
-                    Expand(true);
-                    return;
-                }
-                if (expanded)
-                {
-                    // While the cursor glide is moving the OS cursor, the pointer positions come
-                    // from the glide and not from the user, so they must not drive the zoom.
-                    if (cursorGliding)
-                    {
-                        e.Handled = true;
-                        return;
-                    }
-                    // Map the pointer's X across the expanded track to a zoom between minZoom and
-                    // maxZoom; e.g. 60 px into a 200 px track gives fraction 0.3, so with a range
-                    // of 1 to 4 the zoom is 1.9. Max(1, …) keeps a zero-width track from dividing
-                    // by zero, and the clamp pins the zoom when the pointer leaves the track.
-                    double fraction = Math.Clamp((position.X - expandedLeftInRoot) / Math.Max(1, expandedWidth), 0, 1);
-                    double zoom = minZoom + fraction * (maxZoom - minZoom);
-                    setZoomImmediate(zoom);
-                    UpdatePill(getZoom(), true);
-                    e.Handled = true;
-                }
-            }
-
-            internal void OnPillPointerReleased(object? sender, PointerReleasedEventArgs e)
-            {
-                if (!pressed)
-                    return;
-                // Read before EndPress, which presumably clears the expanded state.
-                bool wasExpanded = expanded;
-                e.Pointer.Capture(null);
-                EndPress();
-                // A quick press with no hold and no drag acts as a click that animates the zoom
-                // back to its reset value. A release after expanding keeps the chosen zoom.
-                if (!wasExpanded)
-                    resetZoomSmooth();
-                e.Handled = true;
-            }
-
-            internal void OnPillPointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
-            {
-                EndPress();
-            }
-
-            internal void OnPillPointerWheelChanged(object? sender, PointerWheelEventArgs e)
-            {
-                // Only the sign of the wheel delta is used, so each notch moves the zoom by
-                // exactly wheelStep whatever its size.
-                double step = e.Delta.Y > 0 ? wheelStep : e.Delta.Y < 0 ? -wheelStep : 0;
-                if (Math.Abs(step) > 0.001)
-                {
-                    setZoomImmediate(Math.Clamp(getZoom() + step, minZoom, maxZoom));
-                    UpdatePill(getZoom(), expanded);
-                    e.Handled = true;
-                }
-            }
-        }
-
         private sealed class CursorGlide
         {
             public int startSx;
@@ -137,15 +22,15 @@ namespace WelnoZa.UI.Views
             public int glideId;
             public TimeSpan? firstTs;
             public CubicEaseOut ease = null!;
-            public PreviewZoomPill pill = null!;
+            public ZoomPillGestureState pill = null!;
 
             internal void Step(TimeSpan ts)
             {
                 // The glide stops as soon as a newer glide starts (the id changes) or the press or
-                // expansion ends, and it clears cursorGliding so moves drive the zoom again.
-                if (glideId != pill.cursorGlideAnimId || !pill.pressed || !pill.expanded)
+                // expansion ends, and it clears CursorGliding so moves drive the zoom again.
+                if (glideId != pill.CursorGlideAnimId || !pill.Pressed || !pill.Expanded)
                 {
-                    pill.cursorGliding = false;
+                    pill.CursorGliding = false;
                     return;
                 }
                 // Time is measured from the first frame this glide sees, so the 165 ms run starts
@@ -163,89 +48,7 @@ namespace WelnoZa.UI.Views
                     topLevel.RequestAnimationFrame(Step);
                     return;
                 }
-                pill.cursorGliding = false;
-            }
-        }
-
-        private sealed class PreviewZoomAnimation
-        {
-            public int animId;
-            public MainWindow owner = null!;
-            public TimeSpan? firstTs;
-            public double dur;
-            public double startZoom;
-            public double dist;
-            public CubicEaseOut ease = null!;
-            public TopLevel topLevel = null!;
-
-            internal void Step(TimeSpan ts)
-            {
-                // Each new zoom animation increments _previewZoomAnimId, and an older one stops
-                // here on its next frame so two animations never write the zoom together.
-                if (animId != owner._previewZoomAnimId)
-                    return;
-                firstTs ??= ts;
-                double progress = Math.Clamp((ts - firstTs.Value).TotalMilliseconds / dur, 0, 1);
-                owner.ImpostaZoomAnteprima(startZoom + dist * ease.Ease(progress));
-                if (progress < 1)
-                    topLevel.RequestAnimationFrame(Step);
-            }
-        }
-
-        private sealed class PreviewZoomPanAnimation
-        {
-            public int animId;
-            public MainWindow owner = null!;
-            public TimeSpan? firstTs;
-            public double dur;
-            public CubicEaseOut ease = null!;
-            public double startZoom;
-            public double clampedTarget;
-            public double startPanX;
-            public double endPanX;
-            public double startPanY;
-            public double endPanY;
-            public TopLevel topLevel = null!;
-
-            internal void Step(TimeSpan ts)
-            {
-                if (animId != owner._previewZoomAnimId)
-                    return;
-                firstTs ??= ts;
-                double progress = Math.Clamp((ts - firstTs.Value).TotalMilliseconds / dur, 0, 1);
-                double eased = ease.Ease(progress);
-                owner._previewZoom = startZoom + (clampedTarget - startZoom) * eased;
-                owner._previewScaleTx.ScaleX = owner._previewZoom;
-                owner._previewScaleTx.ScaleY = owner._previewZoom;
-                double panX = startPanX + (endPanX - startPanX) * eased;
-                double panY = startPanY + (endPanY - startPanY) * eased;
-                // At or near 1x the sheet fits the view, so the pan is forced to exactly zero
-                // rather than interpolated. This avoids a leftover offset from rounding near the
-                // end of the ease.
-                if (owner._previewZoom <= 1.005)
-                {
-                    owner._previewPanX = 0;
-                    owner._previewPanY = 0;
-                    owner._previewPanTx.X = 0;
-                    owner._previewPanTx.Y = 0;
-                }
-                else
-                {
-                    owner.ImpostaPanAnteprima(panX, panY);
-                }
-                owner.AggiornaSliderZoomAnteprima();
-                // Above 1.02x the sheet can be panned, so the cursor shows a move shape; at or
-                // below it the hand cursor is shown.
-                owner.PreviewSheetShell.Cursor = owner._previewZoom > 1.02
-                    ? new Cursor(StandardCursorType.SizeAll)
-                    : new Cursor(StandardCursorType.Hand);
-                if (progress < 1)
-                {
-                    topLevel.RequestAnimationFrame(Step);
-                    return;
-                }
-                // The zoomed tiles are scheduled only once the animation ends, not on each frame.
-                owner.PianificaTileZoomAnteprima();
+                pill.CursorGliding = false;
             }
         }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Collections;
 using Avalonia.Controls;
@@ -371,6 +372,183 @@ public partial class MainWindow : Window
         public bool CursorGliding;
         public int CursorGlideAnimId;
         public DispatcherTimer? HoldTimer;
+
+        internal void OnPointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (!e.GetCurrentPoint(PillHost).Properties.IsLeftButtonPressed)
+                return;
+            Pressed = true;
+            Expanded = false;
+            TopLevel? topLevel = TopLevel.GetTopLevel(PillHost);
+            // The press point is kept in top-level coordinates, the same space used by the
+            // move handler and by ExpandedLeftInRoot. Pill-local coordinates would drift once
+            // the pill resizes on expand.
+            PressPosRoot = topLevel != null ? e.GetPosition(topLevel) : e.GetPosition(PillHost);
+            // Capture keeps move and release events coming to the pill even after the pointer
+            // leaves its bounds while the slider is being dragged.
+            e.Pointer.Capture(PillHost);
+            // A press that arrives before the last timer has fired stops that timer, so only
+            // one hold timer is ever live.
+            HoldTimer?.Stop();
+            // Holding the button for 165 ms opens the slider; a shorter press released earlier
+            // is treated as a click.
+            HoldTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(165) };
+            HoldTimer.Tick += OnHoldTimerTick;
+            HoldTimer.Start();
+            e.Handled = true;
+        }
+
+        internal void OnHoldTimerTick(object? sender, EventArgs e)
+        {
+            HoldTimer?.Stop();
+            HoldTimer = null;
+            // The timer can fire after release or after a drag has already expanded the pill,
+            // so it expands only while the press is still held and not yet expanded.
+            if (Pressed && !Expanded)
+                Expand(true);
+        }
+
+        internal void OnPointerMoved(object? sender, PointerEventArgs e)
+        {
+            if (!Pressed)
+                return;
+            TopLevel? topLevel = TopLevel.GetTopLevel(PillHost);
+            Point position = topLevel != null ? e.GetPosition(topLevel) : e.GetPosition(PillHost);
+            // The button can be let go without a release event reaching the pill, for example
+            // when capture is lost. Seeing no left button on a move ends the press here.
+            if (!e.GetCurrentPoint(PillHost).Properties.IsLeftButtonPressed)
+            {
+                e.Pointer.Capture(null);
+                EndPress();
+                return;
+            }
+            // Horizontal drag of 5 px or more opens the slider at once without waiting for the
+            // hold timer; vertical movement alone never does.
+            if (!Expanded && Math.Abs(position.X - PressPosRoot.X) >= 5)
+            {
+                HoldTimer?.Stop();
+                HoldTimer = null;
+                Expand(true);
+                return;
+            }
+            if (Expanded)
+            {
+                // While the cursor glide is moving the OS cursor, the pointer positions come
+                // from the glide and not from the user, so they must not drive the zoom.
+                if (CursorGliding)
+                {
+                    e.Handled = true;
+                    return;
+                }
+                // Map the pointer's X across the expanded track to a zoom between MinZoom and
+                // MaxZoom; e.g. 60 px into a 200 px track gives fraction 0.3, so with a range
+                // of 1 to 4 the zoom is 1.9. Max(1, …) keeps a zero-width track from dividing
+                // by zero, and the clamp pins the zoom when the pointer leaves the track.
+                double fraction = Math.Clamp((position.X - ExpandedLeftInRoot) / Math.Max(1, ExpandedWidth), 0, 1);
+                double zoom = MinZoom + fraction * (MaxZoom - MinZoom);
+                SetZoomImmediate!(zoom);
+                ApplicaZoomPill(GetZoom!(), true);
+                e.Handled = true;
+            }
+        }
+
+        internal void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
+        {
+            if (!Pressed)
+                return;
+            // Read before EndPress, which clears the expanded state.
+            bool wasExpanded = Expanded;
+            e.Pointer.Capture(null);
+            EndPress();
+            // A quick press with no hold and no drag acts as a click that animates the zoom
+            // back to its reset value. A release after expanding keeps the chosen zoom.
+            if (!wasExpanded)
+                ResetZoomSmooth!();
+            e.Handled = true;
+        }
+
+        internal void OnPointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
+        {
+            EndPress();
+        }
+
+        internal void OnPointerWheelChanged(object? sender, PointerWheelEventArgs e)
+        {
+            // Only the sign of the wheel delta is used, so each notch moves the zoom by
+            // exactly WheelStep whatever its size.
+            double step = e.Delta.Y > 0 ? WheelStep : e.Delta.Y < 0 ? -WheelStep : 0;
+            if (Math.Abs(step) > 0.001)
+            {
+                SetZoomImmediate!(Math.Clamp(GetZoom!() + step, MinZoom, MaxZoom));
+                ApplicaZoomPill(GetZoom!(), Expanded);
+                e.Handled = true;
+            }
+        }
+
+        internal void ApplicaZoomPill(double zoom, bool expanded)
+        {
+            TxtPercent.Text = $"{(int)Math.Round(zoom * 100.0)}%";
+            // Fill ratio maps MinZoom–MaxZoom to 0–1 of the expanded track; a collapsed pill has
+            // no fill. From 0.66 the bar lies under the percentage, so the text turns white.
+            double fillRatio = Math.Clamp((zoom - MinZoom) / Math.Max(0.001, MaxZoom - MinZoom), 0.0, 1.0);
+            FillBar.Width = expanded ? ExpandedWidth * fillRatio : 0;
+            TxtPercent.Foreground = expanded && fillRatio >= 0.66 ? Brushes.White : Owner.OttieniBrushTestoPrimario();
+        }
+
+        private void Expand(bool animate)
+        {
+            Expanded = true;
+            TopLevel? topLevel = TopLevel.GetTopLevel(PillHost);
+            // The pill grows from its fixed edge: the right edge when it expands to the left,
+            // otherwise the left edge. The track's left edge is kept in top-level coordinates,
+            // like PressPosRoot, for the move handler.
+            double bordoFissoX = ExpandsLeft ? PillHost.Bounds.Width : 0;
+            Point? bordoFisso = topLevel != null ? PillHost.TranslatePoint(new Point(bordoFissoX, PillHost.Bounds.Height * 0.5), topLevel) : null;
+            if (bordoFisso is { } b)
+                ExpandedLeftInRoot = ExpandsLeft ? b.X - ExpandedWidth : b.X;
+            if (animate && PillHost.Transitions is null)
+            {
+                PillHost.Transitions = new Transitions
+                {
+                    new DoubleTransition { Property = Layoutable.WidthProperty, Duration = TimeSpan.FromMilliseconds(165), Easing = new CubicEaseOut() }
+                };
+            }
+            PillHost.Classes.Add("zoom-expanded");
+            PillHost.Width = ExpandedWidth;
+            ApplicaZoomPill(GetZoom!(), true);
+
+            // The OS cursor glides onto the knob of the current zoom, so the drag continues from
+            // the knob without a jump. Where the cursor cannot be read there is no glide.
+            if (topLevel == null || bordoFisso == null || !Win32Cursor.TryGetCursorPos(out int sx, out int sy))
+                return;
+            double fraction = Math.Clamp((GetZoom!() - MinZoom) / Math.Max(0.001, MaxZoom - MinZoom), 0, 1);
+            var glide = new CursorGlide
+            {
+                startSx = sx,
+                startSy = sy,
+                topLevel = topLevel,
+                endScreen = topLevel.PointToScreen(new Point(ExpandedLeftInRoot + fraction * ExpandedWidth, bordoFisso.Value.Y)),
+                glideId = ++CursorGlideAnimId,
+                ease = new CubicEaseOut(),
+                pill = this,
+            };
+            CursorGliding = true;
+            topLevel.RequestAnimationFrame(glide.Step);
+        }
+
+        private void EndPress()
+        {
+            HoldTimer?.Stop();
+            HoldTimer = null;
+            Pressed = false;
+            CursorGliding = false;
+            if (!Expanded)
+                return;
+            Expanded = false;
+            PillHost.Classes.Remove("zoom-expanded");
+            PillHost.Width = CollapsedWidth;
+            ApplicaZoomPill(GetZoom!(), false);
+        }
     }
 
     internal void ConfiguraZoomPillUnificato(
