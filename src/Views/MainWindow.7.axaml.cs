@@ -401,4 +401,9 @@ public partial class MainWindow : Window
 
         return ms.ToArray();
     }
+
+    private bool _tourAttivo;
+    private int _tourStepIndex;
+    private bool _isTourDemoQueue;
+    private Rect _lastTourSpotlightRect;
 }

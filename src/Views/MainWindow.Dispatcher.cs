@@ -565,4 +565,8 @@ public partial class MainWindow
             RootGrid.Bounds.Width * 0.5,
             RootGrid.Bounds.Height * 0.5);
     }
+
+    private bool _caricamentoAttivo;
+    private bool _stampaFisicaInInvio;
+    private bool _stampaFeedbackTemporaneo;
 }

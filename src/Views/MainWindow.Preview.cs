@@ -965,4 +965,80 @@ public partial class MainWindow : Window
     {
         ImpostaZoomAnteprima(1.0);
     }
+
+    private int _paginaCorrenteIdx;
+    private int _totaleFacciate;
+    private WriteableBitmap? _currentPreviewBitmap;
+    private WriteableBitmap? _currentPreviewTileBitmap;
+    private int _previewGeneration;
+    private int _previewTileGeneration;
+    private int _previewZoomAnimId;
+    private DispatcherTimer? _zoomTileTimer;
+    private double _previewPanX;
+    private double _previewPanY;
+    private bool _panningPreview;
+    private bool _previewDidPan;
+    private Point _previewPanStartPos;
+    private double _previewPanOrigX;
+    private double _previewPanOrigY;
+
+
+    /// <summary>
+    /// One flip zone on an edge of the sheet. The bar is coloured on the binding edge of the
+    /// current side (attivo) and neutral on the others; a neutral bar that can be used is a
+    /// button that moves the binding there.
+    /// </summary>
+    private void ApplicaVistaBarraRibaltamento(Border zona, Border barra, Control freccia, string lato, bool attivo, bool orizzontale, bool isRetro, bool puo, IBrush accento)
+    {
+        bool isDark = ActualThemeVariant == ThemeVariant.Dark;
+        IBrush neutro = new SolidColorBrush(isDark ? Color.FromArgb(90, 255, 255, 255) : Color.FromArgb(70, 0, 0, 0));
+        zona.IsVisible = true;
+        zona.IsEnabled = puo;
+        zona.Opacity = puo ? 1.0 : 0.45;
+        zona.Cursor = puo && !attivo ? new Cursor(StandardCursorType.Hand) : Cursor.Default;
+        barra.Background = attivo ? accento : neutro;
+        // The arrow marks the binding edge only.
+        freccia.IsVisible = attivo;
+        switch (freccia)
+        {
+            case TextBlock testo:
+                testo.Foreground = accento;
+                break;
+            case Shape forma:
+                forma.Stroke = accento;
+                break;
+        }
+
+        string modo = orizzontale ? "blocco note ⇅" : "libro ⇄";
+        string lato2 = isRetro ? "retro" : "fronte";
+        ToolTip.SetTip(zona, !puo
+            ? "Ribaltamento non disponibile (opuscolo, busta o stampante senza fronte/retro)"
+            : attivo
+                ? $"Ribaltamento sul lato {lato} del {lato2} ({modo})"
+                : $"Ribalta sul lato {lato} ({modo})");
+    }
+
+    /// <summary>
+    /// Wires a flip zone: a light tint on hover, and a click flips the sheet on that edge. Top and
+    /// bottom zones (orizzontale) flip on the short edge, left and right on the long edge.
+    /// </summary>
+    private void ImpostaZonaFlipTestata(Border zona, bool orizzontale)
+    {
+        zona.Background = Brushes.Transparent;
+        zona.PointerEntered += (_, _) =>
+        {
+            zona.Background = new SolidColorBrush(ActualThemeVariant == ThemeVariant.Dark
+                ? Color.FromArgb(26, 255, 255, 255)
+                : Color.FromArgb(16, 0, 0, 0));
+        };
+        zona.PointerExited += (_, _) => zona.Background = Brushes.Transparent;
+        zona.PointerPressed += async (_, e) =>
+        {
+            if (!e.GetCurrentPoint(zona).Properties.IsLeftButtonPressed) return;
+            // Handled here so the press does not also start a pan of the sheet.
+            e.Handled = true;
+            if (_caricamentoAttivo || _animazioneLucchettoInCorso) return;
+            await ImpostaRibaltamentoFoglioAsync(verticale: orizzontale);
+        };
+    }
 }

@@ -451,6 +451,47 @@ public partial class MainWindow
 
     internal static string ChiavePreset(WelnoZaPreset p) => p.IsBuiltIn ? "builtin:" + p.Nome : "custom:" + p.Nome;
 
+    /// <summary>
+    /// Built-in presets: common layouts bound to no printer. QualitaDpi 0 keeps the current
+    /// quality when one is applied.
+    /// </summary>
+    private static IEnumerable<WelnoZaPreset> OttieniPresetBuiltIn()
+    {
+        yield return new WelnoZaPreset
+        {
+            Nome = "A4 2-in-1 F/R",
+            PaginePerFoglio = 2,
+            FronteRetro = true,
+            OrdineSlot = GeneraOrdineSlotPredefinito(2, true, false),
+            IsBuiltIn = true,
+        };
+        yield return new WelnoZaPreset
+        {
+            Nome = "A4 4-in-1 F/R",
+            PaginePerFoglio = 4,
+            FronteRetro = true,
+            OrdineSlot = GeneraOrdineSlotPredefinito(4, true, false),
+            IsBuiltIn = true,
+        };
+        yield return new WelnoZaPreset
+        {
+            Nome = "Opuscolo A4",
+            PaginePerFoglio = 2,
+            FronteRetro = true,
+            ModalitaOpuscolo = true,
+            OrdineSlot = new() { 0, 1, 2, 3 },
+            IsBuiltIn = true,
+        };
+        yield return new WelnoZaPreset
+        {
+            Nome = "A4 1 pag. Fronte",
+            PaginePerFoglio = 1,
+            FronteRetro = false,
+            OrdineSlot = new() { 0 },
+            IsBuiltIn = true,
+        };
+    }
+
     internal List<WelnoZaPreset> OttieniPresetOrdinati()
     {
         var combinati = new List<WelnoZaPreset>();
@@ -757,4 +798,7 @@ public partial class MainWindow
         flyout.Content = panel;
         flyout.ShowAt(anchor);
     }
+
+    private DispatcherTimer? _printerStatusTimer;
+    private int _printerStatusQueryInFlight;
 }

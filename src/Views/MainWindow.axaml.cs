@@ -31,6 +31,11 @@ public partial class MainWindow : Window
     private ushort _qualitaDpi = 300;
     private bool _stampanteSoloBw = false;
     private static readonly int[] PpfOpzioni = { 1, 2, 4 };
+    private bool _distribuzioneCollassata;
+    private bool _opzioniCollassate;
+    private int _syncGeneration;
+    private int _totaleFogliFisiciCorrenti;
+    private int _ultimoSlotVuotiTotali;
 
     private void ApplicaCapacitaStampanteLocale(bool forzaAggiornamentoCoda = false)
     {
@@ -321,5 +326,209 @@ public partial class MainWindow : Window
         {
             _sincronizzazioneComboInCorso = false;
         }
+    }
+
+    private static readonly Dictionary<string, string> MisureFormatiCarta = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["A3"] = "297 × 420 mm",
+        ["A4"] = "210 × 297 mm",
+        ["A5"] = "148 × 210 mm",
+        ["A6"] = "105 × 148 mm",
+        ["Legale"] = "216 × 356 mm",
+        ["Cartolina"] = "100 × 148 mm",
+        ["Busta DL"] = "110 × 220 mm",
+        ["Busta C5"] = "162 × 229 mm",
+        ["Busta C6"] = "114 × 162 mm",
+        ["Busta B5"] = "176 × 250 mm",
+        ["Busta #10"] = "105 × 241 mm",
+        ["Busta Monarch"] = "98 × 191 mm",
+    };
+
+    /// <summary>
+    /// Combo label of a paper format, e.g. "A4 (210 × 297 mm)". A format without known measures
+    /// keeps its bare name. EstraiFormatoDaEtichetta reads the name back.
+    /// </summary>
+    private static string FormattaEtichettaFormatoCarta(string formato) =>
+        MisureFormatiCarta.TryGetValue(formato, out var misure) ? $"{formato} ({misure})" : formato;
+
+    private static string EstraiFormatoDaEtichetta(string etichetta)
+    {
+        // Format names never contain " (", so the name is everything before it.
+        int fine = etichetta.IndexOf(" (", StringComparison.Ordinal);
+        return (fine >= 0 ? etichetta[..fine] : etichetta).Trim();
+    }
+
+    /// <summary>
+    /// Envelope formats ("Busta DL", "Busta C5", …) print one page per sheet on one side only.
+    /// </summary>
+    private static bool IsFormatoBusta(string formato) =>
+        formato.StartsWith("Busta", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The automatic single format ("Automatico", "Auto"): one page per sheet, each sheet sized to
+    /// its page, so neither booklet nor a slot layout applies.
+    /// </summary>
+    internal static bool IsFormatoSingoloAuto(string formato) =>
+        formato.StartsWith("Auto", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Cell grid of one sheet face, filled row by row. Two pages sit side by side on a landscape
+    /// sheet (isBiFronte); one and four pages use a portrait sheet.
+    /// </summary>
+    internal static (int cols, int rows, bool isBiFronte) OttieniGrigliaPpf(int ppf) => ppf switch
+    {
+        2 => (2, 1, true),
+        4 => (2, 2, false),
+        _ => (1, 1, false),
+    };
+
+    /// <summary>
+    /// Back slot physically behind front cell p once the sheet is turned: a horizontal (book) flip
+    /// mirrors the column, a vertical (notepad) flip mirrors the row. Back slots follow the ppf
+    /// front slots.
+    /// </summary>
+    private static int SlotRetroDietroFronte(int ppf, int p, bool ribaltamentoVerticale)
+    {
+        var (cols, rows, _) = OttieniGrigliaPpf(ppf);
+        int riga = p / cols;
+        int colonna = p % cols;
+        return ribaltamentoVerticale
+            ? ppf + (rows - 1 - riga) * cols + colonna
+            : ppf + riga * cols + (cols - 1 - colonna);
+    }
+
+    /// <summary>
+    /// "Taglio &amp; Impila": every cut piece is a leaf of two consecutive pages, front cell p gets
+    /// page 2p and the back behind it page 2p+1 (ppf 2, book flip: 0,2,3,1). Single-sided sheets
+    /// take the pages in cell order.
+    /// </summary>
+    internal static List<int> GeneraOrdineSlotPredefinito(int ppf, bool fronteRetro, bool ribaltamentoVerticale)
+    {
+        if (!fronteRetro)
+            return Enumerable.Range(0, ppf).ToList();
+        var ordine = new List<int>(new int[ppf * 2]);
+        for (int p = 0; p < ppf; p++)
+        {
+            ordine[p] = 2 * p;
+            ordine[SlotRetroDietroFronte(ppf, p, ribaltamentoVerticale)] = 2 * p + 1;
+        }
+        return ordine;
+    }
+
+    /// <summary>
+    /// Fronts first, then backs: front cell p gets page p and the back behind it page ppf+p, so
+    /// each back mirrors its front (ppf 2, book flip: 0,1,3,2).
+    /// </summary>
+    internal static List<int> GeneraOrdineSlotRetroSpecchiato(int ppf, bool fronteRetro, bool ribaltamentoVerticale)
+    {
+        if (!fronteRetro)
+            return Enumerable.Range(0, ppf).ToList();
+        var ordine = new List<int>(new int[ppf * 2]);
+        for (int p = 0; p < ppf; p++)
+        {
+            ordine[p] = p;
+            ordine[SlotRetroDietroFronte(ppf, p, ribaltamentoVerticale)] = ppf + p;
+        }
+        return ordine;
+    }
+
+    private static List<RisoluzioneStampanteDto> RisoluzioniDefaultPdf() => new()
+    {
+        // 0 keeps the vector pages as they are; the print button shows it as "Originale".
+        new() { DpiX = 0, DpiY = 0, Etichetta = "Originale (vettoriale)" },
+        new() { DpiX = 150, DpiY = 150, Etichetta = "150 DPI (Bozza)" },
+        new() { DpiX = 300, DpiY = 300, Etichetta = "300 DPI (Standard)" },
+        new() { DpiX = 600, DpiY = 600, Etichetta = "600 DPI (Alta qualità)" },
+    };
+
+    private static List<CassettoStampanteDto> CassettiDefaultAuto() => new()
+    {
+        new() { Id = 0, Nome = "Automatico (Stampante)" },
+    };
+
+    private LayoutConfigDto CostruisciLayoutConfigDto() => new()
+    {
+        PaginePerFoglio = _paginePerFoglio,
+        FronteRetro = _fronteRetro,
+        FormatoCarta = _formatoCarta,
+        StampaCrociniTaglio = _stampaCrociniTaglio,
+        ModalitaOpuscolo = _modalitaOpuscolo,
+        OrdineSlot = new List<int>(_ordineSlot),
+        ModalitaScala = _modalitaScala,
+        MargineMm = _margineMm,
+        RibaltamentoVerticale = _ribaltamentoVerticale,
+        CassettoId = _cassettoId,
+        TipoCartaId = _tipoCartaId,
+    };
+
+    /// <summary>
+    /// Envelopes and the automatic single format take one page per sheet and no booklet;
+    /// envelopes are also single-sided. The slot order is rebuilt when the layout changed.
+    /// </summary>
+    private void ApplicaVincoliFormatoCartaLocale()
+    {
+        bool busta = IsFormatoBusta(_formatoCarta);
+        if (busta || IsFormatoSingoloAuto(_formatoCarta))
+        {
+            bool cambiato = _paginePerFoglio != 1 || _modalitaOpuscolo || (busta && _fronteRetro);
+            _paginePerFoglio = 1;
+            _modalitaOpuscolo = false;
+            if (busta)
+                _fronteRetro = false;
+            if (cambiato)
+                _ordineSlot = GeneraOrdineSlotPredefinito(_paginePerFoglio, _fronteRetro, _ribaltamentoVerticale);
+        }
+
+        AggiornaListaPaginePerFoglio();
+        AggiornaStatoTastoFronteRetro();
+        AggiornaBadgeImpaginazioneAvanzata();
+    }
+
+    private void AggiornaListaPaginePerFoglio()
+    {
+        var sincronizzazionePrecedente = _sincronizzazioneComboInCorso;
+        _sincronizzazioneComboInCorso = true;
+        try
+        {
+            // In booklet mode the 2-page entry reads "Opuscolo", and the choice is locked.
+            ComboPaginePerFoglio.ItemsSource = PpfOpzioni
+                .Select(p => _modalitaOpuscolo && p == 2 ? "Opuscolo (2 pag./foglio)" : $"{p} pag./foglio")
+                .ToList();
+            ComboPaginePerFoglio.SelectedIndex = Math.Max(0, Array.IndexOf(PpfOpzioni, _paginePerFoglio));
+            ComboPaginePerFoglio.IsEnabled = !_modalitaOpuscolo && !IsFormatoBusta(_formatoCarta) && !IsFormatoSingoloAuto(_formatoCarta);
+        }
+        finally
+        {
+            _sincronizzazioneComboInCorso = sincronizzazionePrecedente;
+        }
+    }
+
+    private void AggiornaStatoTastoFronteRetro()
+    {
+        bool busta = IsFormatoBusta(_formatoCarta);
+        // Booklet keeps duplex on, so the toggle is locked there like on envelopes and printers
+        // without duplex.
+        BtnFronteRetro.IsEnabled = _stampanteSupportaDuplex && !busta && !_modalitaOpuscolo;
+        BtnFronteRetro.Classes.Set("toggle-active", _fronteRetro);
+        ToolTip.SetTip(BtnFronteRetro, !_stampanteSupportaDuplex
+            ? "La stampante selezionata stampa solo fronte"
+            : busta
+                ? "Le buste si stampano solo fronte"
+                : _fronteRetro ? "Fronte/Retro attivo: clicca per stampare solo fronte" : "Solo fronte: clicca per attivare il Fronte/Retro");
+
+        var sincronizzazionePrecedente = _sincronizzazioneComboInCorso;
+        _sincronizzazioneComboInCorso = true;
+        try
+        {
+            // Index 0 is the long (book) edge, index 1 the short (notepad) edge.
+            ComboRibaltamento.SelectedIndex = _ribaltamentoVerticale ? 1 : 0;
+            ComboRibaltamento.IsEnabled = _fronteRetro && _stampanteSupportaDuplex && !busta && !_modalitaOpuscolo;
+        }
+        finally
+        {
+            _sincronizzazioneComboInCorso = sincronizzazionePrecedente;
+        }
+
+        AggiornaBarreRibaltamentoAnteprima();
     }
 }

@@ -507,4 +507,102 @@ public partial class MainWindow
             }
         }, DispatcherPriority.Loaded);
     }
+
+    // Layout measures shared by queue rows, gallery groups and their animations. A queue row is a
+    // 95 px card plus GroupPadX, the 105 px pitch of the drag and remove maths; GalleryThumbH is
+    // the height of a portrait A4 thumbnail 60.8 px wide (60.8 × √2).
+    private const double GroupPadX = 10;
+    private const double StackSidePad = 12;
+    private const double GroupInnerSpacing = 14;
+    private const double GalleryPanelSpacing = 16;
+    private const double GalleryThumbH = 86;
+    private const double BadgeColWidth = 48;
+    private const double GroupBorderStroke = 1.5;
+
+    private TranslateTransform _galleryKnobMagnetTx = new();
+    private ScaleTransform _galleryKnobScaleTx = new();
+    private TranslateTransform _queueKnobMagnetTx = new();
+    private ScaleTransform _queueKnobScaleTx = new();
+    private bool _draggingGallerySlider;
+    private bool _gallerySliderPendingDrag;
+    private double _gallerySliderPressX;
+    private bool _draggingQueueSlider;
+    private bool _queueSliderPendingDrag;
+    private double _queueSliderPressY;
+    private double _lastQueueScrollY;
+    private int _queueScrollAnimId;
+    private int _galleryScrollAnimId;
+    private int _galleryThumbGeneration;
+
+
+    /// <summary>
+    /// Gives a slider knob its hover transforms: a scale about its centre and a small magnet
+    /// shift toward the pointer, both eased over 120 ms.
+    /// </summary>
+    private static (TranslateTransform magnet, ScaleTransform scale) CreaKnobFormatoCarta(Border knob)
+    {
+        var durata = TimeSpan.FromMilliseconds(120);
+        var scale = new ScaleTransform(1, 1)
+        {
+            Transitions = new Transitions
+            {
+                new DoubleTransition { Property = ScaleTransform.ScaleXProperty, Duration = durata, Easing = new CubicEaseOut() },
+                new DoubleTransition { Property = ScaleTransform.ScaleYProperty, Duration = durata, Easing = new CubicEaseOut() }
+            }
+        };
+        var magnet = new TranslateTransform(0, 0)
+        {
+            Transitions = new Transitions
+            {
+                new DoubleTransition { Property = TranslateTransform.XProperty, Duration = durata, Easing = new CubicEaseOut() },
+                new DoubleTransition { Property = TranslateTransform.YProperty, Duration = durata, Easing = new CubicEaseOut() }
+            }
+        };
+        var gruppo = new TransformGroup();
+        gruppo.Children.Add(scale);
+        gruppo.Children.Add(magnet);
+        knob.RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative);
+        knob.RenderTransform = gruppo;
+        return (magnet, scale);
+    }
+
+    /// <summary>
+    /// The wheel over the gallery scrolls it sideways, one thumbnail per notch. A horizontal
+    /// delta (a touchpad, or Shift with the wheel) counts the same as a vertical one.
+    /// </summary>
+    private void GestisciWheelConModifier(PointerWheelEventArgs e)
+    {
+        var maxOffset = GalleryScrollViewer.Extent.Width - GalleryScrollViewer.Viewport.Width;
+        if (maxOffset <= 1d) return;
+
+        var delta = Math.Abs(e.Delta.X) > Math.Abs(e.Delta.Y) ? e.Delta.X : e.Delta.Y;
+        if (Math.Abs(delta) < 0.001) return;
+
+        var passo = CalcolaThumbW() + GalleryPanelSpacing;
+        var target = Math.Clamp(GalleryScrollViewer.Offset.X - delta * passo, 0, maxOffset);
+        AvviaScrollGalleriaMorbido(target, 220);
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Adds the queue index of every document shown on a face: its cells, or the left and right
+    /// halves when the core sent no cells.
+    /// </summary>
+    private static void RaccogliDocumentiFacciata(InfoFacciataDto info, HashSet<int> docs)
+    {
+        if (info.FileCelle is { Count: > 0 })
+        {
+            foreach (var cella in info.FileCelle)
+            {
+                if (cella is { } doc)
+                    docs.Add(doc);
+            }
+            return;
+        }
+
+        if (info.FileSinistra is { } sinistra)
+            docs.Add(sinistra);
+        if (info.FileDestra is { } destra)
+            docs.Add(destra);
+    }
 }
