@@ -985,18 +985,20 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// One flip zone on an edge of the sheet. The bar is coloured on the binding edge of the
-    /// current side (attivo) and neutral on the others; a neutral bar that can be used is a
-    /// button that moves the binding there.
+    /// current side (attivo) and neutral on the others. Top and bottom zones (orizzontale) stand
+    /// for the vertical (notepad) flip, left and right for the horizontal (book) flip; a zone of
+    /// the other flip is a button that switches to it.
     /// </summary>
     private void ApplicaVistaBarraRibaltamento(Border zona, Border barra, Control freccia, string lato, bool attivo, bool orizzontale, bool isRetro, bool puo, IBrush accento)
     {
         bool isDark = ActualThemeVariant == ThemeVariant.Dark;
-        IBrush neutro = new SolidColorBrush(isDark ? Color.FromArgb(90, 255, 255, 255) : Color.FromArgb(70, 0, 0, 0));
+        bool cambia = puo && orizzontale != _ribaltamentoVerticale;
         zona.IsVisible = true;
-        zona.IsEnabled = puo;
         zona.Opacity = puo ? 1.0 : 0.45;
-        zona.Cursor = puo && !attivo ? new Cursor(StandardCursorType.Hand) : Cursor.Default;
-        barra.Background = attivo ? accento : neutro;
+        zona.Cursor = cambia ? new Cursor(StandardCursorType.Hand) : Cursor.Default;
+        barra.Background = attivo
+            ? accento
+            : new SolidColorBrush(isDark ? Color.FromArgb(90, 255, 255, 255) : Color.FromArgb(70, 0, 0, 0));
         // The arrow marks the binding edge only.
         freccia.IsVisible = attivo;
         switch (freccia)
@@ -1010,28 +1012,31 @@ public partial class MainWindow : Window
         }
 
         string modo = orizzontale ? "blocco note ⇅" : "libro ⇄";
-        string lato2 = isRetro ? "retro" : "fronte";
         ToolTip.SetTip(zona, !puo
             ? "Ribaltamento non disponibile (opuscolo, busta o stampante senza fronte/retro)"
-            : attivo
-                ? $"Ribaltamento sul lato {lato} del {lato2} ({modo})"
-                : $"Ribalta sul lato {lato} ({modo})");
+            : cambia
+                ? $"Ribalta sul lato {lato} ({modo})"
+                : attivo
+                    ? $"Rilegatura sul lato {lato} del {(isRetro ? "retro" : "fronte")} ({modo})"
+                    : $"Ribaltamento {modo} attivo");
     }
 
     /// <summary>
     /// Wires a flip zone: a light tint on hover, and a click flips the sheet on that edge. Top and
-    /// bottom zones (orizzontale) flip on the short edge, left and right on the long edge.
+    /// bottom zones (orizzontale) set the vertical flip, left and right the horizontal one.
     /// </summary>
     private void ImpostaZonaFlipTestata(Border zona, bool orizzontale)
     {
-        zona.Background = Brushes.Transparent;
+        // A background keeps the whole zone hit-testable; hover tints it and exit restores it.
+        zona.Background ??= Brushes.Transparent;
+        var sfondo = zona.Background;
         zona.PointerEntered += (_, _) =>
         {
             zona.Background = new SolidColorBrush(ActualThemeVariant == ThemeVariant.Dark
                 ? Color.FromArgb(26, 255, 255, 255)
                 : Color.FromArgb(16, 0, 0, 0));
         };
-        zona.PointerExited += (_, _) => zona.Background = Brushes.Transparent;
+        zona.PointerExited += (_, _) => zona.Background = sfondo;
         zona.PointerPressed += async (_, e) =>
         {
             if (!e.GetCurrentPoint(zona).Properties.IsLeftButtonPressed) return;

@@ -520,7 +520,7 @@ public partial class MainWindow : Window
         _sincronizzazioneComboInCorso = true;
         try
         {
-            // Index 0 is the long (book) edge, index 1 the short (notepad) edge.
+            // Index 0 is the horizontal (book) flip, index 1 the vertical (notepad) flip.
             ComboRibaltamento.SelectedIndex = _ribaltamentoVerticale ? 1 : 0;
             ComboRibaltamento.IsEnabled = _fronteRetro && _stampanteSupportaDuplex && !busta && !_modalitaOpuscolo;
         }
