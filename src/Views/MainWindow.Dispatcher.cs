@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using WelnoZa.UI.Interop;
 using WelnoZa.Core;
 using WelnoZa.Core.Services;
 using WelnoZa.UI.ViewModels;
