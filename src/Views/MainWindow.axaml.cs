@@ -490,10 +490,8 @@ public partial class MainWindow : Window
         _sincronizzazioneComboInCorso = true;
         try
         {
-            // In booklet mode the 2-page entry reads "Opuscolo", and the choice is locked.
-            ComboPaginePerFoglio.ItemsSource = PpfOpzioni
-                .Select(p => _modalitaOpuscolo && p == 2 ? "Opuscolo (2 pag./foglio)" : $"{p} pag./foglio")
-                .ToList();
+            // The combo lists PpfOpzioni in order. Booklet, envelopes and the automatic single
+            // format fix the pages per sheet, so the choice is locked there.
             ComboPaginePerFoglio.SelectedIndex = Math.Max(0, Array.IndexOf(PpfOpzioni, _paginePerFoglio));
             ComboPaginePerFoglio.IsEnabled = !_modalitaOpuscolo && !IsFormatoBusta(_formatoCarta) && !IsFormatoSingoloAuto(_formatoCarta);
         }
