@@ -1,0 +1,139 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using WelnoZa.UI.Interop;
+using WelnoZa.UI.Views;
+using Xunit;
+
+namespace WelnoZa.Tests;
+
+public sealed class MainWindowLayoutTests
+{
+    /// <summary>A main window on factory settings, with a PDF of the given pages in its queue.</summary>
+    private static async Task<MainWindow> Apri(int pagine)
+    {
+        var mw = new MainWindow(new NativeCore());
+        mw.Show();
+        await mw.EseguiResetDiFabbricaAsync();
+        if (pagine > 0)
+        {
+            var pdf = TestPdf.Scrivi(Path.Combine(Path.GetTempPath(), $"wz-layout-{Guid.NewGuid():N}.pdf"), pagine);
+            var carica = typeof(MainWindow).GetMethod("CaricaPercorsiSupportatiAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            await (Task)carica.Invoke(mw, [new List<string> { pdf }, false])!;
+        }
+        // Any key skips the brand reveal that covers the window after it opens.
+        Attendi(300);
+        mw.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Attendi(50);
+        return mw;
+    }
+
+    // Timers and animation frames run only while the dispatcher loop runs.
+    private static void Attendi(int ms)
+    {
+        var fine = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < fine)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
+        }
+    }
+
+    private static Point Centro(MainWindow mw, Control c) =>
+        c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), mw)!.Value;
+
+    [AvaloniaFact]
+    public async Task FormatoBusta_UnaPaginaSoloFronteEComandiBloccati()
+    {
+        var mw = await Apri(0);
+        var formato = mw.FindControl<ComboBox>("ComboFormatoCarta")!;
+        formato.SelectedItem = formato.Items.OfType<string>().First(e => e.StartsWith("Busta"));
+
+        Assert.StartsWith("Busta", mw.FormatoCarta);
+        Assert.StartsWith(mw.FormatoCarta + " (", (string)formato.SelectedItem!);
+        var ppf = mw.FindControl<ComboBox>("ComboPaginePerFoglio")!;
+        Assert.Equal(0, ppf.SelectedIndex);
+        Assert.False(ppf.IsEnabled);
+        var fronteRetro = mw.FindControl<Button>("BtnFronteRetro")!;
+        Assert.False(fronteRetro.IsEnabled);
+        Assert.DoesNotContain("toggle-active", fronteRetro.Classes);
+        Assert.False(mw.FindControl<ComboBox>("ComboRibaltamento")!.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task BarraSuperiore_RibaltaABloccoNoteERimappaGliSlot()
+    {
+        var mw = await Apri(4);
+        var zona = mw.FindControl<Border>("FlipZoneTop")!;
+        Assert.True(zona.IsVisible);
+
+        mw.MouseDown(Centro(mw, zona), MouseButton.Left);
+        mw.MouseUp(Centro(mw, zona), MouseButton.Left);
+        Attendi(200);
+
+        Assert.Equal(1, mw.FindControl<ComboBox>("ComboRibaltamento")!.SelectedIndex);
+        Assert.True(mw.Settings.RibaltamentoVerticale);
+        Assert.Equal([0, 2, 1, 3], mw.Settings.OrdineSlot);
+        Assert.Same(mw.FindControl<Border>("FlipBarTop")!.Background, mw.FindControl<TextBlock>("FlipArrowTop")!.Foreground);
+    }
+
+    [AvaloniaFact]
+    public async Task PillolaZoom_TrascinoImpostaLoZoomEClickLoRiporta()
+    {
+        var mw = await Apri(2);
+        var pillola = mw.FindControl<Border>("PreviewZoomPillHost")!;
+        var testo = mw.FindControl<TextBlock>("TxtPreviewZoomPercent")!;
+        var centro = Centro(mw, pillola);
+
+        mw.MouseDown(centro, MouseButton.Left);
+        mw.MouseMove(centro - new Point(10, 0), RawInputModifiers.LeftMouseButton);
+        Attendi(250);
+        Assert.Contains("zoom-expanded", pillola.Classes);
+        Assert.Equal(164, pillola.Width);
+        mw.MouseMove(centro - new Point(40, 0), RawInputModifiers.LeftMouseButton);
+        string zoom = testo.Text!;
+        mw.MouseUp(centro - new Point(40, 0), MouseButton.Left);
+        Attendi(250);
+
+        Assert.DoesNotContain("zoom-expanded", pillola.Classes);
+        Assert.Equal(52, pillola.Width);
+        Assert.Equal(zoom, testo.Text);
+        Assert.NotEqual("100%", zoom);
+
+        mw.MouseDown(centro, MouseButton.Left);
+        mw.MouseUp(centro, MouseButton.Left);
+        Attendi(400);
+        Assert.Equal("100%", testo.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Galleria_RotellinaScorreDiLato()
+    {
+        var mw = await Apri(24);
+        var galleria = mw.FindControl<ScrollViewer>("GalleryScrollViewer")!;
+        Assert.Equal(0, galleria.Offset.X);
+
+        mw.MouseWheel(Centro(mw, galleria), new Vector(0, -1));
+        Attendi(400);
+
+        Assert.True(galleria.Offset.X > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task PresetOpuscolo_AttivaOpuscoloEBloccaPaginePerFoglioEFronteRetro()
+    {
+        var mw = await Apri(0);
+        await mw.ApplicaPresetAsync(mw.OttieniPresetOrdinati().Single(p => p.IsBuiltIn && p.ModalitaOpuscolo));
+
+        Assert.True(mw.ModalitaOpuscolo);
+        Assert.Equal(1, mw.FindControl<ComboBox>("ComboPaginePerFoglio")!.SelectedIndex);
+        Assert.False(mw.FindControl<ComboBox>("ComboPaginePerFoglio")!.IsEnabled);
+        var fronteRetro = mw.FindControl<Button>("BtnFronteRetro")!;
+        Assert.Contains("toggle-active", fronteRetro.Classes);
+        Assert.False(fronteRetro.IsEnabled);
+    }
+}
