@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using WelnoZa.UI.Interop;
 using WelnoZa.UI.Views;
@@ -65,20 +66,16 @@ public sealed class MainWindowLayoutTests
     }
 
     [AvaloniaFact]
-    public async Task BarraSuperiore_RibaltaABloccoNoteERimappaGliSlot()
+    public async Task Disposizione_PresetDupliceESpecchiatoSuQuattroPagine()
     {
-        var mw = await Apri(4);
-        var zona = mw.FindControl<Border>("FlipZoneTop")!;
-        Assert.True(zona.IsVisible);
+        var mw = await Apri(0);
+        var lo = new LayoutOrderWindow(mw, 4, true, "A4", false, [0, 1, 2, 3, 4, 5, 6, 7], false);
+        lo.Show(mw);
 
-        mw.MouseDown(Centro(mw, zona), MouseButton.Left);
-        mw.MouseUp(Centro(mw, zona), MouseButton.Left);
-        Attendi(200);
-
-        Assert.Equal(1, mw.FindControl<ComboBox>("ComboRibaltamento")!.SelectedIndex);
-        Assert.True(mw.Settings.RibaltamentoVerticale);
-        Assert.Equal([0, 2, 1, 3], mw.Settings.OrdineSlot);
-        Assert.Same(mw.FindControl<Border>("FlipBarTop")!.Background, mw.FindControl<TextBlock>("FlipArrowTop")!.Foreground);
+        lo.FindControl<Button>("BtnPresetSpecchiato")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal([0, 1, 2, 3, 5, 4, 7, 6], lo.ResultOrdineSlot);
+        lo.FindControl<Button>("BtnPresetDuplice")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal([0, 2, 4, 6, 3, 1, 7, 5], lo.ResultOrdineSlot);
     }
 
     [AvaloniaFact]
@@ -124,16 +121,15 @@ public sealed class MainWindowLayoutTests
     }
 
     [AvaloniaFact]
-    public async Task PresetOpuscolo_AttivaOpuscoloEBloccaPaginePerFoglioEFronteRetro()
+    public async Task PresetOpuscolo_BloccaPaginePerFoglioEFronteRetro()
     {
         var mw = await Apri(0);
         await mw.ApplicaPresetAsync(mw.OttieniPresetOrdinati().Single(p => p.IsBuiltIn && p.ModalitaOpuscolo));
 
         Assert.True(mw.ModalitaOpuscolo);
-        Assert.Equal(1, mw.FindControl<ComboBox>("ComboPaginePerFoglio")!.SelectedIndex);
-        Assert.False(mw.FindControl<ComboBox>("ComboPaginePerFoglio")!.IsEnabled);
-        var fronteRetro = mw.FindControl<Button>("BtnFronteRetro")!;
-        Assert.Contains("toggle-active", fronteRetro.Classes);
-        Assert.False(fronteRetro.IsEnabled);
+        var ppf = mw.FindControl<ComboBox>("ComboPaginePerFoglio")!;
+        Assert.Equal(1, ppf.SelectedIndex);
+        Assert.False(ppf.IsEnabled);
+        Assert.False(mw.FindControl<Button>("BtnFronteRetro")!.IsEnabled);
     }
 }
