@@ -60,17 +60,20 @@ json stampante_json(const cups_dest_t& d) {
     const int flag = tipo ? atoi(tipo) : 0;
     std::string nome = d.name;
     for (char& c : nome) c = (char)toupper((unsigned char)c);
+    // A virtual PDF printer is exported by the core: every face and format can be written, duplex included
+    // (an empty formatiCarta means all formats to the UI).
+    const bool virtuale = nome.find("PDF") != std::string::npos;
     json j = {{"nome", d.name},
-              {"isVirtualPdf", nome.find("PDF") != std::string::npos},
+              {"isVirtualPdf", virtuale},
               {"supportaColore", (flag & CUPS_PRINTER_COLOR) != 0},
-              {"supportaFronteRetro", (flag & CUPS_PRINTER_DUPLEX) != 0},
+              {"supportaFronteRetro", virtuale || (flag & CUPS_PRINTER_DUPLEX) != 0},
               {"formatiCarta", json::array()},
               {"risoluzioni", json::array()},
               {"cassetti", json::array()},
               {"tipiCarta", json::array()}};
     Ppd ppd(d.name);
     for (auto& f : FORMATI)
-        if (ppd.pagina(f.w, f.h)) j["formatiCarta"].push_back(f.nome);
+        if (!virtuale && ppd.pagina(f.w, f.h)) j["formatiCarta"].push_back(f.nome);
     for (ppd_choice_t* c : ppd.scelte("Resolution")) {  // "600dpi", "600x1200dpi"
         int x, y, n = sscanf(c->choice, "%dx%d", &x, &y);
         if (n >= 1) j["risoluzioni"].push_back({{"dpiX", x}, {"dpiY", n == 2 ? y : x}, {"etichetta", c->text}});
