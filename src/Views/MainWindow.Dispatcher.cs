@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using WelnoZa.UI.Interop;
 using WelnoZa.Core;
 using WelnoZa.Core.Services;
 using WelnoZa.UI.ViewModels;
@@ -565,4 +566,8 @@ public partial class MainWindow
             RootGrid.Bounds.Width * 0.5,
             RootGrid.Bounds.Height * 0.5);
     }
+
+    private bool _caricamentoAttivo;
+    private bool _stampaFisicaInInvio;
+    private bool _stampaFeedbackTemporaneo;
 }
