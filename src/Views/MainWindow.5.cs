@@ -14,6 +14,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
+using WelnoZa.UI.Interop;
 
 
 namespace WelnoZa.UI.Views;
