@@ -29,14 +29,13 @@ public sealed class ConversionTests : IDisposable
         return path;
     }
 
-    // An opaque red image of w x h pixels with 96 DPI.
+    // An opaque red image of w x h pixels, without DPI (so 96).
     private static string Png(string path, int w, int h)
     {
-        var bmp = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96), PixelFormat.Rgba8888, AlphaFormat.Unpremul);
-        using (var fb = bmp.Lock())
-            for (int i = 0; i < w * h; i++)
-                System.Runtime.InteropServices.Marshal.WriteInt32(fb.Address + (i / w) * fb.RowBytes + (i % w) * 4, unchecked((int)0xFF0000FF));
-        bmp.Save(path, new PngBitmapEncoderOptions());
+        using var bmp = new SkiaSharp.SKBitmap(w, h);
+        bmp.Erase(SkiaSharp.SKColors.Red);
+        using (var file = File.Create(path))
+            bmp.Encode(file, SkiaSharp.SKEncodedImageFormat.Png, 100);
         return path;
     }
 
