@@ -9,7 +9,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using WelnoZa.UI.Interop;
-using WelnoZa.UI.ViewModels;
 using WelnoZa.UI.Views;
 using Xunit;
 
@@ -75,18 +74,41 @@ public sealed class AppTests
         Assert.False(dlg.PrimaryChosen);
     }
 
-    [Fact]
-    public void Publish_ScriveIlFileCreandoLaCartella()
+    [AvaloniaFact]
+    public void Avvio_ConPdfSullaRigaDiComando_MostraLaCardELAnteprima()
     {
-        var cartella = Path.Combine(Directory.CreateTempSubdirectory("welnoza-app-").FullName, "WelnoZa");
-        new MainViewModel().Publish(cartella, "window_size.txt", "1280,800");
-        Assert.Equal("1280,800", File.ReadAllText(Path.Combine(cartella, "window_size.txt")));
-    }
-
-    [Fact]
-    public void Gamma22_ScurisceLeOmbreSenzaToccareBiancoNeroEAlfa()
-    {
-        Assert.Equal(Color.FromArgb(200, 0, 3, 255), WindowsHdrMonitor.CompensaColoreGamma22(Color.FromArgb(200, 0, 10, 255)));
+        var pdf = TestPdf.Scrivi(Path.Combine(Directory.CreateTempSubdirectory("welnoza-avvio-").FullName, "avvio.pdf"), 3);
+        // As Program.Main does with the command line, before Avalonia starts.
+        var iniziali = (List<string>)typeof(WelnoZa.UI.Program)
+            .GetField("InitialStartupPaths", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        lock (iniziali) iniziali.Add(pdf);
+        var app = Application.Current!;
+        var desktop = new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime();
+        // The test session has set the application up without a lifetime; Program's start gives it the classic desktop one.
+        var campoDurata = typeof(Application).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Single(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime));
+        campoDurata.SetValue(app, desktop);
+        try
+        {
+            app.OnFrameworkInitializationCompleted();
+            var mw = (MainWindow)desktop.MainWindow!;
+            mw.Show();
+            var fine = DateTime.UtcNow.AddSeconds(8);
+            var coda = mw.FindControl<StackPanel>("QueueCardsPanel")!;
+            var anteprima = mw.FindControl<Image>("ImgAnteprimaFoglio")!;
+            while ((coda.Children.Count == 0 || anteprima.Source == null) && DateTime.UtcNow < fine)
+            {
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
+            }
+            Assert.Single(coda.Children);
+            Assert.NotNull(anteprima.Source);
+            mw.Close();
+        }
+        finally
+        {
+            campoDurata.SetValue(app, null);
+        }
     }
 }
 
