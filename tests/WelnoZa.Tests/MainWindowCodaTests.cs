@@ -87,7 +87,10 @@ public sealed class MainWindowCodaTests
     {
         var (mw, core) = Apri(3);
         var box = Copie(mw, 0);
-        var centro = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), mw)!.Value;
+        Point Centro() => box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), mw)!.Value;
+        // The card slides in as the window opens: the box is pointed at once it stands still.
+        Point centro = default;
+        Attendi(() => { var prima = centro; centro = Centro(); return prima == centro; });
         mw.MouseMove(centro);
         mw.MouseWheel(centro, new Vector(0, 1));
         Attendi(() => core.GetState().Coda[0].Copie == 2);

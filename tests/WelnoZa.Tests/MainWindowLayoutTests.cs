@@ -101,6 +101,10 @@ public sealed class MainWindowLayoutTests
         Assert.Equal(zoom, testo.Text);
         Assert.NotEqual("100%", zoom);
 
+        // The pointer comes back onto the pill first: the frames its hover starts would otherwise
+        // fall between press and release and make the click a hold.
+        mw.MouseMove(centro);
+        Attendi(250);
         mw.MouseDown(centro, MouseButton.Left);
         mw.MouseUp(centro, MouseButton.Left);
         Attendi(400);
