@@ -93,14 +93,9 @@ public sealed class AppTests
             app.OnFrameworkInitializationCompleted();
             var mw = (MainWindow)desktop.MainWindow!;
             mw.Show();
-            var fine = DateTime.UtcNow.AddSeconds(8);
             var coda = mw.FindControl<StackPanel>("QueueCardsPanel")!;
             var anteprima = mw.FindControl<Image>("ImgAnteprimaFoglio")!;
-            while ((coda.Children.Count == 0 || anteprima.Source == null) && DateTime.UtcNow < fine)
-            {
-                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
-            }
+            Ciclo.Attendi(() => coda.Children.Count > 0 && anteprima.Source != null, 8000);
             Assert.Single(coda.Children);
             Assert.NotNull(anteprima.Source);
             mw.Close();

@@ -23,19 +23,8 @@ public sealed class MainWindowCodaTests
         core.AddFiles(pagine.Select((n, i) => TestPdf.Scrivi(Path.Combine(dir, $"doc{i}.pdf"), n)).ToList(), 2);
         var mw = new MainWindow(core);
         mw.Show();
-        Attendi(() => false, 100);
+        Ciclo.Attendi(() => false, 100);
         return (mw, core);
-    }
-
-    // Syncs run on worker threads and animations on the render timer: both need the loop to run.
-    private static void Attendi(Func<bool> condizione, int ms = 4000)
-    {
-        var fine = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!condizione() && DateTime.UtcNow < fine)
-        {
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
-        }
     }
 
     private static Control Riga(MainWindow mw, int i) => (Control)mw.FindControl<StackPanel>("QueueCardsPanel")!.Children[i];
@@ -52,14 +41,14 @@ public sealed class MainWindowCodaTests
     {
         var (mw, core) = Apri(1, 2);
         Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
-        Attendi(() => core.GetState().Coda.Count == 1);
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 1);
         Assert.True(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
         Assert.Equal("Rimosso \"doc0.pdf\"", mw.FindControl<TextBlock>("TxtUndoToastMessage")!.Text);
 
         var annulla = mw.FindControl<Button>("BtnUndoToastAction")!;
         Assert.True(annulla.IsVisible);
         annulla.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Attendi(() => core.GetState().Coda.Count == 2);
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 2);
         Assert.Equal(["doc0.pdf", "doc1.pdf"], core.GetState().Coda.Select(c => c.Nome));
         Assert.False(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
     }
@@ -72,7 +61,7 @@ public sealed class MainWindowCodaTests
         box.Focus();
         box.Text = "4";
         mw.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        Attendi(() => core.GetState().Coda[0].Copie == 4);
+        Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 4);
         Assert.Equal(4, core.GetState().Coda[0].Copie);
 
         box = Copie(mw, 0);
@@ -90,15 +79,15 @@ public sealed class MainWindowCodaTests
         Point Centro() => box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), mw)!.Value;
         // The card slides in as the window opens: the box is pointed at once it stands still.
         Point centro = default;
-        Attendi(() => { var prima = centro; centro = Centro(); return prima == centro; });
+        Ciclo.Attendi(() => { var prima = centro; centro = Centro(); return prima == centro; });
         mw.MouseMove(centro);
         mw.MouseWheel(centro, new Vector(0, 1));
-        Attendi(() => core.GetState().Coda[0].Copie == 2);
+        Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 2);
         Assert.Equal(2, core.GetState().Coda[0].Copie);
 
         mw.FindControl<Canvas>("CopiesDrawerCanvas")!.Children.OfType<Button>().Single(b => (string?)b.Content == "−")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Attendi(() => core.GetState().Coda[0].Copie == 1);
+        Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 1);
         Assert.Equal(1, core.GetState().Coda[0].Copie);
     }
 
@@ -107,13 +96,13 @@ public sealed class MainWindowCodaTests
     {
         var (mw, core) = Apri(1, 1);
         Clicca(Riga(mw, 1), "Unisci al documento precedente");
-        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+        Ciclo.Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
 
         mw.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
-        Attendi(() => !core.GetState().Coda[1].UnisciAlPrecedente);
+        Ciclo.Attendi(() => !core.GetState().Coda[1].UnisciAlPrecedente);
         Assert.False(core.GetState().Coda[1].UnisciAlPrecedente);
         mw.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
-        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+        Ciclo.Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
         Assert.True(core.GetState().Coda[1].UnisciAlPrecedente);
     }
 
@@ -122,10 +111,10 @@ public sealed class MainWindowCodaTests
     {
         var (mw, core) = Apri(1, 1);
         Clicca(Riga(mw, 1), "Unisci al documento precedente");
-        Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
+        Ciclo.Attendi(() => core.GetState().Coda[1].UnisciAlPrecedente);
 
         Clicca(Riga(mw, 0), "Lucchetto aperto");
-        Attendi(() => core.GetState().Coda[0].BloccaFineFoglio);
+        Ciclo.Attendi(() => core.GetState().Coda[0].BloccaFineFoglio);
         Assert.True(core.GetState().Coda[0].BloccaFineFoglio);
         Assert.False(core.GetState().Coda[1].UnisciAlPrecedente);
     }
@@ -135,7 +124,7 @@ public sealed class MainWindowCodaTests
     {
         var (mw, core) = Apri(1, 1);
         Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
-        Attendi(() => core.GetState().Coda.Count == 1);
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 1);
         Assert.Equal(1, mw.ApplicaPuliziaRamCestino(true));
         Assert.Equal(0, mw.ApplicaPuliziaRamCestino(true));
     }

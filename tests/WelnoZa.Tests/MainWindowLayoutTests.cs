@@ -27,21 +27,10 @@ public sealed class MainWindowLayoutTests
             await (Task)carica.Invoke(mw, [new List<string> { pdf }, false])!;
         }
         // Any key skips the brand reveal that covers the window after it opens.
-        Attendi(300);
+        Ciclo.Attendi(300);
         mw.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-        Attendi(50);
+        Ciclo.Attendi(50);
         return mw;
-    }
-
-    // Timers and animation frames run only while the dispatcher loop runs.
-    private static void Attendi(int ms)
-    {
-        var fine = DateTime.UtcNow.AddMilliseconds(ms);
-        while (DateTime.UtcNow < fine)
-        {
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
-        }
     }
 
     private static Point Centro(MainWindow mw, Control c) =>
@@ -88,13 +77,13 @@ public sealed class MainWindowLayoutTests
 
         mw.MouseDown(centro, MouseButton.Left);
         mw.MouseMove(centro - new Point(10, 0), RawInputModifiers.LeftMouseButton);
-        Attendi(250);
+        Ciclo.Attendi(250);
         Assert.Contains("zoom-expanded", pillola.Classes);
         Assert.Equal(164, pillola.Width);
         mw.MouseMove(centro - new Point(40, 0), RawInputModifiers.LeftMouseButton);
         string zoom = testo.Text!;
         mw.MouseUp(centro - new Point(40, 0), MouseButton.Left);
-        Attendi(250);
+        Ciclo.Attendi(250);
 
         Assert.DoesNotContain("zoom-expanded", pillola.Classes);
         Assert.Equal(52, pillola.Width);
@@ -104,10 +93,10 @@ public sealed class MainWindowLayoutTests
         // The pointer comes back onto the pill first: the frames its hover starts would otherwise
         // fall between press and release and make the click a hold.
         mw.MouseMove(centro);
-        Attendi(250);
+        Ciclo.Attendi(250);
         mw.MouseDown(centro, MouseButton.Left);
         mw.MouseUp(centro, MouseButton.Left);
-        Attendi(400);
+        Ciclo.Attendi(400);
         Assert.Equal("100%", testo.Text);
     }
 
@@ -119,7 +108,7 @@ public sealed class MainWindowLayoutTests
         Assert.Equal(0, galleria.Offset.X);
 
         mw.MouseWheel(Centro(mw, galleria), new Vector(0, -1));
-        Attendi(400);
+        Ciclo.Attendi(400);
 
         Assert.True(galleria.Offset.X > 0);
     }

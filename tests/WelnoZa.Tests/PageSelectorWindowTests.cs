@@ -20,19 +20,8 @@ public sealed class PageSelectorWindowTests
         owner.Show();
         var w = new PageSelectorWindow(owner, 0, item);
         w.Show(owner);
-        Attendi(50);
+        Ciclo.Attendi(50);
         return w;
-    }
-
-    // The hold timer and the landing frames run only while the dispatcher loop runs.
-    private static void Attendi(int ms)
-    {
-        var fine = DateTime.UtcNow.AddMilliseconds(ms);
-        while (DateTime.UtcNow < fine)
-        {
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
-        }
     }
 
     private static Control Slot(PageSelectorWindow w, int i) => (Control)w.FindControl<WrapPanel>("PageSelectorGridPanel")!.Children[i];
@@ -58,10 +47,10 @@ public sealed class PageSelectorWindowTests
         var w = Apri(item);
 
         w.MouseDown(Centro(w, 2), MouseButton.Left);
-        Attendi(300);
+        Ciclo.Attendi(300);
         w.MouseMove(Centro(w, 0), RawInputModifiers.LeftMouseButton);
         w.MouseUp(Centro(w, 0), MouseButton.Left);
-        Attendi(500);
+        Ciclo.Attendi(500);
         Premi(Slot(w, 0).GetVisualDescendants().OfType<Button>().First(b => (string?)ToolTip.GetTip(b) == "Ruota di 90° in senso orario"));
         Premi(w.FindControl<Button>("BtnInserisciPaginaBianca")!);
         Premi(w.FindControl<Button>("BtnConfermaPagine")!);

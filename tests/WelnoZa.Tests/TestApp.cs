@@ -10,3 +10,19 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<WelnoZa.UI.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
+
+public static class Ciclo
+{
+    // Syncs run on worker threads, timers and animations on the render timer: both need the loop to run.
+    public static void Attendi(Func<bool> condizione, int ms = 4000)
+    {
+        var fine = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!condizione() && DateTime.UtcNow < fine)
+        {
+            Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Avalonia.Threading.Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
+        }
+    }
+
+    public static void Attendi(int ms) => Attendi(() => false, ms);
+}
