@@ -26,10 +26,12 @@ public sealed class MainWindowLayoutTests
             var carica = typeof(MainWindow).GetMethod("CaricaPercorsiSupportatiAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
             await (Task)carica.Invoke(mw, [new List<string> { pdf }, false])!;
         }
-        // Any key skips the brand reveal that covers the window after it opens.
-        Ciclo.Attendi(300);
+        // The brand reveal covers an empty window shortly after it opens (a queue filled first
+        // keeps it away); any key skips it.
+        var velo = mw.FindControl<Control>("BrandRevealOverlay")!;
+        Ciclo.Attendi(() => pagine > 0 || velo.IsVisible);
         mw.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-        Ciclo.Attendi(50);
+        Ciclo.Attendi(() => !velo.IsVisible && mw.IsArrangeValid);
         return mw;
     }
 
@@ -77,13 +79,13 @@ public sealed class MainWindowLayoutTests
 
         mw.MouseDown(centro, MouseButton.Left);
         mw.MouseMove(centro - new Point(10, 0), RawInputModifiers.LeftMouseButton);
-        Ciclo.Attendi(250);
+        Ciclo.Attendi(() => pillola.Width == 164);
         Assert.Contains("zoom-expanded", pillola.Classes);
         Assert.Equal(164, pillola.Width);
         mw.MouseMove(centro - new Point(40, 0), RawInputModifiers.LeftMouseButton);
         string zoom = testo.Text!;
         mw.MouseUp(centro - new Point(40, 0), MouseButton.Left);
-        Ciclo.Attendi(250);
+        Ciclo.Attendi(() => pillola.Width == 52);
 
         Assert.DoesNotContain("zoom-expanded", pillola.Classes);
         Assert.Equal(52, pillola.Width);
@@ -93,10 +95,10 @@ public sealed class MainWindowLayoutTests
         // The pointer comes back onto the pill first: the frames its hover starts would otherwise
         // fall between press and release and make the click a hold.
         mw.MouseMove(centro);
-        Ciclo.Attendi(250);
+        Ciclo.Attendi(() => pillola.IsPointerOver);
         mw.MouseDown(centro, MouseButton.Left);
         mw.MouseUp(centro, MouseButton.Left);
-        Ciclo.Attendi(400);
+        Ciclo.Attendi(() => testo.Text == "100%");
         Assert.Equal("100%", testo.Text);
     }
 
@@ -108,7 +110,7 @@ public sealed class MainWindowLayoutTests
         Assert.Equal(0, galleria.Offset.X);
 
         mw.MouseWheel(Centro(mw, galleria), new Vector(0, -1));
-        Ciclo.Attendi(400);
+        Ciclo.Attendi(() => galleria.Offset.X > 0);
 
         Assert.True(galleria.Offset.X > 0);
     }

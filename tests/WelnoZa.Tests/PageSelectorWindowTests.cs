@@ -14,13 +14,26 @@ namespace WelnoZa.Tests;
 
 public sealed class PageSelectorWindowTests
 {
+    /// <summary>The selector on the first document of a queue holding a PDF of the item's pages.</summary>
     private static PageSelectorWindow Apri(CodaItemDto item)
     {
-        var owner = new MainWindow();
+        var core = new NativeCore();
+        core.AddFiles([TestPdf.Scrivi(Path.Combine(Directory.CreateTempSubdirectory("welnoza-pagine-").FullName, "doc.pdf"), item.NumPagine)], 2);
+        var owner = new MainWindow(core);
         owner.Show();
         var w = new PageSelectorWindow(owner, 0, item);
         w.Show(owner);
-        Ciclo.Attendi(50);
+        // The thumbnails load in the background and rebuild the grid: the pages are pointed at
+        // once every thumbnail shows and the slots stand still.
+        var griglia = w.FindControl<WrapPanel>("PageSelectorGridPanel")!;
+        Point[] posizioni = [];
+        Ciclo.Attendi(() =>
+        {
+            var prima = posizioni;
+            posizioni = griglia.Children.Select((_, i) => Centro(w, i)).ToArray();
+            return griglia.GetVisualDescendants().OfType<Image>().Count(i => i.Source != null) == item.NumPagine
+                && Slot(w, 0).Bounds.Width > 0 && posizioni.SequenceEqual(prima);
+        });
         return w;
     }
 
@@ -46,11 +59,13 @@ public sealed class PageSelectorWindowTests
         var item = new CodaItemDto { Nome = "doc.pdf", NumPagine = 4 };
         var w = Apri(item);
 
+        // A held press lifts the page into the drag overlay; after the release it lands there.
+        var sopra = w.FindControl<Canvas>("PageSelectorDragOverlayCanvas")!;
         w.MouseDown(Centro(w, 2), MouseButton.Left);
-        Ciclo.Attendi(300);
+        Ciclo.Attendi(() => sopra.IsVisible);
         w.MouseMove(Centro(w, 0), RawInputModifiers.LeftMouseButton);
         w.MouseUp(Centro(w, 0), MouseButton.Left);
-        Ciclo.Attendi(500);
+        Ciclo.Attendi(() => !sopra.IsVisible);
         Premi(Slot(w, 0).GetVisualDescendants().OfType<Button>().First(b => (string?)ToolTip.GetTip(b) == "Ruota di 90° in senso orario"));
         Premi(w.FindControl<Button>("BtnInserisciPaginaBianca")!);
         Premi(w.FindControl<Button>("BtnConfermaPagine")!);

@@ -14,7 +14,7 @@ public static class TestApp
 public static class Ciclo
 {
     // Syncs run on worker threads, timers and animations on the render timer: both need the loop to run.
-    public static void Attendi(Func<bool> condizione, int ms = 4000)
+    public static void Attendi(Func<bool> condizione, int ms = 10000)
     {
         var fine = DateTime.UtcNow.AddMilliseconds(ms);
         while (!condizione() && DateTime.UtcNow < fine)
@@ -23,6 +23,4 @@ public static class Ciclo
             Avalonia.Threading.Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
         }
     }
-
-    public static void Attendi(int ms) => Attendi(() => false, ms);
 }
