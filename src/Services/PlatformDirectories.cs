@@ -7,10 +7,11 @@ public static class PlatformDirectories
 {
     /// <summary>
     /// %APPDATA%\WelnoZa on Windows; $XDG_CONFIG_HOME/WelnoZa (or ~/.config/WelnoZa) elsewhere.
-    /// The directory is not created here.
+    /// The base folder is created when missing (a fresh account has no ~/.config yet); the WelnoZa
+    /// directory is not created here.
     /// </summary>
     public static string GetAppDataPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelnoZa");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelnoZa");
 
     public static string Combine(string a, string b) => Path.Combine(a, b);
 }

@@ -309,8 +309,8 @@ public partial class MainWindow
         _coda.Clear();
         _cardGiaAnimate.Clear();
         _prevCardLinkStates.Clear();
-        await ApplicaConfigImpaginazioneAsync();
         await SincronizzaCodaAsync(animaAggiunta: false);
+        await ApplicaConfigImpaginazioneAsync();
         SalvaImpostazioniSuDisco();
         AggiornaFinestraWelcome();
     }

@@ -23,7 +23,7 @@ public sealed class MainWindowCodaTests
         core.AddFiles(pagine.Select((n, i) => TestPdf.Scrivi(Path.Combine(dir, $"doc{i}.pdf"), n)).ToList(), 2);
         var mw = new MainWindow(core);
         mw.Show();
-        Ciclo.Attendi(() => false, 100);
+        Ciclo.Attendi(() => Riga(mw, pagine.Length - 1).Bounds.Height > 0);
         return (mw, core);
     }
 
@@ -63,6 +63,8 @@ public sealed class MainWindowCodaTests
         mw.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 4);
         Assert.Equal(4, core.GetState().Coda[0].Copie);
+        // Enter hands the keyboard back to the window, so its shortcuts work again.
+        Assert.False(box.IsFocused);
 
         box = Copie(mw, 0);
         box.Focus();

@@ -19,9 +19,9 @@ namespace WelnoZa.Tests;
 
 public sealed class SettingsWindowTests
 {
-    private static (MainWindow mw, SettingsWindow sw) Apri(int tab, Action<MainWindow>? prepara = null)
+    private static (MainWindow mw, SettingsWindow sw) Apri(int tab, Action<MainWindow>? prepara = null, NativeCore? core = null)
     {
-        var mw = new MainWindow(new NativeCore());
+        var mw = new MainWindow(core ?? new NativeCore());
         prepara?.Invoke(mw);
         mw.Show();
         var sw = new SettingsWindow(mw, initialTab: tab);
@@ -84,9 +84,11 @@ public sealed class SettingsWindowTests
     }
 
     [AvaloniaFact]
-    public void Reset_PrimoClickArmaEAnnullaDisarma()
+    public void Reset_PrimoClickArmaAnnullaDisarmaETenereConfermatoSvuotaLaCoda()
     {
-        var (_, sw) = Apri(3);
+        var core = new NativeCore();
+        core.AddFiles([TestPdf.Scrivi(Path.Combine(Directory.CreateTempSubdirectory("welnoza-reset-").FullName, "doc.pdf"), 2)], 2);
+        var (mw, sw) = Apri(3, core: core);
         var tasto = sw.FindControl<Border>("ResetAppHoldButton")!;
         tasto.BringIntoView();
         sw.UpdateLayout();
@@ -99,6 +101,18 @@ public sealed class SettingsWindowTests
         Click(sw, "BtnAnnullaResetApp");
         Assert.Equal(174, tasto.Width);
         Assert.False(sw.FindControl<Button>("BtnAnnullaResetApp")!.IsVisible);
+
+        // Armed again and held for 1.5 s, it asks; the confirmed reset empties the queue too.
+        sw.MouseDown(centro, MouseButton.Left);
+        sw.MouseUp(centro, MouseButton.Left);
+        sw.MouseDown(centro, MouseButton.Left);
+        // Opened here without the main window's modal path, the settings window leaves the main one as the dialog's owner.
+        Ciclo.Attendi(() => mw.OwnedWindows.OfType<AcrylicConfirmDialog>().Any());
+        sw.MouseUp(centro, MouseButton.Left);
+        mw.OwnedWindows.OfType<AcrylicConfirmDialog>().Single().KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Ciclo.Attendi(() => !sw.IsVisible);
+        Assert.Empty(core.GetState().Coda);
+        Assert.Empty(mw.FindControl<StackPanel>("QueueCardsPanel")!.Children);
     }
 
     [AvaloniaFact]
