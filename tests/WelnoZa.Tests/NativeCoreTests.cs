@@ -188,7 +188,7 @@ public sealed class NativeCoreTests : IDisposable
 
     // The printer tests need the CUPS queues of stubs/start_printers.sh.
     [Fact]
-    public void Stampanti_CodeCupsConPredefinitaEPdfVirtuale()
+    public void Stampanti_CodeCupsConPredefinitaPdfVirtualeEFronteRetro()
     {
         var p = _core.GetPrinters();
 
@@ -197,6 +197,10 @@ public sealed class NativeCoreTests : IDisposable
         Assert.Equal(p.Dettagli.Select(d => d.Nome), p.Stampanti);
         Assert.Contains("A4", office.FormatiCarta);
         Assert.Contains(office.Risoluzioni, r => r.DpiX == 300);
+        var duplex = p.Dettagli.Single(d => d.Nome == "Office_Duplex");
+        Assert.Equal((false, true), (office.SupportaFronteRetro, duplex.SupportaFronteRetro));
+        Assert.Equal(["Automatic", "Tray 1", "Tray 2"], duplex.Cassetti.Select(c => c.Nome));
+        Assert.Equal(["Automatic", "Plain Paper", "Heavy Paper"], duplex.TipiCarta.Select(t => t.Nome));
     }
 
     [Fact]
