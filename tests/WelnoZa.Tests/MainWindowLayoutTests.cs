@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using WelnoZa.UI.Interop;
 using WelnoZa.UI.Views;
 using Xunit;
@@ -124,5 +125,48 @@ public sealed class MainWindowLayoutTests
         Assert.Equal(1, ppf.SelectedIndex);
         Assert.False(ppf.IsEnabled);
         Assert.False(mw.FindControl<Button>("BtnFronteRetro")!.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public void Tour_DalBenvenutoAccodaLaDemoEChiudendoLaToglie()
+    {
+        var core = new NativeCore();
+        var mw = new MainWindow(core);
+        mw.Show();
+        mw.FindControl<Button>("BtnWelcomeTour")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var tour = mw.FindControl<Grid>("TourOverlay")!;
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 2 && tour.IsVisible, 8000);
+        Assert.Equal(["Brochure_A5_Demo.pdf", "Listino_Prezzi_Demo.pdf"], core.GetState().Coda.Select(c => c.Nome));
+        Assert.False(mw.FindControl<Grid>("WelcomeOverlay")!.IsVisible);
+
+        mw.FindControl<Button>("BtnTourChiudi")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 0 && mw.FindControl<Grid>("WelcomeOverlay")!.IsVisible);
+        Assert.Empty(core.GetState().Coda);
+        Assert.False(tour.IsVisible);
+        Assert.True(mw.FindControl<Grid>("WelcomeOverlay")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Chiusura_ConDocumentiNonStampatiChiedeERestaTieneAperto()
+    {
+        var mw = await Apri(1);
+        mw.Settings.ConfirmCloseWithQueue = true;
+        bool chiusa = false;
+        mw.Closed += (_, _) => chiusa = true;
+        mw.Close();
+        Ciclo.Attendi(() => mw.OwnedWindows.OfType<AcrylicConfirmDialog>().Any());
+        var dlg = mw.OwnedWindows.OfType<AcrylicConfirmDialog>().Single();
+        Assert.Equal("Chiudere WelnoZa?", dlg.Title);
+
+        dlg.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Resta")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var oscurato = mw.FindControl<Border>("ModalDimOverlay")!;
+        Ciclo.Attendi(() => !dlg.IsVisible && !oscurato.IsVisible);
+        Assert.False(dlg.IsVisible);
+        Assert.False(oscurato.IsVisible);
+        Assert.False(chiusa);
+        Assert.True(mw.IsVisible);
+        // The window stays open for the rest of the run: a later save must not keep the setting on.
+        mw.Settings.ConfirmCloseWithQueue = false;
     }
 }

@@ -161,4 +161,44 @@ public sealed class SettingsWindowTests
         string? appunti = await TopLevel.GetTopLevel(sw)!.Clipboard!.TryGetTextAsync();
         Assert.Contains("Si blocca", appunti);
     }
+
+    /// <summary>A server on 127.0.0.1 that answers every GET with the given JSON until disposed.</summary>
+    private static HttpListener ServerManifest(string json, out string url)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        http.Start();
+        // Every GET is answered: the window's own silent check may ask too.
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
+                ctx.Response.Close();
+            }
+        });
+        url = $"http://127.0.0.1:{porta}/version.json";
+        return http;
+    }
+
+    [AvaloniaFact]
+    public void Aggiornamenti_ControlloManualeMostraLaVersioneNuovaAncheNelBadge()
+    {
+        using var server = ServerManifest("""{ "version": "v99.1.0", "releaseDate": "2031-01-15", "notes": "Nuovi preset" }""", out string url);
+        var (mw, sw) = Apri(4, m => m.Settings.UpdateManifestUrl = url);
+        var badge = mw.FindControl<Button>("BtnAggiornamentoDisponibile")!;
+        Assert.False(badge.IsVisible);
+        Click(sw, "BtnControllaAggiornamenti");
+        Ciclo.Attendi(() => Testo(sw, "TxtUpdateStato").StartsWith("Nuova"), 8000);
+
+        Assert.Equal("Nuova versione disponibile: v99.1.0 (2031-01-15)", Testo(sw, "TxtUpdateStato"));
+        Assert.Equal("Nuovi preset", Testo(sw, "TxtUpdateNote"));
+        Assert.True(badge.IsVisible);
+        Assert.Equal("↑ v99.1.0", mw.FindControl<TextBlock>("TxtBadgeAggiornamento")!.Text);
+    }
 }
