@@ -37,13 +37,7 @@ public sealed class SettingsWindowTests
     /// <summary>A server on 127.0.0.1 that answers one POST with the given status and returns its body.</summary>
     private static (string url, Task<string> corpo) ServerFeedback(HttpStatusCode stato)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{porta}/");
-        http.Start();
+        var http = Ascolta(out string indirizzo);
         var corpo = Task.Run(async () =>
         {
             var ctx = await http.GetContextAsync();
@@ -53,7 +47,20 @@ public sealed class SettingsWindowTests
             http.Stop();
             return testo;
         });
-        return ($"http://127.0.0.1:{porta}/api/feedback", corpo);
+        return (indirizzo + "api/feedback", corpo);
+    }
+
+    /// <summary>An HttpListener started on a free port of 127.0.0.1, and its address.</summary>
+    private static HttpListener Ascolta(out string indirizzo)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        indirizzo = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/";
+        l.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add(indirizzo);
+        http.Start();
+        return http;
     }
 
     private static async Task AttendiAsync(Func<bool> condizione)
@@ -179,13 +186,7 @@ public sealed class SettingsWindowTests
     /// <summary>A server on 127.0.0.1 that answers every GET with the given JSON until disposed.</summary>
     private static HttpListener ServerManifest(string json, out string url)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{porta}/");
-        http.Start();
+        var http = Ascolta(out string indirizzo);
         // Every GET is answered: the window's own silent check may ask too.
         _ = Task.Run(async () =>
         {
@@ -196,7 +197,7 @@ public sealed class SettingsWindowTests
                 ctx.Response.Close();
             }
         });
-        url = $"http://127.0.0.1:{porta}/version.json";
+        url = indirizzo + "version.json";
         return http;
     }
 
