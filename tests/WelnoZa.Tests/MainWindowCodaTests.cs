@@ -128,4 +128,61 @@ public sealed class MainWindowCodaTests
         Assert.Equal(1, mw.ApplicaPuliziaRamCestino(true));
         Assert.Equal(0, mw.ApplicaPuliziaRamCestino(true));
     }
+
+    // The card slides in as the window opens: its drag zone is pointed at once it stands still
+    // under the pointer.
+    private static Point ZonaTrascina(MainWindow mw, int i)
+    {
+        var zona = Riga(mw, i).GetVisualDescendants().OfType<Border>()
+            .First(b => ToolTip.GetTip(b) is string t && t.StartsWith("Trascina per riordinare"));
+        Point Centro() => zona.TranslatePoint(new Point(zona.Bounds.Width / 2, zona.Bounds.Height / 2), mw)!.Value;
+        Point centro = default;
+        Ciclo.Attendi(() => { var prima = centro; centro = Centro(); return prima == centro && mw.InputHitTest(centro) == zona; });
+        return centro;
+    }
+
+    [AvaloniaFact]
+    public void Trascina_RiordinaLaCodaEIFogliSeguono()
+    {
+        var (mw, core) = Apri(3, 1, 2);
+        // Counted over all sheets, so any layout the saved settings bring (booklet, 4-up) counts alike.
+        int PagineDelPrimo() => core.GetState().InfoFacciate.Sum(f => f.FileCelle.Count(c => c == 0));
+        Assert.Equal(3, PagineDelPrimo());
+        var da = ZonaTrascina(mw, 0);
+        mw.MouseDown(da, MouseButton.Left);
+        // Straight down: a sideways stroke would read as a fling that removes the card.
+        mw.MouseMove(da + new Point(0, 10), RawInputModifiers.LeftMouseButton);
+        Ciclo.Attendi(() => mw.FindControl<Canvas>("CardDragOverlayCanvas")!.IsVisible);
+        // Rows are 105 apart: 130 further down is past the middle of the next card.
+        mw.MouseMove(da + new Point(0, 130), RawInputModifiers.LeftMouseButton);
+        mw.MouseUp(da + new Point(0, 130), MouseButton.Left);
+
+        Ciclo.Attendi(() => core.GetState().Coda[0].Nome == "doc1.pdf");
+        Assert.Equal(["doc1.pdf", "doc0.pdf", "doc2.pdf"], core.GetState().Coda.Select(c => c.Nome));
+        // The sheets follow: the first document laid out is now the one-page one.
+        Assert.Equal(1, PagineDelPrimo());
+    }
+
+    [AvaloniaFact]
+    public void DuplicaInCoda_MenuDelTastoDestroMetteLaCopiaSottoLOriginale()
+    {
+        var (mw, core) = Apri(3, 1);
+        var zona = ZonaTrascina(mw, 0);
+        mw.MouseDown(zona, MouseButton.Right);
+        mw.MouseUp(zona, MouseButton.Right);
+        Button? Voce() => mw.GetVisualDescendants().OfType<Button>()
+            .SingleOrDefault(b => b.Content is TextBlock { Text: "⧉ Duplica in coda" });
+        Ciclo.Attendi(() => Voce() is not null);
+        Voce()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The core appends the copy at the end; the sync after it moves it under the original.
+        string[] attesi = ["doc0.pdf", "doc0.pdf", "doc1.pdf"];
+        IEnumerable<string?> Carte() => mw.FindControl<StackPanel>("QueueCardsPanel")!.Children
+            .Select(r => r.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text?.EndsWith(".pdf") == true)?.Text);
+        Ciclo.Attendi(() => core.GetState().Coda.Select(c => c.Nome).SequenceEqual(attesi) && Carte().SequenceEqual(attesi));
+        var coda = core.GetState().Coda;
+        Assert.Equal(attesi, coda.Select(c => c.Nome));
+        Assert.Equal([3, 3, 1], coda.Select(c => c.NumPagine));
+        Assert.Equal(attesi, Carte());
+    }
 }
