@@ -93,12 +93,7 @@ public sealed class MainWindowLayoutTests
         Assert.Equal(zoom, testo.Text);
         Assert.NotEqual("100%", zoom);
 
-        // The pointer comes back onto the pill first: the frames its hover starts would otherwise
-        // fall between press and release and make the click a hold.
-        mw.MouseMove(centro);
-        Ciclo.Attendi(() => pillola.IsPointerOver);
-        mw.MouseDown(centro, MouseButton.Left);
-        mw.MouseUp(centro, MouseButton.Left);
+        Ciclo.Clic(mw, centro);
         Ciclo.Attendi(() => testo.Text == "100%");
         Assert.Equal("100%", testo.Text);
     }

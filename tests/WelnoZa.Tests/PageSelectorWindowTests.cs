@@ -45,11 +45,8 @@ public sealed class PageSelectorWindowTests
         return s.TranslatePoint(new Point(s.Bounds.Width / 2, s.Bounds.Width / 2), w)!.Value;
     }
 
-    private static void Clicca(PageSelectorWindow w, int i, RawInputModifiers mod = RawInputModifiers.None)
-    {
-        w.MouseDown(Centro(w, i), MouseButton.Left, mod);
-        w.MouseUp(Centro(w, i), MouseButton.Left, mod);
-    }
+    private static void Clicca(PageSelectorWindow w, int i, RawInputModifiers mod = RawInputModifiers.None) =>
+        Ciclo.Clic(w, Centro(w, i), mod);
 
     private static void Premi(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

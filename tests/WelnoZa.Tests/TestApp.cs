@@ -1,4 +1,7 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(WelnoZa.Tests.TestApp))]
@@ -26,5 +29,19 @@ public static class Ciclo
             Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             Avalonia.Threading.Dispatcher.UIThread.MainLoop(new CancellationTokenSource(15).Token);
         }
+    }
+
+    /// <summary>
+    /// A left click as a person makes it: press and release with no frame drawn between them. The
+    /// headless helpers draw one after the press, and on a busy machine that frame can outlast the
+    /// delay after which a held press becomes a drag or a hold; so both go straight to the window.
+    /// </summary>
+    public static void Clic(TopLevel finestra, Point punto, RawInputModifiers mod = RawInputModifiers.None)
+    {
+        var impl = typeof(HeadlessWindowExtensions).GetMethod("GetImpl", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [finestra])!;
+        var tipo = impl.GetType().GetInterface("IHeadlessWindow")!;
+        foreach (var evento in new[] { "MouseDown", "MouseUp" })
+            tipo.GetMethod(evento)!.Invoke(impl, [punto, MouseButton.Left, mod]);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
 }
