@@ -95,7 +95,7 @@ public sealed class AppTests
             mw.Show();
             var coda = mw.FindControl<StackPanel>("QueueCardsPanel")!;
             var anteprima = mw.FindControl<Image>("ImgAnteprimaFoglio")!;
-            Ciclo.Attendi(() => coda.Children.Count > 0 && anteprima.Source != null, 8000);
+            Ciclo.Attendi(() => coda.Children.Count > 0 && anteprima.Source != null);
             Assert.Single(coda.Children);
             Assert.NotNull(anteprima.Source);
             mw.Close();

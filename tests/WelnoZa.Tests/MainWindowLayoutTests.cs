@@ -132,7 +132,7 @@ public sealed class MainWindowLayoutTests
         mw.Show();
         mw.FindControl<Button>("BtnWelcomeTour")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var tour = mw.FindControl<Grid>("TourOverlay")!;
-        Ciclo.Attendi(() => core.GetState().Coda.Count == 2 && tour.IsVisible, 8000);
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 2 && tour.IsVisible);
         Assert.Equal(["Brochure_A5_Demo.pdf", "Listino_Prezzi_Demo.pdf"], core.GetState().Coda.Select(c => c.Nome));
         Assert.False(mw.FindControl<Grid>("WelcomeOverlay")!.IsVisible);
 

@@ -209,7 +209,7 @@ public sealed class SettingsWindowTests
         var badge = mw.FindControl<Button>("BtnAggiornamentoDisponibile")!;
         Assert.False(badge.IsVisible);
         Click(sw, "BtnControllaAggiornamenti");
-        Ciclo.Attendi(() => Testo(sw, "TxtUpdateStato").StartsWith("Nuova"), 8000);
+        Ciclo.Attendi(() => Testo(sw, "TxtUpdateStato").StartsWith("Nuova"));
 
         Assert.Equal("Nuova versione disponibile: v99.1.0 (2031-01-15)", Testo(sw, "TxtUpdateStato"));
         Assert.Equal("Nuovi preset", Testo(sw, "TxtUpdateNote"));
