@@ -80,7 +80,7 @@ public partial class App : Application
             mainWindowWrapper.SizeChanged += (_, _) =>
             {
                 var live = mainWindowWrapper.DataContext as WelnoZa.UI.ViewModels.MainViewModel;
-                live?.Publish(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_size.txt", $"{mainWindowWrapper.Width},{mainWindowWrapper.Height}");
+                live?.Publish(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_size.txt", $"{(int)Math.Round(mainWindowWrapper.Width)},{(int)Math.Round(mainWindowWrapper.Height)}");
             };
             
             // Persist window position through window events

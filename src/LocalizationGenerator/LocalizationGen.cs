@@ -110,16 +110,19 @@ public static partial class Program
                 try
                 {
                     var openTranslated = await File.ReadAllTextAsync(path);
-                    // If the file can't be read or isn't a JSON string dictionary, the error is
-                    // swallowed. The language then starts from an empty dictionary and the file is
-                    // rewritten with placeholders only.
+                    // If the file can't be read or isn't a JSON string dictionary, it is left as
+                    // it is, so none of its translations are lost.
                     var parsed = JsonSerializer.Deserialize(openTranslated, LocalizationJsonContext.Default.DictionaryStringString);
                     if (parsed != null)
                     {
                         foreach (var p in parsed) langDict[p.Key] = p.Value;
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[Generator Error] {lang}.json not updated, it could not be read: {ex.Message}");
+                    continue;
+                }
             }
 
             int addedCount = 0;

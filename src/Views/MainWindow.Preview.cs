@@ -64,6 +64,8 @@ public partial class MainWindow : Window
 
         if (_totaleFacciate <= 0)
         {
+            // A high-resolution render still running for the old sheets drops its result.
+            Interlocked.Increment(ref _previewGeneration);
             ImgAnteprimaFoglio.Source = null;
             PulisciTileZoomAnteprima();
             _currentPreviewBitmap?.Dispose();

@@ -944,6 +944,17 @@ public partial class MainWindow : Window
         {
             risultato = await Task.Run(lavoroBackground);
         }
+        catch
+        {
+            // A job that throws still stops the ticker, puts the progress UI back and ends the
+            // loading state, so later requests are not ignored; the caller reports the error.
+            await progressCts.CancelAsync();
+            try { await tickTask; } catch { }
+            if (inSchermataDrop) { WelcomeProgressPanel.IsVisible = false; WelcomeIdlePanel.IsVisible = true; }
+            else RipristinaBottoneStampa();
+            _caricamentoAttivo = false;
+            throw;
+        }
         finally
         {
             _coreLock.Release();
@@ -980,8 +991,6 @@ public partial class MainWindow : Window
             RipristinaBottoneStampa();
         }
 
-        // Set only on normal completion; if lavoroBackground throws, _caricamentoAttivo stays true
-        // and EseguiStampaOEsportaAsync keeps returning early.
         _caricamentoAttivo = false;
         return risultato;
     }
@@ -2516,7 +2525,8 @@ public partial class MainWindow : Window
             minusBtn.Click += (_, e) =>
             {
                 var listIdx = _coda.FindIndex(x => x.Id == targetItemId);
-                if (listIdx < 0) return;
+                // One copy is the least, as the box and the wheel keep it.
+                if (listIdx < 0 || _coda[listIdx].Copie <= 1) return;
                 RegistraStatoUndo(UndoCategory.Copies, $"{_coda[listIdx].Nome}: {_coda[listIdx].Copie}-1", false, _coda[listIdx].Id, listIdx);
                 _coda[listIdx].Copie--;
                 _drawerCopiesTextBox!.Text = _coda[listIdx].Copie.ToString();
@@ -3114,8 +3124,9 @@ public partial class MainWindow : Window
 
     internal async Task AvviaTourInterattivoAsync()
     {
-        // Re-entry guard: a running tour or an active load must not start a second tour.
-        if (_caricamentoAttivo || _tourAttivo) return;
+        // Re-entry guard: a running tour, a tour still loading its demo or an active load must
+        // not start a second tour.
+        if (_caricamentoAttivo || _tourAttivo || _tourInAvvio) return;
         
         SaltaBrandReveal();
         ChiudiDrawerCopie();
@@ -3124,7 +3135,9 @@ public partial class MainWindow : Window
         // mixed with samples.
         if (_coda.Count == 0)
         {
-            await CaricaDocumentiDemoTourAsync();
+            _tourInAvvio = true;
+            try { await CaricaDocumentiDemoTourAsync(); }
+            finally { _tourInAvvio = false; }
         }
         
         // Set after the demo load, so spotlight updates do not run against a queue still being
@@ -3291,7 +3304,9 @@ public partial class MainWindow : Window
             {
                 cardX = Math.Max(20, spotX - cardW - 18);
             }
-            cardY = Math.Clamp(spotY + (spotH - cardH) * 0.5, 48, height - cardH - 20);
+            // The upper bound never drops below 48, so a short window or a tall card cannot
+            // invert the clamp.
+            cardY = Math.Clamp(spotY + (spotH - cardH) * 0.5, 48, Math.Max(48, height - cardH - 20));
         }
 
         Canvas.SetLeft(TourCard, cardX);
@@ -3456,6 +3471,7 @@ public partial class MainWindow : Window
     }
 
     private bool _tourAttivo;
+    private bool _tourInAvvio;
     private int _tourStepIndex;
     private bool _isTourDemoQueue;
     private Rect _lastTourSpotlightRect;

@@ -16,6 +16,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
@@ -161,7 +162,7 @@ public partial class MainWindow : Window
 
     private void AbilitaAcrylicSuComboBox(ComboBox combo)
     {
-        ComboBoxItem? hookedPopup = null;
+        Popup? hookedPopup = null;
         Border? cachedPopupBorder = null;
 
         Border? RicercaBorderPopupDalTemplate()
@@ -171,8 +172,9 @@ public partial class MainWindow : Window
                 return null;
             }
 
-            var border = hookedPopup.GetVisualDescendants().OfType<Border>()
-                .Where(b => string.Equals(b.Name, "popupBorder", StringComparison.Ordinal))
+            // The popup's content is its logical child; it sits in the popup's own visual root.
+            var border = hookedPopup.GetLogicalDescendants().OfType<Border>()
+                .Where(b => string.Equals(b.Name, "PopupBorder", StringComparison.Ordinal))
                 .FirstOrDefault(visualEl => !IsInsideRootChrome(visualEl));
             return border;
         }
@@ -214,11 +216,11 @@ public partial class MainWindow : Window
             }
         }
 
-        combo.TemplateApplied += (_, _) =>
+        combo.TemplateApplied += (_, e) =>
         {
-            var popupEntry = combo.GetVisualDescendants().OfType<ComboBoxItem>()
-                .FirstOrDefault(i => string.Equals(i.Name, "PART_Popup", StringComparison.Ordinal)
-                    && !IsInsideRootChrome(i));
+            // The template's parts are looked up in its name scope: they are not yet in the
+            // visual tree when this event is raised.
+            var popupEntry = IsInsideRootChrome(combo) ? null : e.NameScope.Find<Popup>("PART_Popup");
 
             // A different popup entry invalidates the cached border before the new lookup.
             if (!ReferenceEquals(popupEntry, hookedPopup))

@@ -1185,6 +1185,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
         // Auto-scroll verticale durante marquee vicino ai bordi del viewport
         {
             double maxSc = Math.Max(0, PageSelectorScrollViewer.Extent.Height - PageSelectorScrollViewer.Viewport.Height);
+            double offsetPrima = PageSelectorScrollViewer.Offset.Y;
             // Auto-scroll only when there is more than one pixel to scroll. Each event moves by 10
             // px within a 26 px band at each edge, clamped to the range 0..maxSc.
             if (maxSc > 1.0)
@@ -1194,6 +1195,8 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
                 else if (curPos.Y > sBottom - 26 && PageSelectorScrollViewer.Offset.Y < maxSc)
                     PageSelectorScrollViewer.Offset = new Avalonia.Vector(0, Math.Min(maxSc, PageSelectorScrollViewer.Offset.Y + 10));
             }
+            // The anchor moves with the content, so the pages scrolled past stay in the marquee.
+            _psMarqueeStartPos = new Point(_psMarqueeStartPos.X, _psMarqueeStartPos.Y - (PageSelectorScrollViewer.Offset.Y - offsetPrima));
         }
 
         // The rectangle is clipped to the scroll viewport and never smaller than 1×1, so a flat
@@ -1203,6 +1206,8 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
         double mR = Math.Clamp(Math.Max(_psMarqueeStartPos.X, curPos.X), sLeft, sRight);
         double mB = Math.Clamp(Math.Max(_psMarqueeStartPos.Y, curPos.Y), sTop,  sBottom);
         var rect = new Rect(mL, mT, Math.Max(1, mR - mL), Math.Max(1, mB - mT));
+        // Pages are hit up to the anchor even when it has scrolled out of the viewport.
+        var rectSelezione = rect.Union(new Rect(_psMarqueeStartPos, new Size(1, 1)));
 
         if (_psMarqueeRect == null)
         {
@@ -1235,7 +1240,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
             var pos  = slot.TranslatePoint(new Point(0, 0), PageSelectorModal);
             if (!pos.HasValue) continue;
             var slotRect   = new Rect(pos.Value.X, pos.Value.Y, slot.Bounds.Width, slot.Bounds.Height);
-            bool intersect = rect.Intersects(slotRect);
+            bool intersect = rectSelezione.Intersects(slotRect);
             // Falls back to the live state if a page was added after the initial snapshot.
             bool initSel   = _psMarqueeInitialSel != null && i < _psMarqueeInitialSel.Length
                                  ? _psMarqueeInitialSel[i] : _vociSelettore[i].Selected;
@@ -1601,7 +1606,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
             if (dash >= 0)
             {
                 if (int.TryParse(t[..dash].Trim(), out var a) && int.TryParse(t[(dash + 1)..].Trim(), out var b))
-                    for (var i = a; i <= b; i++) { if (i >= 1 && i <= totale) indici.Add(i - 1); }
+                    for (var i = Math.Max(a, 1); i <= Math.Min(b, totale); i++) indici.Add(i - 1);
             }
             else
             {

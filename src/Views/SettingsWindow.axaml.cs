@@ -1250,18 +1250,20 @@ public partial class SettingsWindow : AcrylicModalWindow
             }
             else
             {
-                // On a non-success status the report goes to the clipboard as a fallback. The
-                // clipboard result is not checked, so the message claims a copy even if it failed.
-                ScriviTestoNegliAppuntiSistema(CostruisciTestoReportFeedback());
-                TxtFeedbackEsito.Text = $"Il server ha risposto {(int)response.StatusCode}. Report copiato negli appunti come backup.";
+                // On a non-success status the report goes to the clipboard as a fallback; the
+                // message says a copy was made only when the clipboard took it.
+                TxtFeedbackEsito.Text = ScriviTestoNegliAppuntiSistema(CostruisciTestoReportFeedback())
+                    ? $"Il server ha risposto {(int)response.StatusCode}. Report copiato negli appunti come backup."
+                    : $"Il server ha risposto {(int)response.StatusCode}. Usa 'Client Email' per inviare il report.";
             }
         }
         catch
         {
             // Any failure, including the 10-second client timeout, falls back to the clipboard in
             // the same way.
-            ScriviTestoNegliAppuntiSistema(CostruisciTestoReportFeedback());
-            TxtFeedbackEsito.Text = "Connessione non disponibile: il report è stato copiato negli appunti oppure puoi usare 'Client Email'.";
+            TxtFeedbackEsito.Text = ScriviTestoNegliAppuntiSistema(CostruisciTestoReportFeedback())
+                ? "Connessione non disponibile: il report è stato copiato negli appunti oppure puoi usare 'Client Email'."
+                : "Connessione non disponibile: usa 'Client Email' per inviare il report.";
         }
         finally
         {
@@ -1354,7 +1356,8 @@ public partial class SettingsWindow : AcrylicModalWindow
     {
         // Every part is percent-encoded so that newlines, ampersands and question marks in the
         // report cannot break the mailto query.
-        string to = Uri.EscapeDataString((_owner.Settings.FeedbackRecipientEmail ?? "support@product.example").Trim());
+        string? destinatario = _owner.Settings.FeedbackRecipientEmail;
+        string to = Uri.EscapeDataString(string.IsNullOrWhiteSpace(destinatario) ? "support@product.example" : destinatario.Trim());
         string subject = Uri.EscapeDataString("[WelnoZa v" + MainWindow.OttieniVersioneCorrenteApp() + "] " + _feedbackCategoria);
         string body = Uri.EscapeDataString(CostruisciTestoReportFeedback());
 

@@ -23,6 +23,9 @@ public sealed class LocalizationGeneratorTests
                 ["sep=;", "key;English", "print;Print", "cancel;Cancel", "print;Print now"]);
             var outDir = Directory.CreateDirectory(Path.Combine(root, "src", "WelnoZa.UI", "Services", "i18n")).FullName;
             File.WriteAllText(Path.Combine(outDir, "it.json"), "{\"cancel\":\"Annulla\"}");
+            // A file that does not parse keeps its translations: it is left as it is.
+            const string francese = "{\"cancel\":\"Annuler\",}";
+            File.WriteAllText(Path.Combine(outDir, "fr.json"), francese);
 
             var lavoro = Directory.CreateDirectory(Path.Combine(root, "src", "sub")).FullName;
             Directory.SetCurrentDirectory(lavoro);
@@ -34,6 +37,7 @@ public sealed class LocalizationGeneratorTests
             var it = Leggi("it.json");
             Assert.Equal("Annulla", it["cancel"]);
             Assert.Equal("[TODO: DE] Cancel", Leggi("de.json")["cancel"]);
+            Assert.Equal(francese, File.ReadAllText(Path.Combine(outDir, "fr.json")));
         }
         finally
         {

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -40,8 +41,13 @@ public sealed class MainWindowCodaTests
     public void Rimozione_ToastOffreAnnullaCheRiportaIlDocumento()
     {
         var (mw, core) = Apri(1, 2);
+        var rigaVecchia = Riga(mw, 1);
         Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
         Ciclo.Attendi(() => core.GetState().Coda.Count == 1);
+        // The link button of a card built for the longer queue does nothing.
+        Clicca(rigaVecchia, "Unisci al documento precedente");
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(core.GetState().Coda[0].UnisciAlPrecedente);
         Assert.True(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
         Assert.Equal("Rimosso \"doc0.pdf\"", mw.FindControl<TextBlock>("TxtUndoToastMessage")!.Text);
 
@@ -51,6 +57,20 @@ public sealed class MainWindowCodaTests
         Ciclo.Attendi(() => core.GetState().Coda.Count == 2);
         Assert.Equal(["doc0.pdf", "doc1.pdf"], core.GetState().Coda.Select(c => c.Nome));
         Assert.False(mw.FindControl<Popup>("UndoToastPopup")!.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task LavoroDelCoreCheFallisce_NonBloccaLeRichiesteSuccessive()
+    {
+        var (mw, core) = Apri(1);
+        var esegui = typeof(MainWindow).GetMethod("EseguiConCaricamentoAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .MakeGenericMethod(typeof(EsitoOperazioneDto));
+        Func<EsitoOperazioneDto> lavoro = () => throw new IOException("core");
+        await Assert.ThrowsAsync<IOException>(() => (Task<EsitoOperazioneDto>)esegui.Invoke(mw, [false, "Invio alla stampante", "Invio...", lavoro, null])!);
+
+        Clicca(Riga(mw, 0), "Rimuovi file dalla coda");
+        Ciclo.Attendi(() => core.GetState().Coda.Count == 0);
+        Assert.Empty(core.GetState().Coda);
     }
 
     [AvaloniaFact]
@@ -87,10 +107,16 @@ public sealed class MainWindowCodaTests
         Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 2);
         Assert.Equal(2, core.GetState().Coda[0].Copie);
 
-        mw.FindControl<Canvas>("CopiesDrawerCanvas")!.Children.OfType<Button>().Single(b => (string?)b.Content == "−")
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        void Cassetto(string segno) => mw.FindControl<Canvas>("CopiesDrawerCanvas")!.Children.OfType<Button>()
+            .Single(b => (string?)b.Content == segno).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Cassetto("−");
         Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 1);
         Assert.Equal(1, core.GetState().Coda[0].Copie);
+        // One copy is the least: minus stays there, so plus then gives two.
+        Cassetto("−");
+        Cassetto("+");
+        Ciclo.Attendi(() => core.GetState().Coda[0].Copie == 2);
+        Assert.Equal(2, core.GetState().Coda[0].Copie);
     }
 
     [AvaloniaFact]

@@ -103,6 +103,29 @@ public sealed class PageSelectorWindowTests
     }
 
     [AvaloniaFact]
+    public void Riquadro_ScorrendoVersoIlBassoTieneLePagineUsciteInAlto()
+    {
+        var item = new CodaItemDto { Nome = "doc.pdf", NumPagine = 40 };
+        var w = Apri(item);
+        var scorri = w.GetVisualDescendants().OfType<ScrollViewer>().Single(s => s.Name == "PageSelectorScrollViewer");
+        var primo = Slot(w, 0);
+        var margine = primo.TranslatePoint(new Point(-7, primo.Bounds.Height / 2), w)!.Value;
+        var fondo = scorri.TranslatePoint(new Point(scorri.Bounds.Width / 2, scorri.Bounds.Height - 10), w)!.Value;
+
+        // Held near the bottom edge, each move scrolls the grid until the first row has left the view.
+        w.MouseDown(margine, MouseButton.Left);
+        for (int i = 0; scorri.Offset.Y < primo.Bounds.Height + 40 && i < 200; i++)
+        {
+            w.MouseMove(new Point(fondo.X + i % 2, fondo.Y), RawInputModifiers.LeftMouseButton);
+            Ciclo.Attendi(() => w.IsArrangeValid);
+        }
+        w.MouseUp(new Point(fondo.X, fondo.Y), MouseButton.Left);
+        Premi(w.FindControl<Button>("BtnConfermaPagine")!);
+
+        Assert.StartsWith("1-", item.IntervalloPagine);
+    }
+
+    [AvaloniaFact]
     public void SoloPari_ContaLePosizioniNonIlNumeroDiPagina()
     {
         var item = new CodaItemDto { Nome = "doc.pdf", NumPagine = 4, SequenzaPagineCustom = [3, 2, 1, 0] };
