@@ -130,7 +130,7 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
         // is turned. Horizontal (book) flipping mirrors the column and keeps the row. Vertical
         // (notepad) flipping mirrors the row and keeps the column. For example, with cols = 2,
         // rows = 1 and a horizontal flip, front slot 0 maps to column 1, so the result is ppf + 1.
-        int slotToTargetNum(int slotPos)
+        int SlotOpposto(int slotPos)
         {
             bool isRetro = slotPos >= _paginePerFoglio;
             int localIdx = isRetro ? slotPos - _paginePerFoglio : slotPos;
@@ -177,7 +177,7 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
 
         // Draws the folded corner shown only on Zone 1 of each face. oppPageNum is already
         // 1-based.
-        Control CreaMiniatura(bool isRetroSheet, int oppPageNum)
+        Control CreaAngoloPiegato(bool isRetroSheet, int oppPageNum)
         {
             double cornerSize = _paginePerFoglio <= 2 ? 44.0 :
                                 _paginePerFoglio <= 4 ? 38.0 :
@@ -216,7 +216,7 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
             root.Children.Add(num);
 
             // The tooltip names a mirrored row for vertical flipping and a mirrored column for
-            // horizontal flipping, matching slotToTargetNum.
+            // horizontal flipping, matching SlotOpposto.
             string orient = _draftRibaltamentoVerticale ? "riga opposta" : "colonna opposta";
             ToolTip.SetTip(root, isRetroSheet
                 ? $"Angolo piegato: dietro a questa Zona 1 (sul FRONTE, {orient}) c'è la pagina {oppPageNum}"
@@ -269,7 +269,7 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
                 var accBase = _owner.OttieniColoreAccentoBase();
                 var borderColorFlat = isRetro ? Color.FromArgb(105, secBase.R, secBase.G, secBase.B) : Color.FromArgb(95, accBase.R, accBase.G, accBase.B);
                 var borderBrushFlat = new SolidColorBrush(borderColorFlat);
-                var cellBrush = isClickAssigned ? new SolidColorBrush(Color.FromArgb((byte)46, accBase.R, accBase.G, accBase.B)) : new SolidColorBrush(Color.FromRgb(244, 247, 252));
+                var cellBrush = isClickAssigned ? new SolidColorBrush(Color.FromArgb(46, accBase.R, accBase.G, accBase.B)) : new SolidColorBrush(Color.FromRgb(244, 247, 252));
 
                 var cellBorder = new Border
                 {
@@ -303,9 +303,9 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
 
                 if (_fronteRetro && p == 0)
                 {
-                    int oppSlotTarget = slotToTargetNum(localSlot);
+                    int oppSlotTarget = SlotOpposto(localSlot);
                     int opposizioneSequenza = (oppSlotTarget < _draftOrdineSlot.Count ? _draftOrdineSlot[oppSlotTarget] : oppSlotTarget) + 1;
-                    overlayStack.Children.Add(CreaMiniatura(isRetro, opposizioneSequenza));
+                    overlayStack.Children.Add(CreaAngoloPiegato(isRetro, opposizioneSequenza));
                 }
 
                 // Pannello cross-reference interattivo: quando il mouse passa sopra una pagina,
@@ -314,7 +314,7 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
                 {
                     // The opposite slot is captured once per cell. The hover handlers below reuse
                     // it, and it stays valid because any flip change rebuilds every cell.
-                    int oppSlotTarget = slotToTargetNum(localSlot);
+                    int oppSlotTarget = SlotOpposto(localSlot);
                     int opposizioneSequenza = (oppSlotTarget < _draftOrdineSlot.Count ? _draftOrdineSlot[oppSlotTarget] : oppSlotTarget) + 1;
 
                     var opposizioneBadge = new Border
@@ -486,19 +486,19 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
                 // With horizontal flipping the active edges are the right edge of the front and
                 // the left edge of the back. With vertical flipping they are the top of the front
                 // and the bottom of the back.
-                bool isVerticalActive = !_draftRibaltamentoVerticale && !isRetro;
-                bool isHorizontalActive = !_draftRibaltamentoVerticale && isRetro;
-                bool isVerticalActiveRetro = _draftRibaltamentoVerticale && !isRetro;
-                bool isHorizontalActiveRetro = _draftRibaltamentoVerticale && isRetro;
+                bool isRightEdgeActive = !_draftRibaltamentoVerticale && !isRetro;
+                bool isLeftEdgeActive = !_draftRibaltamentoVerticale && isRetro;
+                bool isTopEdgeActive = _draftRibaltamentoVerticale && !isRetro;
+                bool isBottomEdgeActive = _draftRibaltamentoVerticale && isRetro;
 
                 // Bordo Superiore (colonna centrale)
-                CreaFlipZone(0, 1, true, isVerticalActiveRetro, primaryFlipBrush, canSwitchFlip);
+                CreaFlipZone(0, 1, true, isTopEdgeActive, primaryFlipBrush, canSwitchFlip);
                 // Bordo Inferiore (colonna centrale)
-                CreaFlipZone(2, 1, true, isHorizontalActiveRetro, primaryFlipBrush, canSwitchFlip);
+                CreaFlipZone(2, 1, true, isBottomEdgeActive, primaryFlipBrush, canSwitchFlip);
                 // Bordo Sinistro (riga centrale)
-                CreaFlipZone(1, 0, false, isHorizontalActive, primaryFlipBrush, canSwitchFlip);
+                CreaFlipZone(1, 0, false, isLeftEdgeActive, primaryFlipBrush, canSwitchFlip);
                 // Bordo Destro (riga centrale)
-                CreaFlipZone(1, 2, false, isVerticalActive, primaryFlipBrush, canSwitchFlip);
+                CreaFlipZone(1, 2, false, isRightEdgeActive, primaryFlipBrush, canSwitchFlip);
 
                 // Builds one edge zone. Active zones only show their bar and tooltip. Inactive
                 // zones preview the bar on hover and switch the flip edge on a left click. In
@@ -665,11 +665,11 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
         AcrylicSurfaceBorder = SurfaceBorder;
         AttachHeaderDrag(LayoutHeaderGrid);
 
-        // Item3 is the landscape flag of the grid. Landscape grids get a wider, shorter window.
-        var gridAtti = MainWindow.OttieniGrigliaPpf(_paginePerFoglio);
+        // Landscape grids get a wider, shorter window.
+        var (_, _, isLandscape) = MainWindow.OttieniGrigliaPpf(_paginePerFoglio);
         // Dimensioni in base a fronte-retro e orientamento della griglia, limitate all'altezza della finestra principale.
-        double idealWidth = _fronteRetro ? (gridAtti.Item3 ? 860 : 790) : (gridAtti.Item3 ? 580 : 520);
-        double idealHeight = gridAtti.Item3 ? 535 : 655;
+        double idealWidth = _fronteRetro ? (isLandscape ? 860 : 790) : (isLandscape ? 580 : 520);
+        double idealHeight = isLandscape ? 535 : 655;
         // If the owner is taller than 420, the dialog is kept 40 px shorter than the owner, but
         // never below 500. Otherwise 720 is the cap. For example, an owner 600 high gives a cap of
         // 560, so Min(655, 560) = 560.
@@ -679,11 +679,8 @@ public partial class LayoutOrderWindow : AcrylicModalWindow
         Height = Math.Round(Math.Min(idealHeight, parentH));
 
         // Icona vettoriale del tasto "Applica", con il glifo "✓" come alternativa testuale.
-        {
-            var accentCol = _owner.OttieniColoreAccentoScuro();
-            IconApplicaDisposizioneHost.Content = _owner.CreaIconaAdattiva(
-                "conferma", 14, 14, accentCol, false, "✓", Array.Empty<string>());
-        }
+        IconApplicaDisposizioneHost.Content = _owner.CreaIconaAdattiva(
+            "conferma", 14, 14, _owner.OttieniColoreAccentoScuro(), false, "✓");
 
         // Titolo con pagine per foglio, formato e modalita' di stampa; il preset specchiato
         // ha senso solo in fronte-retro.

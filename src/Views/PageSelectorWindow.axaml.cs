@@ -53,10 +53,10 @@ public partial class PageSelectorWindow : AcrylicModalWindow
     private readonly List<(Point pos, long ms)> _psVelSamples = new();
     private readonly Stopwatch _psDragSw = new();
 
-    // ── Physics-based rest snapshots ─────────────────────────────────────
-    private readonly List<Point>  _psRestItemOrigins  = new(); // card.Container near-zeroed position
-    private readonly List<Point>  _psRestShellOrigins = new(); // card.PhysicsShell actual Canvas position
-    private readonly List<Size>   _psRestShellSizes   = new(); // PhysicsShell actual size
+    // ── Rest snapshots (taken at drag start) ─────────────────────────────
+    private readonly List<Point>  _psRestItemOrigins  = new(); // card.ItemPanel position in the grid panel
+    private readonly List<Point>  _psRestShellOrigins = new(); // card.PageShadowShell rest position in the grid panel
+    private readonly List<Size>   _psRestShellSizes   = new(); // PageShadowShell size (sides swapped for a quarter turn)
 
     // ── Slider drag ──────────────────────────────────────────────────────
     private bool   _draggingPageSelSlider;
@@ -74,7 +74,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow
     // ── Drag state ───────────────────────────────────────────────────────
     private bool    _psDragLanding;
     private Point   _psPressPos;
-    private Point   _psLastPointerPos; // last known pointer position, used as pivot for hold transforms
+    private Point   _psLastPointerPos; // last known pointer position, where the drag starts when the hold timer fires
     private IPointer?    _psDragPointer;
     private DispatcherTimer? _psHoldTimer;
     private Border?          _psFloatingPage;
@@ -336,8 +336,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow
 
     private async Task CaricaMiniatureInBackgroundAsync()
     {
-        int numPagine = _item.NumPagine;
-        var miniature = await _owner.CaricaMiniaturePagineDocumentoAsync(_idxCoda, numPagine);
+        var miniature = await _owner.CaricaMiniaturePagineDocumentoAsync(_idxCoda, _item.NumPagine);
 
         // La finestra è stata chiusa durante il caricamento: rilascia subito le bitmap.
         if (_windowClosed)

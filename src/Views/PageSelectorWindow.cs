@@ -517,9 +517,9 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
             double ph = bmp != null ? Math.Max(1.0, bmp.PixelSize.Height) : 841.89;
             // With a 90 or 270 degree turn, the visible aspect is the page's height over its
             // width, so the two sides are swapped for layout.
-            bool quarterCW = vp.RotationDeg == 90 || vp.RotationDeg == 270;
-            double aspectW = quarterCW ? ph : pw;
-            double aspectH = quarterCW ? pw : ph;
+            bool quarterTurn = vp.RotationDeg == 90 || vp.RotationDeg == 270;
+            double aspectW = quarterTurn ? ph : pw;
+            double aspectH = quarterTurn ? pw : ph;
             // The longer raw side is fitted to `maxLato`, which keeps the aspect. For example,
             // with a 600x800 bitmap and `maxLato` of 160, the scale is 0.2, giving a 120x160
             // sheet.
@@ -1032,7 +1032,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
         // reference point for the tilt.
         _psVelSamples.Add((pointerPos, 0L));
 
-        var card_ = _pageSelectorCards[slotIdx];
+        var draggedCard = _pageSelectorCards[slotIdx];
         var voce  = _vociSelettore[slotIdx];
         bool isBlank = voce.OrigPageIdx < 0;
         var thumb = (!isBlank && voce.OrigPageIdx < _miniatureSelettore.Count)
@@ -1050,7 +1050,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
 
         // The card is only hidden, not removed, so its slot keeps its place in the layout during
         // the drag.
-        card_.ItemPanel.Opacity = 0.0;
+        draggedCard.ItemPanel.Opacity = 0.0;
 
         PageSelectorDragOverlayCanvas.Children.Clear();
         PageSelectorDragOverlayCanvas.IsVisible = true;
@@ -1539,12 +1539,12 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
                     TaskCompletionSource<bool> tcs = new();
                     var ease = new CubicEaseOut();
                     TimeSpan? firstTs = null;
-                    topLevel.RequestAnimationFrame(function);
+                    topLevel.RequestAnimationFrame(OnLandingFrame);
                     // The reorder below only runs after the last frame completes, so the grid is
                     // rebuilt under a page that has already landed; _psDragLanding stays true
                     // until then and blocks further releases and re-entries.
                     await tcs.Task;
-                    void function(TimeSpan ts)
+                    void OnLandingFrame(TimeSpan ts)
                     {
                         firstTs ??= ts;
                         // Normalised progress over a fixed 0.28 s landing: at 0.14 s p is 0.5. The
@@ -1556,7 +1556,7 @@ public partial class PageSelectorWindow : AcrylicModalWindow {
                         Canvas.SetTop(_psFloatingPage, startY + (destY - startY) * k);
                         if (_psFloatingTilt != null) _psFloatingTilt.Angle = startAngle * (1d - k);
                         if (p >= 1d) tcs.TrySetResult(true);
-                        else topLevel.RequestAnimationFrame(function);
+                        else topLevel.RequestAnimationFrame(OnLandingFrame);
                     }
                 }
             }
