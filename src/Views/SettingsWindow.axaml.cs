@@ -136,7 +136,7 @@ public partial class SettingsWindow : AcrylicModalWindow
 
         InitializeComponent();
         AcrylicSurfaceBorder = SurfaceBorder;
-        AttachHeaderDrag(SettingsHeaderArea); // Usa il metodo riutilizzabile
+        AttachHeaderDrag(SettingsHeaderArea);
 
         SettingsSliderTrack.BoxShadow = VertTrackInsetShadow;
         (_settingsKnobMagnetTx, _settingsKnobScaleTx) = CreaTrasformazioniCalamitaPallino(SettingsSliderKnob);
@@ -150,7 +150,7 @@ public partial class SettingsWindow : AcrylicModalWindow
         TxtSettingsInfoPath.Text = "Preferenze salvate in: " + MainWindow.OttieniPercorsoSettings();
 
         CollegaEventi();
-        ConfiguraTastoResetCreativo();
+        ConfiguraTastoResetApp();
         // An explicit initialTab wins. Otherwise focusPresets opens tab 2 (Preset), else tab 0
         // (Aspetto).
         SelezionaScheda(initialTab ?? (_focusPresetsOnOpen ? 2 : 0));
@@ -331,18 +331,16 @@ public partial class SettingsWindow : AcrylicModalWindow
         Color themeActiveBase = Colors.White;
         // The swatch border takes the window background tone, white in light mode and dark slate
         // in dark mode.
-        if (ActualThemeVariant == global::Avalonia.Styling.ThemeVariant.Dark)
+        if (ActualThemeVariant == ThemeVariant.Dark)
         {
             themeActiveBase = Color.FromRgb(30, 35, 46);
         }
 
-        Color borderPrimario = themeActiveBase;
-
         DotAccentPrimaryPreview.Background = new SolidColorBrush(colore, 1.0);
-        DotAccentPrimaryPreview.BorderBrush = new SolidColorBrush(borderPrimario, 1.0);
+        DotAccentPrimaryPreview.BorderBrush = new SolidColorBrush(themeActiveBase, 1.0);
 
         DotAccentSecondaryPreview.Background = new SolidColorBrush(comp, 1.0);
-        DotAccentSecondaryPreview.BorderBrush = new SolidColorBrush(borderPrimario, 1.0);
+        DotAccentSecondaryPreview.BorderBrush = new SolidColorBrush(themeActiveBase, 1.0);
 
         // The "Windows" spec follows the system accent, so the label names the resolved colour
         // rather than the spec.
@@ -541,7 +539,7 @@ public partial class SettingsWindow : AcrylicModalWindow
 
         SettingsSliderHost.IsVisible = true;
         SettingsSliderHost.Opacity = 1;
-        SettingsSliderHost.Cursor = new global::Avalonia.Input.Cursor(global::Avalonia.Input.StandardCursorType.Hand);
+        SettingsSliderHost.Cursor = new Cursor(StandardCursorType.Hand);
 
         double currentOffset = SettingsScrollViewer.Offset.Y;
         // A shadow shows only when more than 1.5 px is hidden on that side, so sub-pixel offsets
@@ -636,7 +634,7 @@ public partial class SettingsWindow : AcrylicModalWindow
     /// Reset needs three steps: a first press arms the button, a second press held for 1.5 s
     /// completes the hold, and an alert then asks for confirmation.
     /// </summary>
-    private void ConfiguraTastoResetCreativo()
+    private void ConfiguraTastoResetApp()
     {
         BtnAnnullaResetApp.Click += (_, _) =>
         {
@@ -996,13 +994,13 @@ public partial class SettingsWindow : AcrylicModalWindow
                         // The tilt uses a slower progress value: with raw * 0.85, the angle
                         // reaches zero only once raw hits about 1.18, after the last frame. The
                         // final frame therefore still leaves roughly 15% of the starting angle.
-                        double raw2 = Math.Clamp(raw * 0.85, 0, 1);
+                        double tiltProgress = Math.Clamp(raw * 0.85, 0, 1);
 
                         // Past 1.0, raw is not clamped and is passed straight to the easing.
                         Canvas.SetLeft(_presetFloatingChip!, startX + ((destX - startX) * ease.Ease(raw)));
                         Canvas.SetTop(_presetFloatingChip!, startY + ((destY - startY) * ease.Ease(raw)));
                         if (_presetFloatingTilt is not null)
-                            _presetFloatingTilt.Angle = startAng * (1 - raw2);
+                            _presetFloatingTilt.Angle = startAng * (1 - tiltProgress);
                         if (_presetPlaceholder is not null)
                             _presetPlaceholder.Opacity = raw;
 
@@ -1050,8 +1048,8 @@ public partial class SettingsWindow : AcrylicModalWindow
 
     private void AggiornaSchedaAggiornamentiDaCache()
     {
-        string versionePaticolare = MainWindow.OttieniVersioneCorrenteApp();
-        TxtUpdateTitolo.Text = "Aggiornamenti software (v" + versionePaticolare + ")";
+        string versioneCorrente = MainWindow.OttieniVersioneCorrenteApp();
+        TxtUpdateTitolo.Text = "Aggiornamenti software (v" + versioneCorrente + ")";
 
         MainWindow.WelnoZaUpdateInfo? info = _owner.UltimoEsitoAggiornamenti;
         if (info is null)
@@ -1059,8 +1057,8 @@ public partial class SettingsWindow : AcrylicModalWindow
 
         if (info.UpdateAvailable)
         {
-            string versioneTesto = string.IsNullOrWhiteSpace(info.ReleaseDate) ? "" : " (" + info.ReleaseDate + ")";
-            TxtUpdateStato.Text = "Nuova versione disponibile: v" + info.LatestVersion + versioneTesto;
+            string dataRilascioTesto = string.IsNullOrWhiteSpace(info.ReleaseDate) ? "" : " (" + info.ReleaseDate + ")";
+            TxtUpdateStato.Text = "Nuova versione disponibile: v" + info.LatestVersion + dataRilascioTesto;
             TxtUpdateNote.Text = info.Notes;
             TxtUpdateNote.IsVisible = !string.IsNullOrWhiteSpace(info.Notes);
             _latestUpdateDownloadUrl = info.DownloadUrl;
@@ -1069,7 +1067,7 @@ public partial class SettingsWindow : AcrylicModalWindow
         }
         else
         {
-            TxtUpdateStato.Text = "WelnoZa v" + versionePaticolare + " è aggiornato all'ultima versione disponibile.";
+            TxtUpdateStato.Text = "WelnoZa v" + versioneCorrente + " è aggiornato all'ultima versione disponibile.";
             TxtUpdateNote.IsVisible = false;
             BtnScaricaAggiornamento.IsVisible = false;
         }

@@ -182,12 +182,12 @@ namespace WelnoZa.UI.Views
             {
                 // The margin moves by 1 mm from the owner's current value. Any range limit is left
                 // to ImpostaMargineCellaAsync.
-                await _owner.ImpostaMargineCellaAsync((float)_owner.MargineMm - 1);
+                await _owner.ImpostaMargineCellaAsync(_owner.MargineMm - 1);
                 AggiornaControlli();
             };
             BtnMarginePiu.Click += async (_, _) =>
             {
-                await _owner.ImpostaMargineCellaAsync((float)_owner.MargineMm + 1);
+                await _owner.ImpostaMargineCellaAsync(_owner.MargineMm + 1);
                 AggiornaControlli();
             };
             BtnMargineZero.Click += async (_, _) =>
@@ -734,9 +734,9 @@ public partial class SettingsWindow : AcrylicModalWindow
       string pagesStr = captured.ModalitaOpuscolo
           ? "Opuscolo"
           : $"{captured.PaginePerFoglio} pag./foglio";
-      string fboStr = captured.FronteRetro ? "F/R" : "Solo Fronte";
+      string fronteRetroStr = captured.FronteRetro ? "F/R" : "Solo Fronte";
       ToolTip.SetTip(chip,
-          $"Click: applica \"{captured.Nome}\" ({captured.FormatoCarta} • {pagesStr} • {fboStr}) • Trascina per riordinare");
+          $"Click: applica \"{captured.Nome}\" ({captured.FormatoCarta} • {pagesStr} • {fronteRetroStr}) • Trascina per riordinare");
 
       // Hover (solo non-drag).
       chip.PointerEntered += (_, _) =>
@@ -835,8 +835,7 @@ public partial class SettingsWindow : AcrylicModalWindow
     for (int i = 0; i < _presetChips.Count; i++)
     {
       var r = _presetChips[i].RootChip;
-      var relRoot = r.TranslatePoint(new Point(0, 0), AllPresetsPanel);
-      var rootPos = relRoot ?? new Point(0, 0);
+      var rootPos = r.TranslatePoint(new Point(0, 0), AllPresetsPanel) ?? new Point(0, 0);
       double w = Math.Max(60, r.Bounds.Width);
       double h = Math.Max(30, r.Bounds.Height);
       _presetRestOrigins.Add(rootPos);
