@@ -97,7 +97,7 @@ public partial class MainWindow
             GridTaglioAnteprima.Children.Add(lineArea);
         }
     }
-    // Colonna laterale del preview britevio group-wide: badge (blocco permanente).
+    // Colonna laterale del carosello per un gruppo ripetuto: badge (blocco permanente).
     private StackPanel CreaBadgeColonnaGruppo(int rip, bool isLocked, int fogliBlocco)
     {
         var colonna = new StackPanel

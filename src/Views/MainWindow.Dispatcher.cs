@@ -313,7 +313,7 @@ public partial class MainWindow
             2 =>
             [
                 (-14, 2, -9, 1),
-                (GroupInnerSpacing, 0, 8, 2),
+                (14, 0, 8, 2),
             ],
             _ =>
             [
@@ -380,7 +380,7 @@ public partial class MainWindow
 
         var stack = new StackPanel
         {
-            Width = 180,
+            Width = ThumbCardAnteprimaDragW,
             Spacing = 4,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             Background = Brushes.Transparent,
@@ -396,14 +396,14 @@ public partial class MainWindow
         _extDragLabelTilt = new RotateTransform(0);
         stack.Children.Add(new Border
         {
-            Padding = new Thickness(StackSidePad, 3),
+            Padding = new Thickness(12, 3),
             CornerRadius = new CornerRadius(11),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             Background = new SolidColorBrush(Color.FromArgb(242, accent.R, accent.G, accent.B), 1.0),
             BoxShadow = new BoxShadows(new BoxShadow
             {
                 OffsetY = 3,
-                Blur = GroupPadX,
+                Blur = 10,
                 Color = Color.FromArgb(90, 0, 0, 0)
             }),
             RenderTransformOrigin = new RelativePoint(0.5, 0.0, RelativeUnit.Relative),

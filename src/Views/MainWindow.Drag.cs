@@ -39,7 +39,7 @@ public partial class MainWindow
             // the speed. For example, 40px over 5ms is treated as 40px over 0.016s, which is
             // 2500px/s and gives a tilt of about 23.75 before clamping.
             var dtSec = Math.Max(16, nowMs - oldest.Timestamp) / 1000.0;
-            velocityTilt = Math.Clamp((pos.X - oldest.Pos.X) / dtSec * 0.0095, -14, GroupInnerSpacing);
+            velocityTilt = Math.Clamp((pos.X - oldest.Pos.X) / dtSec * 0.0095, -14, 14);
         }
 
         var target = OttieniCentroDropZoneWelcome();
@@ -71,7 +71,7 @@ public partial class MainWindow
 
             if (_extDragLabelTilt is not null)
             {
-                var labelTilt = Math.Clamp(magnetTilt * 0.28 + velocityTilt * 0.16, -10, GroupPadX);
+                var labelTilt = Math.Clamp(magnetTilt * 0.28 + velocityTilt * 0.16, -10, 10);
                 _extDragLabelTilt.Angle += (labelTilt - _extDragLabelTilt.Angle) * 0.24;
             }
         }
@@ -100,7 +100,7 @@ public partial class MainWindow
         WelcomeCardShell.BoxShadow = new BoxShadows(
             new BoxShadow
             {
-                OffsetY = GalleryPanelSpacing,
+                OffsetY = 16,
                 Blur = 42,
                 Color = Color.FromArgb(76, 0, 0, 0),
             },
@@ -109,7 +109,7 @@ public partial class MainWindow
                 new BoxShadow
                 {
                     OffsetY = 0,
-                    Blur = 28 + GalleryPanelSpacing * calm,
+                    Blur = 28 + 16 * calm,
                     Spread = 2 * calm,
                     Color = Color.FromArgb(shadowAlpha, accent.R, accent.G, accent.B),
                 },

@@ -51,16 +51,16 @@ public partial class MainWindow
             double pointerY = _dragLastPointerPos.Y;
 
             double delta = 0;
-            // The edge band is BadgeColWidth tall. Speed goes from 4 px per tick at its inner edge
+            // The edge band is 48 px tall. Speed goes from 4 px per tick at its inner edge
             // up to 4 + 13.5·1.4 ≈ 22.9 px once the pointer is 1.4 bands deep.
-            if (pointerY < vpTop + BadgeColWidth)
+            if (pointerY < vpTop + 48)
             {
-                double dist = Math.Clamp((vpTop + BadgeColWidth - pointerY) / BadgeColWidth, 0, 1.4);
+                double dist = Math.Clamp((vpTop + 48 - pointerY) / 48, 0, 1.4);
                 delta = -(4.0 + 13.5 * dist);
             }
-            else if (pointerY > vpBottom - BadgeColWidth)
+            else if (pointerY > vpBottom - 48)
             {
-                double dist = Math.Clamp((pointerY - (vpBottom - BadgeColWidth)) / BadgeColWidth, 0, 1.4);
+                double dist = Math.Clamp((pointerY - (vpBottom - 48)) / 48, 0, 1.4);
                 delta = 4.0 + 13.5 * dist;
             }
 

@@ -33,16 +33,16 @@ public partial class MainWindow
             if (!annulla && _dragCardIdx >= 0 && _dragCardIdx < _coda.Count)
             {
                 long stamp = _dragStopwatch.ElapsedMilliseconds;
-                // A flick has to be recent, fast (≥650 px/s), sustained (≥48) and short (≤38 ms
-                // active). This keeps a slow drag that ends with a jerk from counting as a flick.
-                var (vx, vy, sustainedVX, _, activeDuration, fresh) = CalcolaVelocitaRecenteDrag(stamp);
+                // A flick has to be recent, fast (≥650 px/s), at least 48 px sideways and no steeper
+                // than 38°. This keeps a slow drag that ends with a jerk from counting as a flick.
+                var (vx, vy, dx, _, angleDeg, fresh) = CalcolaVelocitaRecenteDrag(stamp);
 
                 // Lancio rapido oppure rilascio oltre i margini orizzontali della coda: la card viene eliminata.
                 bool flickLaunch =
                     fresh &&
                     Math.Abs(vx) >= 650 &&
-                    Math.Abs(sustainedVX) >= 48 &&
-                    activeDuration <= 38;
+                    Math.Abs(dx) >= 48 &&
+                    angleDeg <= 38;
                 // Releasing more than 42 px past the left edge or 75 px past the right edge also
                 // removes the card.
                 bool directionalDismiss = _dragLastPointerPos.X < _dragQueueLeftX - 42

@@ -140,7 +140,7 @@ public partial class MainWindow
             FontWeight = FontWeight.Bold,
             MaxWidth = 220,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            Margin = new Thickness(GroupPadX, 4, GroupPadX, 4),
+            Margin = new Thickness(10, 4, 10, 4),
         };
         title.Classes.Add("text-secondary");
         panel.Children.Add(title);

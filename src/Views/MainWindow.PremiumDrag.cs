@@ -56,7 +56,7 @@ public partial class MainWindow
             return;
         }
 
-        // Fase 1 → 2: attiva il drag card al primo movimento oltre la soglia
+        // Attiva il drag card al primo movimento oltre la soglia
         if (_dragCardIdx < 0 && _dragCandidateIdx >= 0)
         {
             double dist = Math.Sqrt(Math.Pow(pos.X - _dragStartPoint.X, 2) + Math.Pow(pos.Y - _dragStartPoint.Y, 2));
@@ -67,7 +67,7 @@ public partial class MainWindow
             IniziaDragCard(_dragCandidateIdx, pos);
         }
 
-        // Fase 2+: aggiorna posizione card e stato visivo/layout riga col rispettivo hit-test.
+        // Aggiorna posizione card e stato visivo/layout riga col rispettivo hit-test.
         if (_dragCardIdx >= 0) AggiornaPosizioneDragCard(pos);
     }
 
@@ -157,10 +157,10 @@ public partial class MainWindow
         if (_dragTitleBlock != null)
         {
             double tl = 98 + (54 - 98) * _dragMorphT;
-            double tt = GroupInnerSpacing + 3 * _dragMorphT;
+            double tt = 14 + 3 * _dragMorphT;
             double tw = Math.Max(120, origW - 146
                         + (compactW - 72 - (origW - 146)) * _dragMorphT);
-            double fs = (GroupInnerSpacing) + (13 - (GroupInnerSpacing)) * _dragMorphT;
+            double fs = 14 + (13 - 14) * _dragMorphT;
             Canvas.SetLeft(_dragTitleBlock, tl);
             Canvas.SetTop(_dragTitleBlock, tt);
             _dragTitleBlock.MaxWidth = tw;
@@ -226,7 +226,7 @@ public partial class MainWindow
             // was made, so the first drawn frame is always t=0.
             firstTs ??= ts;
             double elapsed = (ts - firstTs.Value).TotalMilliseconds;
-            if (!FreccioMotore.DebugDesignPreview)
+            if (!MotoreTrascinamento.DebugDesignPreview)
             {
                 double t = Math.Clamp(elapsed / durationMs, 0, 1);
                 double eased = ease.Ease(t);

@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         double ch0 = PreviewImageContainer.Bounds.Height;
         double vw0 = PreviewViewportGrid.Bounds.Width;
         double vh0 = PreviewViewportGrid.Bounds.Height;
-        if (cw0 < GalleryPanelSpacing || ch0 < GalleryPanelSpacing || vw0 < GalleryPanelSpacing || vh0 < GalleryPanelSpacing)
+        if (cw0 < 16 || ch0 < 16 || vw0 < 16 || vh0 < 16)
         {
             return;
         }
@@ -225,12 +225,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The clip window extends 16 px beyond the top-left and GalleryPanelSpacing beyond the
-        // bottom-right of the viewport, so small pans do not immediately reveal the tile's edge.
+        // The clip window extends 16 px beyond each edge of the viewport, so small pans do not
+        // immediately reveal the tile's edge.
         double clipLeft = Math.Max(tl.X, -16);
         double clipTop = Math.Max(tl.Y, -16);
-        double clipRight = Math.Min(br.X, vw0 + GalleryPanelSpacing);
-        double clipBottom = Math.Min(br.Y, vh0 + GalleryPanelSpacing);
+        double clipRight = Math.Min(br.X, vw0 + 16);
+        double clipBottom = Math.Min(br.Y, vh0 + 16);
         if (clipRight <= clipLeft + 8 || clipBottom <= clipTop + 8)
         {
             return;
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
             // Fill ratio maps 1.0–3.5 zoom to 0–1. From 0.66 (about 2.65x) the bar lies under the
             // percentage, so the text turns white.
             double fillRatio = Math.Clamp((_previewZoom - minZoom) / (maxZoom - minZoom), 0.0, 1.0);
-            double expandedWidth = PreviewZoomPillHost.Bounds.Width > GroupPadX ? PreviewZoomPillHost.Bounds.Width : 164;
+            double expandedWidth = PreviewZoomPillHost.Bounds.Width > 10 ? PreviewZoomPillHost.Bounds.Width : 164;
 
             PreviewZoomFillBar.Width = Math.Clamp(expandedWidth * fillRatio, 0, expandedWidth);
             TxtPreviewZoomPercent.Foreground = fillRatio >= 0.66 ? Brushes.White : OttieniBrushTestoPrimario();

@@ -610,7 +610,7 @@ public partial class MainWindow
 
         var panel = new StackPanel
         {
-            Spacing = GroupPadX,
+            Spacing = 10,
             MinWidth = 230,
             Margin = new Thickness(4, 3, 4, 3),
             Children =
@@ -648,7 +648,7 @@ public partial class MainWindow
         {
             Height = 30,
             MinHeight = 30,
-            Padding = new Thickness(StackSidePad, 0),
+            Padding = new Thickness(12, 0),
             Content = "Annulla",
             FontSize = 11.5,
             FontWeight = FontWeight.SemiBold,
@@ -660,7 +660,7 @@ public partial class MainWindow
         {
             Height = 30,
             MinHeight = 30,
-            Padding = new Thickness(GroupInnerSpacing, 0),
+            Padding = new Thickness(14, 0),
             Content = "Svuota",
             FontSize = 11.5,
             FontWeight = FontWeight.Bold,
@@ -719,7 +719,7 @@ public partial class MainWindow
             Text = "Preset di stampa (1 click)",
             FontSize = 11,
             FontWeight = FontWeight.Bold,
-            Margin = new Thickness(GroupPadX, 4, GroupPadX, 4),
+            Margin = new Thickness(10, 4, 10, 4),
         };
         titolo.Classes.Add("text-secondary");
         panel.Children.Add(titolo);
@@ -732,7 +732,7 @@ public partial class MainWindow
             var nome = new TextBlock
             {
                 Text = captured.Nome,
-                FontSize = StackSidePad,
+                FontSize = 12,
                 FontWeight = FontWeight.SemiBold,
             };
             nome.Classes.Add("text-primary");

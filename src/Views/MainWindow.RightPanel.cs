@@ -28,9 +28,6 @@ using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views
 {
-    /// <summary>
-    /// Parte MainWindow.RightPanel.cs
-    /// </summary>
     public partial class MainWindow
     {
         private Control CreaElementoCarosello(int idx, double thumbW, double thumbH, bool mostraStackLati)
@@ -78,7 +75,7 @@ namespace WelnoZa.UI.Views
             root.RenderTransformOrigin = new RelativePoint(0.5, 1.0, RelativeUnit.Relative);
             root.RenderTransform = scaleTx;
 
-            var labelText = new TextBlock { Text = etichetta, FontSize = GroupPadX, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center };
+            var labelText = new TextBlock { Text = etichetta, FontSize = 10, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center };
             var labelPill = new Border
             {
                 Child = labelText,
@@ -111,7 +108,7 @@ namespace WelnoZa.UI.Views
                 {
                     OffsetX = 0,
                     OffsetY = 3.5,
-                    Blur = StackSidePad,
+                    Blur = 12,
                     Spread = 0.5,
                     Color = Color.FromArgb(104, 15, 23, 42)
                 })
@@ -158,9 +155,9 @@ namespace WelnoZa.UI.Views
                 // stack appears to recede. Left and right are mirrored.
                 var sideSpecs = new[]
                 {
-                    new { Offset = -11.0, Trim = StackSidePad, Opacity = 0.72 },
+                    new { Offset = -11.0, Trim = 12.0, Opacity = 0.72 },
                     new { Offset = -6.0, Trim = 6.0, Opacity = 0.90 },
-                    new { Offset = 11.0, Trim = StackSidePad, Opacity = 0.72 },
+                    new { Offset = 11.0, Trim = 12.0, Opacity = 0.72 },
                     new { Offset = 6.0, Trim = 6.0, Opacity = 0.90 }
                 };
 

@@ -21,7 +21,7 @@ public partial class MainWindow
     {
         var maxOffset = QueueScrollViewer.Extent.Height - QueueScrollViewer.Viewport.Height;
         var trackH = Math.Max(24d, QueueSliderHost.Bounds.Height);
-        var padding = GroupPadX;
+        var padding = 10d;
         var minCenter = padding * 0.5;
 
         if (maxOffset <= 1d)
@@ -58,7 +58,7 @@ public partial class MainWindow
             QueueSliderHost.Cursor = Cursor.Default;
             QueueTopShadow.Opacity = 0;
             QueueBottomShadow.Opacity = 0;
-            QueueSliderFill.Height = GroupPadX;
+            QueueSliderFill.Height = 10d;
             QueueSliderKnob.Margin = new Thickness(0, Math.Max(0, 5d - QueueSliderKnob.Height * 0.5), 0, 0);
             return;
         }
@@ -72,7 +72,7 @@ public partial class MainWindow
 
         var centro = OttieniCentroIndicatoreCoda();
         // Fill covers from top to just below the knob center
-        QueueSliderFill.Height = Math.Clamp(centro + 5d, GroupPadX, trackH);
+        QueueSliderFill.Height = Math.Clamp(centro + 5d, 10d, trackH);
         QueueSliderKnob.Margin = new Thickness(0, Math.Max(0, centro - QueueSliderKnob.Height * 0.5), 0, 0);
     }
 
@@ -199,7 +199,7 @@ public partial class MainWindow
             GallerySliderHost.Opacity = 0.48;
             GallerySliderHost.Cursor = Cursor.Default;
             // Knob at left edge
-            GallerySliderFill.Width = StackSidePad;
+            GallerySliderFill.Width = 12d;
             GallerySliderKnob.Margin = new Thickness(Math.Max(0, pad - GallerySliderKnob.Width * 0.5), 0, 0, 0);
             ToolTip.SetTip(GallerySliderHost, _totaleFacciate == 1 ? "Foglio 1 di 1" : "Nessun foglio in coda");
             return;
@@ -213,7 +213,7 @@ public partial class MainWindow
             : OttieniCentroIndicatoreGalleria();
 
         // Fill covers from left pad to just past knob center
-        GallerySliderFill.Width = Math.Clamp(knobCenter + pad, StackSidePad, trackW);
+        GallerySliderFill.Width = Math.Clamp(knobCenter + pad, 12d, trackW);
         GallerySliderKnob.Margin = new Thickness(Math.Max(0, knobCenter - GallerySliderKnob.Width * 0.5), 0, 0, 0);
         ToolTip.SetTip(GallerySliderHost,
             $"Facciata {_paginaCorrenteIdx + 1} di {_totaleFacciate} — clicca o trascina per navigare tra i fogli");
@@ -539,7 +539,7 @@ public partial class MainWindow
     /// Gives a slider knob its hover transforms: a scale about its centre and a small magnet
     /// shift toward the pointer, both eased over 120 ms.
     /// </summary>
-    private static (TranslateTransform magnet, ScaleTransform scale) CreaKnobFormatoCarta(Border knob)
+    private static (TranslateTransform magnet, ScaleTransform scale) CreaTrasformazioniKnobSlider(Border knob)
     {
         var durata = TimeSpan.FromMilliseconds(120);
         var scale = new ScaleTransform(1, 1)
@@ -570,7 +570,7 @@ public partial class MainWindow
     /// The wheel over the gallery scrolls it sideways, one thumbnail per notch. A horizontal
     /// delta (a touchpad, or Shift with the wheel) counts the same as a vertical one.
     /// </summary>
-    private void GestisciWheelConModifier(PointerWheelEventArgs e)
+    private void GestisciWheelGalleria(PointerWheelEventArgs e)
     {
         var maxOffset = GalleryScrollViewer.Extent.Width - GalleryScrollViewer.Viewport.Width;
         if (maxOffset <= 1d) return;

@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         // A cached border may be disposed once the template changes. In that case the border is
         // looked up once more and applied again, and the cache is dropped if it fails a second
         // time.
-        void AplicaOptionalAcrylicDaCache()
+        void ApplicaAcrylicDaCache()
         {
             if (cachedPopupBorder is null)
             {
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             cachedPopupBorder = RicercaBorderPopupDalTemplate();
         };
 
-        combo.DropDownOpened += (_, _) => AplicaOptionalAcrylicDaCache();
+        combo.DropDownOpened += (_, _) => ApplicaAcrylicDaCache();
     }
 
     internal async Task ApriDialogoAggiungiFileAsync(bool daWelcome)
