@@ -69,7 +69,7 @@ public partial class App : Application
             }
             catch { }
 
-            var mainWindowWrapper = new MainWindow
+            var mainWindow = new MainWindow
             {
                 DataContext = new MainViewModel(),
                 Width = savedWidth,
@@ -77,41 +77,40 @@ public partial class App : Application
             };
             
             // Persist window size
-            mainWindowWrapper.SizeChanged += (_, _) =>
+            mainWindow.SizeChanged += (_, _) =>
             {
-                var live = mainWindowWrapper.DataContext as WelnoZa.UI.ViewModels.MainViewModel;
-                live?.Publish(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_size.txt", $"{(int)Math.Round(mainWindowWrapper.Width)},{(int)Math.Round(mainWindowWrapper.Height)}");
+                var live = mainWindow.DataContext as MainViewModel;
+                live?.Publish(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_size.txt", $"{(int)Math.Round(mainWindow.Width)},{(int)Math.Round(mainWindow.Height)}");
             };
             
             // Persist window position through window events
-            mainWindowWrapper.PositionChanged += (sender, args) =>
+            mainWindow.PositionChanged += (sender, args) =>
             {
                 if (sender is MainWindow mw)
                 {
-                    var live = mw.DataContext as WelnoZa.UI.ViewModels.MainViewModel;
+                    var live = mw.DataContext as MainViewModel;
                     live?.Publish(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_pos.txt", $"{args.Point.X},{args.Point.Y}");
                 }
             };
 
-            desktop.MainWindow = mainWindowWrapper;
+            desktop.MainWindow = mainWindow;
             
             // Read saved window position from disk file and override auto Center position
-            var db = WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath();
-            var posFile = System.IO.Path.Combine(db, "window_pos.txt");
+            var posFile = Path.Combine(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "window_pos.txt");
             if (File.Exists(posFile))
             {
-                var pts = System.IO.File.ReadAllText(posFile)?.Split(',');
+                var pts = File.ReadAllText(posFile)?.Split(',');
                 if (pts != null && pts.Length == 2 && int.TryParse(pts[0], out int x) && int.TryParse(pts[1], out int y))
                 {
                     // Manual is needed here, otherwise the startup location setting would replace
                     // the assigned Position.
-                    mainWindowWrapper.WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.Manual;
-                    mainWindowWrapper.Position = new Avalonia.PixelPoint(x, y);
+                    mainWindow.WindowStartupLocation = WindowStartupLocation.Manual;
+                    mainWindow.Position = new PixelPoint(x, y);
                 }
             }
             
             // Close the wrapper process whose id was recorded on disk
-            string pidFile = WelnoZa.Core.Services.PlatformDirectories.Combine(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "wrapper_pid.txt");
+            string pidFile = Path.Combine(WelnoZa.Core.Services.PlatformDirectories.GetAppDataPath(), "wrapper_pid.txt");
             if (File.Exists(pidFile))
             {
                 try
@@ -134,7 +133,7 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private static partial class XamlClosure_1
+    private static class LightThemeBrushes
     {
         private static SolidColorBrush CreateSolid(uint color)
         {
@@ -321,7 +320,7 @@ public partial class App : Application
     /// removing or reordering an entry shifts every later one for all users. Each call builds new
     /// brush instances.
     /// </summary>
-    internal static IBrush[] CreateThemeBrushes()
+    internal static IBrush[] CreateDarkThemeBrushes()
     {
         // Both points are relative to the painted element's bounds. From the start point (0,0) to
         // (0,1) runs top to bottom, and to (1,0) runs left to right, at any size.
@@ -781,7 +780,7 @@ public partial class App : Application
     /// <summary>
     /// Fills the Light and Dark theme dictionaries of App.axaml from the brush builders. The
     /// builders have no keys, so each key below sits at the position of its brush:
-    /// XamlClosure_1.Build_N is the Light set, CreateThemeBrushes() the Dark set. A null key
+    /// LightThemeBrushes.Build_N is the Light set, CreateDarkThemeBrushes() the Dark set. A null key
     /// leaves that brush out. Light keys the builders do not have reuse a brush of the same role.
     /// </summary>
     private void RegistraRisorseTema()
@@ -791,17 +790,17 @@ public partial class App : Application
 
         Func<IServiceProvider, object>[] costruttoriChiari =
         {
-            XamlClosure_1.Build_1, XamlClosure_1.Build_2, XamlClosure_1.Build_3, XamlClosure_1.Build_4,
-            XamlClosure_1.Build_5, XamlClosure_1.Build_6, XamlClosure_1.Build_7, XamlClosure_1.Build_8,
-            XamlClosure_1.Build_9, XamlClosure_1.Build_10, XamlClosure_1.Build_11, XamlClosure_1.Build_12,
-            XamlClosure_1.Build_13, XamlClosure_1.Build_14, XamlClosure_1.Build_15, XamlClosure_1.Build_16,
-            XamlClosure_1.Build_17, XamlClosure_1.Build_18, XamlClosure_1.Build_19, XamlClosure_1.Build_20,
-            XamlClosure_1.Build_21, XamlClosure_1.Build_22, XamlClosure_1.Build_23, XamlClosure_1.Build_24,
-            XamlClosure_1.Build_25, XamlClosure_1.Build_26, XamlClosure_1.Build_27, XamlClosure_1.Build_28,
-            XamlClosure_1.Build_29, XamlClosure_1.Build_30, XamlClosure_1.Build_31, XamlClosure_1.Build_32,
-            XamlClosure_1.Build_33, XamlClosure_1.Build_34, XamlClosure_1.Build_35, XamlClosure_1.Build_36,
-            XamlClosure_1.Build_37, XamlClosure_1.Build_38, XamlClosure_1.Build_39, XamlClosure_1.Build_40,
-            XamlClosure_1.Build_41, XamlClosure_1.Build_42, XamlClosure_1.Build_43, XamlClosure_1.Build_44,
+            LightThemeBrushes.Build_1, LightThemeBrushes.Build_2, LightThemeBrushes.Build_3, LightThemeBrushes.Build_4,
+            LightThemeBrushes.Build_5, LightThemeBrushes.Build_6, LightThemeBrushes.Build_7, LightThemeBrushes.Build_8,
+            LightThemeBrushes.Build_9, LightThemeBrushes.Build_10, LightThemeBrushes.Build_11, LightThemeBrushes.Build_12,
+            LightThemeBrushes.Build_13, LightThemeBrushes.Build_14, LightThemeBrushes.Build_15, LightThemeBrushes.Build_16,
+            LightThemeBrushes.Build_17, LightThemeBrushes.Build_18, LightThemeBrushes.Build_19, LightThemeBrushes.Build_20,
+            LightThemeBrushes.Build_21, LightThemeBrushes.Build_22, LightThemeBrushes.Build_23, LightThemeBrushes.Build_24,
+            LightThemeBrushes.Build_25, LightThemeBrushes.Build_26, LightThemeBrushes.Build_27, LightThemeBrushes.Build_28,
+            LightThemeBrushes.Build_29, LightThemeBrushes.Build_30, LightThemeBrushes.Build_31, LightThemeBrushes.Build_32,
+            LightThemeBrushes.Build_33, LightThemeBrushes.Build_34, LightThemeBrushes.Build_35, LightThemeBrushes.Build_36,
+            LightThemeBrushes.Build_37, LightThemeBrushes.Build_38, LightThemeBrushes.Build_39, LightThemeBrushes.Build_40,
+            LightThemeBrushes.Build_41, LightThemeBrushes.Build_42, LightThemeBrushes.Build_43, LightThemeBrushes.Build_44,
         };
         // Build_1..29 are the Light values of the keys whose Dark values App.axaml holds, in the
         // same order; Build_30.. run parallel to the first Dark brushes.
@@ -825,15 +824,15 @@ public partial class App : Application
             if (chiaviChiare[i] is { } chiave)
                 chiaro[chiave] = costruttoriChiari[i](null!);
         }
-        chiaro["Win11TextPrimaryBrush"] = XamlClosure_1.Build_13(null!);
+        chiaro["Win11TextPrimaryBrush"] = LightThemeBrushes.Build_13(null!);
         chiaro["Win11TextSecondaryBrush"] = Resources["WinTextMuted"];
         chiaro["Win11DividerBrush"] = Resources["WinDivider"];
-        chiaro["Win11AccentBrush"] = XamlClosure_1.Build_1(null!);
-        chiaro["Win11AccentButtonBrush"] = XamlClosure_1.Build_1(null!);
-        chiaro["Win11AccentButtonHoverBrush"] = XamlClosure_1.Build_2(null!);
-        chiaro["Win11AccentButtonPressedBrush"] = XamlClosure_1.Build_3(null!);
-        chiaro["Win11AccentStrokeHoverBrush"] = XamlClosure_1.Build_10(null!);
-        chiaro["Win11AccentStrokePressedBrush"] = XamlClosure_1.Build_11(null!);
+        chiaro["Win11AccentBrush"] = LightThemeBrushes.Build_1(null!);
+        chiaro["Win11AccentButtonBrush"] = LightThemeBrushes.Build_1(null!);
+        chiaro["Win11AccentButtonHoverBrush"] = LightThemeBrushes.Build_2(null!);
+        chiaro["Win11AccentButtonPressedBrush"] = LightThemeBrushes.Build_3(null!);
+        chiaro["Win11AccentStrokeHoverBrush"] = LightThemeBrushes.Build_10(null!);
+        chiaro["Win11AccentStrokePressedBrush"] = LightThemeBrushes.Build_11(null!);
 
         string?[] chiaviScure =
         {
@@ -849,7 +848,7 @@ public partial class App : Application
             "Win11AccentSoftBgBrush", "Win11AccentSoftBorderBrush", "Win11AccentSelectionBrush", "Win11AccentDashedStrokeBrush",
             "WinPurple", "WinPurpleSubtle", "WinPurpleBorder", "WinPurpleStrong", "WinPurpleHover", "WinPurplePressed",
         };
-        var pennelliScuri = CreateThemeBrushes();
+        var pennelliScuri = CreateDarkThemeBrushes();
         for (int i = 0; i < pennelliScuri.Length; i++)
         {
             if (chiaviScure[i] is { } chiave)

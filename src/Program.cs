@@ -10,7 +10,7 @@ using Avalonia.Win32;
 
 namespace WelnoZa.UI;
 
-sealed partial class Program
+sealed class Program
 {
     private const string SingleInstanceMutexName = @"Local\WelnoZa_SingleInstance_Mutex_v1";
     private const string SingleInstancePipeName = "WelnoZa_SingleInstance_Pipe_v1";

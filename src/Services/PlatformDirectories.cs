@@ -12,6 +12,4 @@ public static class PlatformDirectories
     /// </summary>
     public static string GetAppDataPath() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelnoZa");
-
-    public static string Combine(string a, string b) => Path.Combine(a, b);
 }
