@@ -90,9 +90,9 @@ struct Config {  // LayoutConfigDto
 };
 
 struct Formato { const char* nome; double w, h; };  // portrait, mm
-extern const Formato FORMATI[12];                   // §4.10: the names the UI uses
+extern const Formato FORMATI[12];                   // the names the UI uses
 
-void sanitizza_config(Config& c);  // §4.11 of the spec
+void sanitizza_config(Config& c);
 bool is_busta(const std::string& formato);
 std::vector<int> ordine_predefinito(int ppf, bool fronteRetro, bool verticale);
 

@@ -1,4 +1,4 @@
-// Sheet ranges (§4.11) and the imposed PDF (§4.12): one page per face, backs included.
+// Sheet ranges and the imposed PDF: one page per face, backs included.
 #include "core.h"
 
 #include <cairo-pdf.h>

@@ -1,4 +1,4 @@
-// Imposition (§4 of the spec): config sanitising, page stream -> slots -> sheets -> preview faces.
+// Imposition: config sanitising, page stream -> slots -> sheets -> preview faces.
 #include "core.h"
 
 #include <algorithm>
@@ -65,7 +65,7 @@ Layout imponi(const Config& cfg, const std::vector<Item>& coda) {
     l.cols = ppf == 1 ? 1 : 2;
     l.rows = ppf / l.cols;
 
-    // §4.1: ppf 2 and envelopes lie landscape; unknown formats are A4.
+    // ppf 2 and envelopes lie landscape; unknown formats are A4.
     const Formato* f = &FORMATI[1];
     for (auto& x : FORMATI)
         if (cfg.formatoCarta == x.nome) f = &x;
@@ -73,13 +73,13 @@ Layout imponi(const Config& cfg, const std::vector<Item>& coda) {
     l.sheetH = f->h * PT_MM;
     if (ppf == 2 || is_busta(f->nome)) std::swap(l.sheetW, l.sheetH);
 
-    // One group of S pages in sheet order -> a sheet through ordineSlot (§4.4).
+    // One group of S pages in sheet order -> a sheet through ordineSlot.
     auto foglio = [&](const std::vector<Cell>& gruppo) {
         Sheet s;
         for (int k : cfg.ordineSlot) s.slot.push_back(k < (int)gruppo.size() ? gruppo[k] : Cell{});
         return s;
     };
-    // A page stream -> sheets: S consecutive pages per sheet, or a saddle-stitch booklet (§4.5).
+    // A page stream -> sheets: S consecutive pages per sheet, or a saddle-stitch booklet.
     auto impagina = [&](const std::vector<Cell>& flusso) {
         std::vector<Sheet> fogli;
         if (cfg.opuscolo) {
@@ -94,7 +94,7 @@ Layout imponi(const Config& cfg, const std::vector<Item>& coda) {
         return fogli;
     };
 
-    // §4.3: segments of linked documents flow on shared sheets; a locked document (and, in booklet
+    // Segments of linked documents flow on shared sheets; a locked document (and, in booklet
     // mode, any document with copies) is imposed alone and its block repeats once per copy.
     std::vector<Cell> flusso;
     auto chiudi = [&] {
@@ -116,7 +116,7 @@ Layout imponi(const Config& cfg, const std::vector<Item>& coda) {
             continue;
         }
         // Unlocked copies flow collated. Starting on a fresh sheet, every k copies fill whole
-        // sheets, so identical cycles of k copies are one repeated block (§4.7, D8).
+        // sheets, so identical cycles of k copies are one repeated block.
         int resto = it.copie;
         if (!cfg.opuscolo && flusso.size() % S == 0) {
             int k = S / std::gcd(n, S), r = it.copie / k;
@@ -132,7 +132,7 @@ Layout imponi(const Config& cfg, const std::vector<Item>& coda) {
     }
     chiudi();
 
-    // Preview faces (each repeated cycle once) and counters over physical sheets (§4.7, §4.8).
+    // Preview faces (each repeated cycle once) and counters over physical sheets.
     int G = 1, gruppo = 0;
     for (auto& b : l.blocchi) {
         int B = b.fogli.size(), R = b.ripetizioni;

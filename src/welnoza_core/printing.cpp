@@ -1,4 +1,4 @@
-// Printers and printing through CUPS (§3.2, §3.12, §4.12). Paper sizes, resolutions, trays
+// Printers and printing through CUPS. Paper sizes, resolutions, trays
 // (InputSlot) and media types (MediaType) come from the queue's PPD and go back to CUPS as PPD
 // options; tray and media type ids are made from the choice keyword, so a remembered choice keeps
 // pointing at the same tray.

@@ -23,7 +23,7 @@ bool parse_int(const std::string& s, int& out) {
     return true;
 }
 
-// §4.2: the custom sequence wins (negative = blank page); else the range text, as the page selector
+// The custom sequence wins (negative = blank page); else the range text, as the page selector
 // reads it ("" or "Tutte" = all pages; "1, 4-6"; bad tokens skipped), in ascending order.
 std::vector<int> pagine_item(const Item& it) {
     int n = it.doc ? it.doc->numPagine : 0;
@@ -116,7 +116,7 @@ json item_json(const Item& it) {
             {"sequenzaPagineCustom", it.sequenzaPagineCustom}};
 }
 
-// §3.6: the queue becomes the given list. Documents come from the queue, else from the trash by id,
+// The queue becomes the given list. Documents come from the queue, else from the trash by id,
 // else are reloaded from `percorso` (purged items keep their id); items left out go to the trash.
 std::string sincronizza_coda(Engine& e, const json& lista) {
     std::vector<Item> nuova;
@@ -154,7 +154,7 @@ std::string sincronizza_coda(Engine& e, const json& lista) {
     return errore;
 }
 
-// §3.7: only aColori changes, so the face structure stays as it is.
+// Only aColori changes, so the face structure stays as it is.
 std::string aggiorna_colori(Engine& e, const json& lista) {
     for (auto& j : lista)
         for (auto& it : e.coda)
@@ -162,7 +162,7 @@ std::string aggiorna_colori(Engine& e, const json& lista) {
     return "";
 }
 
-// §3.14: entries at least maxAgeSecs old go, then the oldest until at most maxItems remain.
+// Entries at least maxAgeSecs old go, then the oldest until at most maxItems remain.
 size_t svuota_cestino(Engine& e, uint64_t maxAgeSecs, size_t maxItems) {
     size_t prima = e.cestino.size();
     auto ora = std::chrono::steady_clock::now();

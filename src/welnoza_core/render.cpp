@@ -1,4 +1,4 @@
-// Drawing faces with cairo + poppler (§4.9) and handing bitmaps out as straight RGBA (§1.4).
+// Drawing faces with cairo + poppler and handing bitmaps out as straight RGBA.
 #include "core.h"
 
 #include <algorithm>
@@ -165,7 +165,7 @@ uint8_t* render_miniatura_rgba(const Snapshot& s, size_t queueIdx, size_t pageId
     else cairo_set_source_rgb(cr, 0.82, 0.82, 0.82);
     cairo_paint(cr);
     if (pg) {
-        cairo_scale(cr, (double)W / pw, (double)H / ph);
+        cairo_scale(cr, W / pw, H / ph);
         poppler_page_render(pg, cr);
         g_object_unref(pg);
     }

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace WelnoZa.Tests;
 
-// Worked examples A-F are those of notes/native_core_spec.md §5 (ppf 2, duplex, order [0,2,3,1]);
-// in F pages 7 and 8 of the booklet are padding.
+// Worked examples A-F (ppf 2, duplex, order [0,2,3,1]); in F pages 7 and 8 of the booklet are
+// padding.
 public sealed class NativeCoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("welnoza-core-").FullName;
