@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         if (isVirtual) badges.Add("PDF/X-4");
         TxtInfoStampante.Text = string.Join(" • ", badges);
 
-        // 1) Formati carta
+        // Formati carta
         var formatiDisp = caps.FormatiCarta is { Count: > 0 }
             ? caps.FormatiCarta.Distinct(StringComparer.OrdinalIgnoreCase).ToList()
             : new List<string> { "A3", "A4", "A5", "A6", "Legale", "Cartolina", "Busta DL", "Busta C5", "Busta C6", "Busta B5", "Busta #10", "Busta Monarch" };
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             _formatoCarta = formatiDisp.Contains("A4", StringComparer.OrdinalIgnoreCase) ? "A4" : formatiDisp[0];
         }
 
-        // 2) Risoluzioni
+        // Risoluzioni
         _risoluzioniCorrenti = caps.Risoluzioni is { Count: > 0 }
             ? caps.Risoluzioni.ToList()
             : (!isVirtual
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
         // remembered quality. A remembered 1200 on a printer offering 300 and 600 becomes 300.
         _qualitaDpi = _risoluzioniCorrenti[resIdx].DpiX;
 
-        // 3) Cassetti
+        // Cassetti
 
         _cassettiCorrenti = caps.Cassetti is { Count: > 0 }
             ? caps.Cassetti.ToList()
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
             _cassettoId = _cassettiCorrenti[0].Id;
         }
 
-        // 4) Tipi carta
+        // Tipi carta
         _tipiCartaCorrenti = caps.TipiCarta is { Count: > 0 }
             ? caps.TipiCarta.ToList()
             : new List<TipoCartaStampanteDto>
@@ -196,11 +196,11 @@ public partial class MainWindow : Window
             ComboFormatoCarta.SelectedIndex = Math.Max(0, fmtIdx);
             ToolTip.SetTip(ComboFormatoCarta, "Formato dei fogli di stampa (A3–A6, Legale, Cartolina, Buste)");
 
-            // 5) Risoluzioni
+            // Risoluzioni
             ComboQualita.ItemsSource = _risoluzioniCorrenti.Select(r => r.Etichetta).ToList();
             ComboQualita.SelectedIndex = resIdx;
 
-            // 6) Cassetti
+            // Cassetti
             ComboCassettoCarta.ItemsSource = _cassettiCorrenti.Select(c => c.Nome).ToList();
             ComboCassettoCarta.SelectedIndex = cassIdx;
             // The tray list always holds the automatic entry, so a count of 1 means there is
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
                     : "Automatico: la stampante seleziona il cassetto in base al formato carta")
                 : "Selezione cassetto gestita solo su stampanti fisiche");
 
-            // 7) Tipi carta
+            // Tipi carta
             ComboTipoCarta.ItemsSource = _tipiCartaCorrenti.Select(t => t.Nome).ToList();
             ComboTipoCarta.SelectedIndex = tipoIdx;
             ComboTipoCarta.IsEnabled = !isVirtual && _tipiCartaCorrenti.Count > 1;
@@ -589,11 +589,11 @@ public partial class MainWindow : Window
         }
 
         var testo  = (TxtIntervalloFogli.Text ?? string.Empty).Trim();
-        var valido = ContaFogliValidiInIntervallo(testo, _totaleFogliFisiciCorrenti);
+        var fogliValidi = ContaFogliValidiInIntervallo(testo, _totaleFogliFisiciCorrenti);
 
-        if (valido > 0)
+        if (fogliValidi > 0)
         {
-            TxtBadgeFogliSelezionati.Text       = valido == 1 ? "1 foglio" : $"{valido} fogli";
+            TxtBadgeFogliSelezionati.Text       = fogliValidi == 1 ? "1 foglio" : $"{fogliValidi} fogli";
             BadgeFogliSelezionati.BorderBrush   = new SolidColorBrush(
                 Color.FromArgb(145, _accentBaseColor.R, _accentBaseColor.G, _accentBaseColor.B));
             TxtBadgeFogliSelezionati.Foreground = OttieniBrushTestoPrimario();
@@ -1231,7 +1231,7 @@ public partial class MainWindow : Window
                 var colorEnd = LerpColor(colorB, baseControlColor, isDarkTheme ? 0.32 : 0.28);
                 // Copies text is dark or white, chosen from colorEnd against the theme base
                 // colour, so the number stays readable on any card gradient.
-                IBrush htmlTextColorBrush = NativeCore.ComputeContrastMode(colorEnd, OttieniColoreBaseTema()) == IconContrastMode.Dark
+                IBrush copiesTextBrush = NativeCore.ComputeContrastMode(colorEnd, OttieniColoreBaseTema()) == IconContrastMode.Dark
                     ? new SolidColorBrush(Color.FromRgb(24, 30, 42))
                     : Brushes.White;
                 var cardHoverScale = new ScaleTransform(1, 1)
@@ -1258,7 +1258,7 @@ public partial class MainWindow : Window
                 var rowGrid = new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions("34,*"),
-                    Margin = new Thickness(0, 0, 0, GroupPadX),
+                    Margin = new Thickness(0, 0, 0, 10),
                     ClipToBounds = false,
                     ZIndex = 1,
                     RenderTransform = new TranslateTransform
@@ -1369,8 +1369,8 @@ public partial class MainWindow : Window
 
                         chainCanvas.Children.Add(new Avalonia.Controls.Shapes.Line
                         {
-                            StartPoint = new Avalonia.Point(GalleryPanelSpacing, StackSidePad),
-                            EndPoint = new Avalonia.Point(GalleryPanelSpacing, 42),
+                            StartPoint = new Avalonia.Point(16, 12),
+                            EndPoint = new Avalonia.Point(16, 42),
                             Stroke = chainStroke,
                             StrokeThickness = 1.35,
                             StrokeDashArray = new Avalonia.Collections.AvaloniaList<double>(3.0, 3.0),
@@ -1378,8 +1378,8 @@ public partial class MainWindow : Window
                         });
                         chainCanvas.Children.Add(new Avalonia.Controls.Shapes.Line
                         {
-                            StartPoint = new Avalonia.Point(GalleryPanelSpacing, 71),
-                            EndPoint = new Avalonia.Point(GalleryPanelSpacing, 101),
+                            StartPoint = new Avalonia.Point(16, 71),
+                            EndPoint = new Avalonia.Point(16, 101),
                             Stroke = chainStroke,
                             StrokeThickness = 1.35,
                             StrokeDashArray = new Avalonia.Collections.AvaloniaList<double>(3.0, 3.0),
@@ -1442,7 +1442,7 @@ public partial class MainWindow : Window
 
                 // The card gets its own X/Y transform, separate from the row transform, so both
                 // offsets can apply together.
-                var cardVerticalMagnetTransform = new TranslateTransform
+                var cardMagnetTransform = new TranslateTransform
                 {
                     Transitions = new Transitions
                     {
@@ -1467,7 +1467,7 @@ public partial class MainWindow : Window
                     {
                         OffsetX = 0,
                         OffsetY = 4,
-                        Blur = GroupInnerSpacing,
+                        Blur = 14,
                         Spread = 0,
                         Color = Color.FromArgb(118, colorMid.R, colorMid.G, colorMid.B)
                     },
@@ -1538,7 +1538,7 @@ public partial class MainWindow : Window
                             {
                                 OffsetX = 0,
                                 OffsetY = 3,
-                                Blur = GroupPadX,
+                                Blur = 10,
                                 Color = Color.FromArgb(160, 0, 0, 0)
                             }
                         });
@@ -1613,7 +1613,7 @@ public partial class MainWindow : Window
                 var iconHitBox = new Border
                 {
                     Background = Brushes.Transparent,
-                    Margin = new Thickness(6, GroupPadX, 0, -20),
+                    Margin = new Thickness(6, 10, 0, -20),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Cursor = new Cursor(StandardCursorType.Hand),
@@ -1660,7 +1660,7 @@ public partial class MainWindow : Window
                 var fileNameText = new TextBlock
                 {
                     Text = item.Nome,
-                    FontSize = GroupInnerSpacing,
+                    FontSize = 14,
                     FontWeight = FontWeight.SemiBold,
                     Foreground = Brushes.White,
                     TextTrimming = TextTrimming.CharacterEllipsis,
@@ -1724,8 +1724,8 @@ public partial class MainWindow : Window
                 var copiesTextBox = new TextBox
                 {
                     Text = $"{item.Copie}",
-                    Foreground = htmlTextColorBrush,
-                    CaretBrush = htmlTextColorBrush,
+                    Foreground = copiesTextBrush,
+                    CaretBrush = copiesTextBrush,
                     Width = 36,
                     Height = 32,
                     MaxLength = 3
@@ -1772,8 +1772,8 @@ public partial class MainWindow : Window
                     CornerRadius = new CornerRadius(6),
                     Padding = new Thickness(0),
                     Content = blockSheetEnd
-                        ? CreaIconaAdattiva("lucchetto_chiuso", GalleryPanelSpacing, GalleryPanelSpacing, colorEnd, false, "🔒")
-                        : CreaIconaAdattiva("lucchetto_aperto", GalleryPanelSpacing, GalleryPanelSpacing, colorEnd, false, "🔓")
+                        ? CreaIconaAdattiva("lucchetto_chiuso", 16, 16, colorEnd, false, "🔒")
+                        : CreaIconaAdattiva("lucchetto_aperto", 16, 16, colorEnd, false, "🔓")
                 };
                 lockButton.Classes.Add("card-acrylic");
                 ToolTip.SetTip(lockButton, blockSheetEnd
@@ -1984,18 +1984,18 @@ public partial class MainWindow : Window
                 _rowCardSurfaces.Add(cardSurface);
 
                 cardShadowShell.Child = cardSurface;
-                var cardVerticalMagnetHost = new Border
+                var cardMagnetHost = new Border
                 {
                     ClipToBounds = false,
-                    RenderTransform = cardVerticalMagnetTransform,
+                    RenderTransform = cardMagnetTransform,
                     Child = cardShadowShell
                 };
-                cardSlideWrapper.Child = cardVerticalMagnetHost;
+                cardSlideWrapper.Child = cardMagnetHost;
 
                 handlers.iconScale = iconScale;
                 handlers.iconHitBox = iconHitBox;
                 handlers.cardHoverScale = cardHoverScale;
-                handlers.cardMagnetTx = cardVerticalMagnetTransform;
+                handlers.cardMagnetTx = cardMagnetTransform;
                 handlers.cardShadowShell = cardShadowShell;
                 // The shadow the card returns to after hover: the error or undo-pulse halo when set.
                 handlers.shadowBase = cardShadowShell.BoxShadow;
@@ -2047,10 +2047,9 @@ public partial class MainWindow : Window
 
             // Link states of items no longer in the queue are dropped, so the map does not grow
             // with removed items. If an id comes back later, it is treated as never seen.
-            var activeCardIntegerIds = scope.activeCardIds;
             // The keys are copied with ToList before removing, because removing from a dictionary
             // while enumerating its keys would throw.
-            foreach (var missingCardId in _prevCardLinkStates.Keys.Where(id => !activeCardIntegerIds.Contains(id)).ToList())
+            foreach (var missingCardId in _prevCardLinkStates.Keys.Where(id => !scope.activeCardIds.Contains(id)).ToList())
                 _prevCardLinkStates.Remove(missingCardId);
         }
 
@@ -2218,19 +2217,19 @@ public partial class MainWindow : Window
                 // A fresh ScaleTransform is assigned so that the ScaleX and ScaleY setters in the
                 // animation have a transform to act on.
                 cardShadowShell.RenderTransform = new ScaleTransform(1.0, 1.0);
-                var distrug = new Animation
+                var animazioneDistruzione = new Animation
                 {
                     Duration = TimeSpan.FromMilliseconds(260),
                     Easing = new CubicEaseIn(),
                     FillMode = FillMode.Forward
                 };
-                distrug.Children.Add(new KeyFrame { Cue = new Cue(0.0), Setters =
+                animazioneDistruzione.Children.Add(new KeyFrame { Cue = new Cue(0.0), Setters =
                     {
                         new Setter(ScaleTransform.ScaleXProperty, 1.0),
                         new Setter(ScaleTransform.ScaleYProperty, 1.0),
                         new Setter(Visual.OpacityProperty, 1.0)
                     } });
-                distrug.Children.Add(new KeyFrame { Cue = new Cue(1.0), Setters =
+                animazioneDistruzione.Children.Add(new KeyFrame { Cue = new Cue(1.0), Setters =
                     {
                         new Setter(ScaleTransform.ScaleXProperty, 0.06),
                         new Setter(ScaleTransform.ScaleYProperty, 0.06),
@@ -2241,7 +2240,7 @@ public partial class MainWindow : Window
                 // those transforms having their own transitions, and on -105 matching a row's
                 // height plus spacing.
                 for (int i = idx + 1; i < _rowTransforms.Count; i++) _rowTransforms[i].Y = -105;
-                await distrug.RunAsync(cardShadowShell);
+                await animazioneDistruzione.RunAsync(cardShadowShell);
                 // The name is looked up by Id when the index no longer points at the same item,
                 // because the queue may have changed during the awaited animation. "Documento" is
                 // used if the item is gone.
@@ -2296,7 +2295,7 @@ public partial class MainWindow : Window
             var swBgGray = new Border
             {
                 CornerRadius = new CornerRadius(6.5),
-                BoxShadow = swInsetLight!,
+                BoxShadow = swInsetLight,
                 Background = new LinearGradientBrush
                 {
                     StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
@@ -2306,7 +2305,7 @@ public partial class MainWindow : Window
             var swBgBlue = new Border
             {
                 CornerRadius = new CornerRadius(6.5), Opacity = aColori ? 1 : 0,
-                BoxShadow = swInsetLight!,
+                BoxShadow = swInsetLight,
                 Background = new LinearGradientBrush
                 {
                     StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
@@ -2673,10 +2672,10 @@ public partial class MainWindow : Window
         _dragQueueLeftX = qStart != null ? qStart.Value.X + 34 : cardStart.X;
         _dragQueueRightX = _dragQueueLeftX + _dragOrigWidth;
         // The grab point is kept at least 24 from either side of the card and vertically between
-        // StackSidePad and 83, so the floating card never jumps far from the pointer when the
+        // 12 and 83, so the floating card never jumps far from the pointer when the
         // press landed on an edge.
         _dragGrabOffsetX = Math.Clamp(_dragStartPoint.X - cardStart.X, 24, _dragOrigWidth - 24);
-        _dragGrabOffsetY = Math.Clamp(_dragStartPoint.Y - cardStart.Y, StackSidePad, 83);
+        _dragGrabOffsetY = Math.Clamp(_dragStartPoint.Y - cardStart.Y, 12, 83);
 
         // The real row is hidden rather than removed, so layout does not shift while the floating
         // copy stands in for it; the chained controls are only dimmed.
@@ -2691,31 +2690,31 @@ public partial class MainWindow : Window
         CodaItemDto item = _coda[idx];
         // La card fluttuante parte dai colori del gradiente della card
         // stessa; il tono di ombra e' una via di mezzo fra i due estremi.
-        (Color garmBase, Color garmMid) = OttieniGradienteCard(item.Nome);
+        (Color colorA, Color colorB) = OttieniGradienteCard(item.Nome);
         // The shadow tint sits 55% of the way from the base colour to the middle colour of the
         // gradient.
-        Color garmSearch = LerpColor(garmBase, garmMid, 0.55);
+        Color colorMid = LerpColor(colorA, colorB, 0.55);
 
         // Testo e chip calcolati sul colore della card mescolato con lo
         // sfondo del tema, perché sopra la blur un colore pastello cambia
         // luminosità e per il testo bianco i vetri chiari vengono rifiutati.
-        bool garmIsDark = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
-        Color garmDragBackdrop = garmIsDark
+        bool isDarkTheme = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
+        Color baseControlColor = isDarkTheme
             ? Color.FromRgb(20, 24, 34)
             : Colors.White;
         // In light theme, for example, the sample is the middle colour moved 28% toward white,
         // close to how the card reads over the blurred backdrop.
-        Color garmDragSample = LerpColor(
-            garmMid,
-            garmDragBackdrop,
-            garmIsDark ? 0.32 : 0.28);
+        Color colorEnd = LerpColor(
+            colorB,
+            baseControlColor,
+            isDarkTheme ? 0.32 : 0.28);
         // Dark text is used only when the contrast check on the blended sample asks for it; every
         // other result gets white.
-        IBrush garmText = NativeCore.ComputeContrastMode(garmDragSample, OttieniColoreBaseTema())
+        IBrush copiesTextBrush = NativeCore.ComputeContrastMode(colorEnd, OttieniColoreBaseTema())
                             == IconContrastMode.Dark
             ? new SolidColorBrush(Color.FromRgb(24, 30, 42))
             : Brushes.White;
-        IBrush garmSoftChip = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark
+        IBrush chipBackgroundBrush = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark
             ? new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -2736,7 +2735,7 @@ public partial class MainWindow : Window
                     new GradientStop(Color.FromArgb(54, 255, 255, 255), 1)
                 }
             };
-        Color garmIndicatorColor = Color.FromRgb(200, 20, 30);
+        Color deleteAccentColor = Color.FromRgb(200, 20, 30);
 
         // --- Placeholder dello slot di destinazione, ritagliato al
         //     viewport della coda. ---------------------------------------
@@ -2808,12 +2807,12 @@ public partial class MainWindow : Window
             _dragPlaceholderClipHost);
 
         // --- Card scheletro con icona, titolo e controlli come le card vere
-        var garmRoot = new Canvas { ClipToBounds = true };
+        var contentCanvas = new Canvas { ClipToBounds = true };
 
         // The icon scales from its top-left corner, so when the morph shrinks it, it stays
         // anchored to the card's corner.
         _dragIconScale = new ScaleTransform(1.0, 1.0);
-        var garmIconBorder = new Border
+        var iconBorder = new Border
         {
             Width = 84,
             Height = 100,
@@ -2822,25 +2821,25 @@ public partial class MainWindow : Window
             // Il drag fluttuante mostra la stessa icona reale del file.
             Child = CreaIconaFileEsterna(item.Nome, 84, 100)
         };
-        _dragIconHost = garmIconBorder;
-        garmRoot.Children.Add(garmIconBorder);
+        _dragIconHost = iconBorder;
+        contentCanvas.Children.Add(iconBorder);
 
         _dragTitleBlock = new TextBlock
         {
             Text = item.Nome,
-            FontSize = GroupInnerSpacing,
+            FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             Foreground = Brushes.White,
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = Math.Max(120, _dragOrigWidth - 146)
         };
-        garmRoot.Children.Add(_dragTitleBlock);
+        contentCanvas.Children.Add(_dragTitleBlock);
 
         // --- Colonna controlli, con una scala propria per il morph --------
         _dragControlsScale = new ScaleTransform(1.0, 1.0);
         // The controls shrink toward a point near their lower right, where the button row sits, so
         // the morph keeps them grouped there.
-        var garmControlsColumn = new Grid
+        var controlsColumn = new Grid
         {
             Width = _dragOrigWidth,
             Height = 95,
@@ -2848,7 +2847,7 @@ public partial class MainWindow : Window
             RenderTransformOrigin = new RelativePoint(0.82, 0.65, RelativeUnit.Relative),
             RenderTransform = _dragControlsScale
         };
-        garmControlsColumn.Children.Add(new Border
+        controlsColumn.Children.Add(new Border
         {
             Width = 32, Height = 32, CornerRadius = new Avalonia.CornerRadius(6),
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -2864,9 +2863,9 @@ public partial class MainWindow : Window
                     new GradientStop(Color.FromArgb(154, 164, 10, 20), 1)
                 }
             },
-            Child = CreaIconaAdattiva("cancella_card", 15, 15, garmIndicatorColor, false, "✕")
+            Child = CreaIconaAdattiva("cancella_card", 15, 15, deleteAccentColor, false, "✕")
         });
-        garmControlsColumn.Children.Add(new TextBlock
+        controlsColumn.Children.Add(new TextBlock
         {
             Text = $"Pag. ({item.PagineSelezionateCount}/{item.NumPagine})  •  {item.IntervalloPagine}",
             FontSize = 11.0,
@@ -2877,7 +2876,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         });
 
-        var garmControlsPanel = new StackPanel
+        var controlsPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -2885,44 +2884,44 @@ public partial class MainWindow : Window
             Margin = new Avalonia.Thickness(0, 0, 8, 8),
             Spacing = 6
         };
-        garmControlsPanel.Children.Add(new Border
+        controlsPanel.Children.Add(new Border
         {
             Width = 32, Height = 32, CornerRadius = new Avalonia.CornerRadius(6),
-            Background = garmSoftChip,
+            Background = chipBackgroundBrush,
             Child = CreaIconaAdattiva(
-                "seleziona_pagine", 17, 17, garmDragSample, false, "📄")
+                "seleziona_pagine", 17, 17, colorEnd, false, "📄")
         });
-        garmControlsPanel.Children.Add(new Border
+        controlsPanel.Children.Add(new Border
         {
             Width = 36, Height = 32, CornerRadius = new Avalonia.CornerRadius(6),
-            Background = garmSoftChip,
+            Background = chipBackgroundBrush,
             Child = new TextBlock
             {
                 Text = $"{item.Copie}",
-                FontSize = 12.5, FontWeight = FontWeight.SemiBold, Foreground = garmText,
+                FontSize = 12.5, FontWeight = FontWeight.SemiBold, Foreground = copiesTextBrush,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             }
         });
         // The colour switcher is built for this index and item like the real one, so the floating
         // copy shows the same state.
-        garmControlsPanel.Children.Add(CreaSwitcherColoreAnimato(idx, item).RootBorder);
-        garmControlsPanel.Children.Add(new Border
+        controlsPanel.Children.Add(CreaSwitcherColoreAnimato(idx, item).RootBorder);
+        controlsPanel.Children.Add(new Border
         {
             Width = 32, Height = 32, CornerRadius = new Avalonia.CornerRadius(6),
-            Background = garmSoftChip,
+            Background = chipBackgroundBrush,
             Child = item.BloccaFineFoglio
-                ? CreaIconaAdattiva("lucchetto_chiuso", GalleryPanelSpacing, GalleryPanelSpacing, garmDragSample, false, "🔒")
-                : CreaIconaAdattiva("lucchetto_aperto", GalleryPanelSpacing, GalleryPanelSpacing, garmDragSample, false, "🔓")
+                ? CreaIconaAdattiva("lucchetto_chiuso", 16, 16, colorEnd, false, "🔒")
+                : CreaIconaAdattiva("lucchetto_aperto", 16, 16, colorEnd, false, "🔓")
         });
-        garmControlsColumn.Children.Add(garmControlsPanel);
+        controlsColumn.Children.Add(controlsPanel);
 
-        _dragControlsFadeHost = garmControlsColumn;
-        garmRoot.Children.Add(garmControlsColumn);
+        _dragControlsFadeHost = controlsColumn;
+        contentCanvas.Children.Add(controlsColumn);
 
         // --- Overlay "Rilascia per rimuovere", visibile nella zona di
         //     rimozione.
-        var garmIndicator = new StackPanel
+        var dismissIndicator = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 7,
@@ -2931,7 +2930,7 @@ public partial class MainWindow : Window
             Children =
                 {
                     CreaIconaAdattiva(
-                        "svuota", 15, GalleryPanelSpacing, garmIndicatorColor, false, "✕"),
+                        "svuota", 15, 16, deleteAccentColor, false, "✕"),
                     new TextBlock
                     {
                         Text = "Rilascia per rimuovere",
@@ -2957,16 +2956,16 @@ public partial class MainWindow : Window
                 }
             },
             IsHitTestVisible = false,
-            Child = garmIndicator
+            Child = dismissIndicator
         };
 
-        var garmColumn = new Grid();
-        garmColumn.Children.Add(garmRoot);
-        garmColumn.Children.Add(_dragDismissOverlay);
+        var layersGrid = new Grid();
+        layersGrid.Children.Add(contentCanvas);
+        layersGrid.Children.Add(_dragDismissOverlay);
 
         // Cornice con il gradiente orizzontale della card, ritagliata agli
         // angoli arrotondati.
-        var garmFrame = new Border
+        var gradientFrame = new Border
         {
             CornerRadius = new Avalonia.CornerRadius(8),
             ClipToBounds = true,
@@ -2976,11 +2975,11 @@ public partial class MainWindow : Window
                 EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
                 GradientStops =
                 {
-                    new GradientStop(garmBase, 0.0),
-                    new GradientStop(garmMid, 1.0)
+                    new GradientStop(colorA, 0.0),
+                    new GradientStop(colorB, 1.0)
                 }
             },
-            Child = garmColumn
+            Child = layersGrid
         };
 
         _dragFlingScale = new ScaleTransform(1.0, 1.0);
@@ -3000,10 +2999,10 @@ public partial class MainWindow : Window
                 Children = { _dragFlingScale, _dragTiltRotate }
             },
             BoxShadow = new BoxShadows(
-                new BoxShadow { OffsetY = 9, Blur = 24, Spread = 1.2, Color = Color.FromArgb(158, garmSearch.R, garmSearch.G, garmSearch.B) },
+                new BoxShadow { OffsetY = 9, Blur = 24, Spread = 1.2, Color = Color.FromArgb(158, colorMid.R, colorMid.G, colorMid.B) },
                 new[] { new BoxShadow { OffsetY = 3, Blur = 8, Color = Color.FromArgb(48, 0, 0, 0) } }
                 ),
-            Child = garmFrame
+            Child = gradientFrame
         };
         CardDragOverlayCanvas.Children.Add(_floatingDragCard);
 
@@ -3026,18 +3025,18 @@ public partial class MainWindow : Window
         while (_dragVelocitySamples.Count > 2 && now - _dragVelocitySamples[0].ms > 130)
             _dragVelocitySamples.RemoveAt(0);
 
-        // Qui resta solo il re-apply del morph sullo stato corrente.
+        // Riapplica il morph allo stato corrente.
         if (_floatingDragCard != null)
             ApplicaStatoMorphCardDrag(_dragMorphT);
 
-        (double vmag, double vLancio, double vFling, double _, double deriva, bool hasFlingVelocity) =
+        (double vx, double vy, double dx, double _, double angleDeg, bool hasFlingVelocity) =
             CalcolaVelocitaRecenteDrag(now);
         double midScreenX = (_dragQueueLeftX + _dragQueueRightX) / 2.0;
         if (_dragTiltRotate != null)
         {
             // Un po' di rotazione proporzionale alla velocità orizzontale
             // rende viva la card trascinata.
-            double targetTilt = hasFlingVelocity ? Math.Clamp(vmag * 0.0075, -14, GroupInnerSpacing) : 0;
+            double targetTilt = hasFlingVelocity ? Math.Clamp(vx * 0.0075, -14, 14) : 0;
             // The angle covers 35% of the remaining gap on each move event. For example, from 0
             // toward a target of 10 it goes 3.5, then about 5.8, so the tilt eases in rather than
             // snapping.
@@ -3050,11 +3049,11 @@ public partial class MainWindow : Window
             Math.Abs(pointerPos.X - midScreenX) < 85;
         // A fling needs high speed, enough horizontal push and little drift. It returns at once,
         // so the dismiss zone and the target slots are not updated after the card has been thrown.
-        if (hasFlingVelocity && Math.Abs(vmag) >= 1450
-            && Math.Abs(vFling) >= 120 && deriva <= 36
+        if (hasFlingVelocity && Math.Abs(vx) >= 1450
+            && Math.Abs(dx) >= 120 && angleDeg <= 36
             && !vicinoCentroCardCoda)
         {
-            EseguiLancioEliminazioneCardAsync(vmag, vLancio);
+            EseguiLancioEliminazioneCardAsync(vx, vy);
             return;
         }
 
@@ -3065,9 +3064,9 @@ public partial class MainWindow : Window
         // A fast horizontal stroke can enter the dismiss zone even inside the column, with lower
         // thresholds than a full fling.
         bool rapidHorizontalDismiss = hasFlingVelocity
-                                  && Math.Abs(vmag) >= 720
-                                  && Math.Abs(vFling) >= 55
-                                  && deriva <= 38;
+                                  && Math.Abs(vx) >= 720
+                                  && Math.Abs(dx) >= 55
+                                  && angleDeg <= 38;
         _dragInDismissZone = outsideQueueX || rapidHorizontalDismiss;
 
         if (_dragDismissOverlay != null) _dragDismissOverlay.Opacity = _dragInDismissZone ? 1.0 : 0.0;
@@ -3292,7 +3291,7 @@ public partial class MainWindow : Window
         if (target == GalleryDockBorder)
         {
             cardX = Math.Clamp(spotX + (spotW - cardW) * 0.5, 20, width - cardW - 20);
-            cardY = Math.Max(48, spotY - cardH - GalleryPanelSpacing);
+            cardY = Math.Max(48, spotY - cardH - 16);
         }
         else
         {
@@ -3440,9 +3439,9 @@ public partial class MainWindow : Window
         }
 
         using var ms = new MemoryStream();
-        void qw(string s) { byte[] b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
+        void ScriviAscii(string s) { byte[] b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
 
-        qw("%PDF-1.4\n");
+        ScriviAscii("%PDF-1.4\n");
         var offsets = new List<long>();
         // Placeholder for object 0, so offsets[n] is the byte position of object n and the xref
         // loop can index from 1.
@@ -3452,20 +3451,20 @@ public partial class MainWindow : Window
             // Records the offset before writing, because the xref needs the position where "n 0
             // obj" begins.
             offsets.Add(ms.Position);
-            qw($"{i + 1} 0 obj\n{objs[i]}\nendobj\n");
+            ScriviAscii($"{i + 1} 0 obj\n{objs[i]}\nendobj\n");
         }
         long xrefStart = ms.Position;
         // The xref covers objects 0..objs.Count, hence Count + 1 entries; with seven objects that
         // is "0 8".
-        qw($"xref\n0 {objs.Count + 1}\n");
+        ScriviAscii($"xref\n0 {objs.Count + 1}\n");
         // Each xref entry is exactly 20 bytes: 10-digit offset, space, 5-digit generation, space,
         // type, space, newline. The trailing space before \n keeps that length.
-        qw("0000000000 65535 f \n");
+        ScriviAscii("0000000000 65535 f \n");
         for (int i = 1; i <= objs.Count; i++)
         {
-            qw($"{offsets[i]:0000000000} 00000 n \n");
+            ScriviAscii($"{offsets[i]:0000000000} 00000 n \n");
         }
-        qw($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xrefStart}\n%%EOF\n");
+        ScriviAscii($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xrefStart}\n%%EOF\n");
 
         return ms.ToArray();
     }
