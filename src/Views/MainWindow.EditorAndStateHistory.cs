@@ -249,8 +249,7 @@ public partial class MainWindow
             // Clearing the signature forces a full rebuild, so the pulse highlight appears.
             _lastQueueCardStructureSignature = string.Empty;
             RicostruisciCardCoda();
-            int capturedIdx = foundIdx;
-            Dispatcher.UIThread.Post(() => ScorriEEvidenziaCardInCoda(capturedIdx), DispatcherPriority.Loaded);
+            Dispatcher.UIThread.Post(() => ScorriEEvidenziaCardInCoda(foundIdx), DispatcherPriority.Loaded);
 
             _undoPulseClearTimer?.Stop();
             // The highlight clears itself after 1350 ms; starting a new pulse restarts the timer.

@@ -352,7 +352,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ZoomPillGestureState
+    private sealed class ZoomPillGestureState
     {
         public MainWindow Owner = null!;
         public Border PillHost = null!;

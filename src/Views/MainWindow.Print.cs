@@ -64,11 +64,10 @@ public partial class MainWindow
 
     private void AvviaMonitorStatoStampante()
     {
-        var intervallo = TimeSpan.FromSeconds(2.5);
         // Stop any earlier timer before replacing it, so repeated calls never leave two timers
         // ticking.
         _printerStatusTimer?.Stop();
-        _printerStatusTimer = new DispatcherTimer { Interval = intervallo };
+        _printerStatusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
         _printerStatusTimer.Tick += (_, _) =>
         {
             // Skip polling while the window is closing or minimised. The HDR check is skipped too,

@@ -32,7 +32,6 @@ namespace WelnoZa.UI.Views
     {
         private Control CreaElementoCarosello(int idx, double thumbW, double thumbH, bool mostraStackLati)
         {
-            WriteableBitmap? thumb = null;
             // Indices past the end of _infoFacciate give null info rather than throwing, so the
             // label and the retro flag fall back to index-based values.
             InfoFacciataDto? info = idx < _infoFacciate.Count ? _infoFacciate[idx] : null;
@@ -189,7 +188,7 @@ namespace WelnoZa.UI.Views
             }
 
             var imgGrid = new Grid { Width = thumbW, Height = thumbH };
-            var img = new Image(){ Source = thumb, Stretch = Stretch.Uniform };
+            var img = new Image(){ Stretch = Stretch.Uniform };
             imgGrid.Children.Add(img);
 
             // Griglia incisioni (solo N-up > 1) — linee discontinue salmone stile blocco note

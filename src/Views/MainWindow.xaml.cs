@@ -173,10 +173,9 @@ public partial class MainWindow : Window
             }
 
             // The popup's content is its logical child; it sits in the popup's own visual root.
-            var border = hookedPopup.GetLogicalDescendants().OfType<Border>()
+            return hookedPopup.GetLogicalDescendants().OfType<Border>()
                 .Where(b => string.Equals(b.Name, "PopupBorder", StringComparison.Ordinal))
                 .FirstOrDefault(visualEl => !IsInsideRootChrome(visualEl));
-            return border;
         }
 
         // A cached border may be disposed once the template changes. In that case the border is
@@ -244,8 +243,7 @@ public partial class MainWindow : Window
 
         ChiudiDrawerCopie();
 
-        var storage = StorageProvider;
-        var picked = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
+        var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Seleziona file da aggiungere a WelnoZa",
             AllowMultiple = true,
@@ -297,8 +295,7 @@ public partial class MainWindow : Window
 
         ChiudiDrawerCopie();
 
-        var storage = StorageProvider;
-        var picked = await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var picked = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Seleziona una o più cartelle da caricare",
             AllowMultiple = true,
