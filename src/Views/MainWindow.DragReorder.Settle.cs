@@ -215,7 +215,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            GestisciEccezioneOperazioneAsync("Errore riordino card", ex);
+            GestisciEccezioneOperazione("Errore riordino card", ex);
         }
     }
 }

@@ -524,7 +524,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            GestisciEccezioneOperazioneAsync("Errore rilascio file", ex);
+            GestisciEccezioneOperazione("Errore rilascio file", ex);
         }
     }
 

@@ -807,7 +807,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            GestisciEccezioneOperazioneAsync("Errore Disposizione Pagine", ex);
+            GestisciEccezioneOperazione("Errore Disposizione Pagine", ex);
         }
     }
 

@@ -364,7 +364,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            GestisciEccezioneOperazioneAsync("Errore Impostazioni", ex);
+            GestisciEccezioneOperazione("Errore Impostazioni", ex);
         }
     }
 

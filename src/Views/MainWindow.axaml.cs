@@ -872,7 +872,7 @@ public partial class MainWindow : Window
     /// Can be called from any thread; the UI work is posted to the dispatcher, and _windowClosing
     /// is checked again there because the window may start closing in between.
     /// </summary>
-    private void GestisciEccezioneOperazioneAsync(string contesto, Exception ex)
+    private void GestisciEccezioneOperazione(string contesto, Exception ex)
     {
         if (_windowClosing)
         {
