@@ -1142,11 +1142,11 @@ public partial class MainWindow : Window
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Restituisce una coppia di colori degradé (scuro, claro) per la copertina della card
+    /// Restituisce una coppia di colori degradé (scuro, chiaro) per la copertina della card
     /// coda, a seconda dell'estensione del file. L'utente può vedere da lontano il tipo di file
     /// senza dover leggere l'estensione.
     /// </summary>
-    private static (Color scuro, Color claro) OttieniGradienteCard(string nomeFile)
+    private static (Color scuro, Color chiaro) OttieniGradienteCard(string nomeFile)
     {
         // GetExtension keeps the leading dot and returns empty for names without one, which falls
         // to the grey default; uppercasing makes ".Pdf" and ".pdf" match the same arm.
