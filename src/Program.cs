@@ -5,8 +5,6 @@ using System.Text;
 using System.Threading;
 using System;
 using Avalonia;
-using WelnoZa.UI.Views;
-using Avalonia.Win32;
 
 namespace WelnoZa.UI;
 

@@ -1,30 +1,15 @@
 using System;
-using System.Buffers.Binary;
-using System.IO.Pipes;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Net.Http;
-using System.Security.Principal;
-using System.Xml.Linq;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform.Storage;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
-using Avalonia.Threading;
 using Avalonia.Styling;
-using Avalonia.Media.Transformation;
-using Avalonia.Platform;
-using Avalonia.Markup.Xaml;
-using System.Text.Json;
-using WelnoZa.Core;
 using WelnoZa.UI.Interop;
-using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views
 {

@@ -1,14 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Platform;
 using System;
 using System.Linq;
-using WelnoZa.UI.Interop;
-using System.Runtime.InteropServices;
-using Avalonia.VisualTree;
-using Avalonia.Data;
-using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views;
 public partial class MainWindow

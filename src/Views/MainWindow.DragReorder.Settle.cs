@@ -1,16 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Media;
 using System;
 using System.Linq;
 using WelnoZa.UI.Interop;
 using System.Threading;
 using System.Threading.Tasks;
-
-using Avalonia.VisualTree;
-using Avalonia.Data;
-using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views;
 public partial class MainWindow

@@ -1,29 +1,16 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Media;
-using Avalonia.Media.Transformation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelnoZa.UI.Interop;
 using System.Threading;
 using System.Threading.Tasks;
-using Avalonia.Platform;
 using Avalonia.Threading;
-using Avalonia.Input.Platform;
 using Avalonia.Animation.Easings;
-using Avalonia.Layout;
-using System.Text.Json;
 using System.Net.Http;
-using System.Windows.Input;
-using KeyEventArgs = Avalonia.Input.KeyEventArgs;
 using Cursor = Avalonia.Input.Cursor;
-
-using Avalonia.VisualTree;
-using Avalonia.Data;
-using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views;
 public partial class MainWindow

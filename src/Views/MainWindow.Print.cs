@@ -3,7 +3,6 @@ namespace WelnoZa.UI.Views;
 using System.Text;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;

@@ -7,16 +7,12 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WelnoZa.UI.Interop;
-using WelnoZa.Core;
-using WelnoZa.Core.Services;
-using WelnoZa.UI.ViewModels;
 
 namespace WelnoZa.UI.Views;
 

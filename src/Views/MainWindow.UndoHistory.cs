@@ -1,7 +1,5 @@
 using Avalonia;
-using Avalonia.Animation;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System;
@@ -11,25 +9,9 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using WelnoZa.UI.Interop;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Avalonia.Input.Platform;
-using System.Text.Json;
 using System.Net.Http;
-using System.Windows.Input;
-using Avalonia.Media.Imaging;
-
-using Avalonia.VisualTree;
-using Avalonia.Data;
-using KeyEventArgs = Avalonia.Input.KeyEventArgs;
-using WelnoZa.UI.ViewModels;
-using AvaloniaSlider = Avalonia.Controls.Slider;
-using AvaloniaButton = Avalonia.Controls.Button;
-using AvaloniaMenu = Avalonia.Controls.Menu;
-using AvaloniaMenuItem = Avalonia.Controls.MenuItem;
 
 namespace WelnoZa.UI.Views;
 

@@ -1,21 +1,17 @@
 using System;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Path = Avalonia.Controls.Shapes.Path;
-using WelnoZa.UI;
 using WelnoZa.UI.Interop;
 
 namespace WelnoZa.UI.Views;

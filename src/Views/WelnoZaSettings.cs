@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Avalonia;
-using Avalonia.Platform.Storage;
 
 namespace WelnoZa.UI.Views;
 
